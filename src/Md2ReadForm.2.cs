@@ -1,0 +1,191 @@
+using System;
+using System.Runtime.CompilerServices;
+using Microsoft.FSharp.Core;
+using OpenTK;
+using OpenTK.Graphics.OpenGL;
+using OpenTK.Input;
+using CgNet;
+using CgNet.GL;
+using System.Drawing;
+
+[CompilationMapping(SourceConstructFlags.Module)]
+public static class Md2ReadForm
+{
+    [CompilationMapping(SourceConstructFlags.ObjectType)]
+    [Serializable]
+    public class Md2Window : OpenTK.GameWindow
+    {
+        internal Common.UICamera caram;
+        internal Common.CgContext cgContext;
+        internal Vector3 lightPosition;
+        internal string modelPath;
+        internal Md2Read.Md2Model model;
+
+        public override void OnLoad(EventArgs e)
+        {
+            // Base handler runs first, then GL state is set; LoadModel must precede the Cg
+            // programs so the texture and frame data exist before parameters bind to them.
+            base.OnLoad(e);
+            GL.ClearColor(Color.MidnightBlue);
+            GL.Enable(EnableCap.DepthTest);
+            this.model.LoadModel();
+            this.cgContext.CreateVectexProgram(this.modelPath + @"\Data\Shaders\v2.cg", "v_main");
+            this.cgContext.CreateFragmentProgram(this.modelPath + @"\Data\Shaders\f2.cg", "f_main");
+            this.cgContext.FragmentParameter("globalAmbient").Set(new float[]
+			{
+				0.9f,
+				0.9f,
+				0.9f
+			});
+            this.cgContext.FragmentParameter("lightColor").Set(new float[]
+			{
+				0.95f,
+				0.95f,
+				0.95f
+			});
+            // Starting camera offset; the model is later placed at z = 50, so the camera looks at
+            // it from in front.
+            this.caram.caram.Transelt(3.0, 5.0, -20.0);
+        }
+
+        public override void OnRenderFrame(FrameEventArgs e)
+        {
+            base.OnRenderFrame(e);
+            GL.Clear(ClearBufferMask.ColorBufferBit | ClearBufferMask.DepthBufferBit);
+            Vector3 eye = this.caram.caram.Eye;
+            Matrix4 viewMatrix = Matrix4.LookAt(eye, this.caram.caram.Target, Vector3.UnitY);
+            // Each transform field is set, then the lazy matrix is fetched again; only the last
+            // fetch counts, after translation, rotation axis and angle are all set.
+            this.model.translation = new Vector3(0f, 0f, 50f);
+            Tuple<Matrix4, Matrix4> lazyModelMatrix = this.model.getLazyModelMatrix();
+            this.model.rotate = new Vector3(0f, 1f, 0f);
+            lazyModelMatrix = this.model.getLazyModelMatrix();
+            // 0.75 * pi radians is 135 degrees about the Y axis.
+            float rotateAngle = (float)(3.1415926535897931 * 0.75);
+            this.model.rotateAngle = rotateAngle;
+            lazyModelMatrix = this.model.getLazyModelMatrix();
+            Matrix4 m = this.model.m;
+            // OpenTK matrices are row-vector based; transposing both lets Mult(view, model) give
+            // the column-vector order the Cg shader expects for mvp.
+            m.Transpose();
+            viewMatrix.Transpose();
+            Matrix4 matrix4 = Matrix4.Mult(viewMatrix, m);
+            this.cgContext.EnableProfile();
+            Matrix4 identity = Matrix4.Identity;
+            // Reads back the fixed-function matrix and combines it with view * model. Identity is
+            // only the default before GetFloat overwrites it.
+            GL.GetFloat(GetPName.ModelviewMatrix, out identity);
+            identity.Transpose();
+            Matrix4 matrix5 = Matrix4.Mult(identity, matrix4);
+            this.cgContext.VertexParameter("mvp").SetMatrix(Common.MatrixToArray1(matrix5));
+            // Eye and light go into model space through the inverse model matrix, so the fragment
+            // shader can light in object coordinates.
+            Vector3 eyePosition = Vector3.Transform(this.caram.caram.Eye, this.model.inv);
+            CgGLParameter.Set(this.cgContext.FragmentParameter("eyePosition"), eyePosition);
+            Vector3 modelLightPosition = Vector3.Transform(this.lightPosition, this.model.inv);
+            CgGLParameter.Set(this.cgContext.FragmentParameter("lightPosition"), modelLightPosition);
+            this.cgContext.FragmentParameter("shininess").Set(20f);
+            this.cgContext.FragmentParameter("Ka").Set(new float[]
+			{
+				0.9f,
+				0.9f,
+				0.9f
+			});
+            this.cgContext.FragmentParameter("Kd").Set(new float[]
+			{
+				0.9f,
+				0.9f,
+				0.9f
+			});
+            // Item2 of FrameStep is passed so the vertex shader can blend between key frames.
+            this.cgContext.VertexParameter("framstep").Set(this.model.FrameStep.Item2);
+            CgGLParameter.SetTexture(this.cgContext.FragmentParameter("dtext"), this.model.texID);
+            // The texture is enabled only around Render and disabled after, so the marker and axis
+            // draws below do not sample it.
+            CgGLParameter.EnableTexture(this.cgContext.FragmentParameter("dtext"));
+            this.cgContext.UpdateParameter();
+            this.model.Render();
+            CgGLParameter.DisableTexture(this.cgContext.FragmentParameter("dtext"));
+            // Second pass: the mvp is rebuilt for a translation to the light position, reusing the
+            // transposed view matrix.
+            Matrix4 matrix6 = Matrix4.CreateTranslation(this.lightPosition);
+            matrix6.Transpose();
+            Matrix4 matrix7 = Matrix4.Mult(viewMatrix, matrix6);
+            Matrix4 matrix8 = Matrix4.Mult(identity, matrix7);
+            this.cgContext.VertexParameter("mvp").SetMatrix(Common.MatrixToArray1(matrix8));
+            // Integer vectors overwrite lightPosition for the passes after the model draw; the
+            // model pass already consumed the transformed value.
+            this.cgContext.FragmentParameter("lightPosition").Set(new int[]
+			{
+				0,
+				0,
+				-3
+			});
+            this.cgContext.FragmentParameter("Ka").Set(new float[]
+			{
+				0.9f,
+				0.9f,
+				0.9f
+			});
+            this.cgContext.FragmentParameter("Kd").Set(new float[]
+			{
+				0.9f,
+				0.9f,
+				0.9f
+			});
+            this.cgContext.UpdateParameter();
+            // Axis pass: no model matrix, so the lines are drawn in world space.
+            Matrix4 matrix9 = Matrix4.Mult(identity, viewMatrix);
+            this.cgContext.VertexParameter("mvp").SetMatrix(Common.MatrixToArray1(matrix9));
+            this.cgContext.FragmentParameter("lightPosition").Set(new int[]
+			{
+				3,
+				3,
+				3
+			});
+            this.cgContext.UpdateParameter();
+            // X, Y and Z axes run 1000 units from the origin, matching the far plane of 1000.
+            GL.Begin(BeginMode.Lines);
+            GL.Color3(Color.Black);
+            GL.Vertex3(Vector3.Zero);
+            GL.Vertex3(Vector3.UnitX * 1000f);
+            GL.Color3(Color.White);
+            GL.Vertex3(Vector3.Zero);
+            GL.Vertex3(Vector3.UnitY * 1000f);
+            GL.Color3(Color.Red);
+            GL.Vertex3(Vector3.Zero);
+            GL.Vertex3(Vector3.UnitZ * 1000f);
+            GL.End();
+            this.cgContext.DisableProfile();
+            base.SwapBuffers();
+        }
+
+        public override void OnResize(EventArgs e)
+        {
+            base.OnResize(e);
+            GL.Viewport(0, 0, base.Width, base.Height);
+            // A height of 0, as when minimized, makes this division produce infinity or NaN.
+            float aspectRatio = (float)base.Width / (float)base.Height;
+            float pi = MathHelper.Pi;
+            // 45 degree vertical field of view; near 0.1, far 1000.
+            Matrix4 matrix = Matrix4.CreatePerspectiveFieldOfView(pi / 4f, aspectRatio, 0.1f, 1000f);
+            GL.MatrixMode(MatrixMode.Projection);
+            GL.LoadMatrix(ref matrix);
+        }
+
+        public override void OnUpdateFrame(FrameEventArgs e)
+        {
+            base.OnUpdateFrame(e);
+            // Advances 5 animation frames per second of elapsed time, independent of frame rate.
+            this.model.CurrentFrame = this.model.CurrentFrame + (float)e.Time * 5f;
+            this.caram.UIChange(base.Keyboard, base.Mouse);
+        }
+
+        public override void OnUnload(EventArgs e)
+        {
+            base.OnUnload(e);
+            // Frees the Cg programs after the base unload.
+            this.cgContext.Unload();
+        }
+    }
+}

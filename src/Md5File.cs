@@ -1,0 +1,1753 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using OpenTK.Graphics.OpenGL;
+using OpenTK;
+using System.IO;
+using Microsoft.FSharp.Core;
+
+public static partial class Md5File
+{
+    
+    public static bool filtLine(string line)
+    {
+        // Drops empty tokens and lone parenthesis tokens so only values are left, for example "( 1
+        // 2 3 )" reduces to 1, 2, 3.
+        return (!string.IsNullOrEmpty(line) )&& (!string.Equals(line, "(") )&& (!string.Equals(line, ")"));
+    }
+    
+    public static float getFloat(string str)
+    {
+        float r = 0f;
+        // TryParse sets the out value to 0 on failure, so bad or missing numbers quietly parse as
+        // 0 instead of throwing. The same rule applies to every parser here.
+        return Tuple.Create(float.TryParse(str, out r), r).Item2;
+    }
+    
+    public static int getInt(string str)
+    {
+        int index = 0;
+        return Tuple.Create(int.TryParse(str, out index), index).Item2;
+    }
+    
+    /// <summary>
+    /// Rebuilds the W component of a unit quaternion from x, y and z, since the file stores only
+    /// three components. Example: x = 0.6, y = 0, z = 0 gives a term of 0.64 and W = -0.8. The
+    /// negative root fixes the sign convention. A term below zero, which comes from rounding, is
+    /// clamped to zero.
+    /// </summary>
+    public static float getw(float x, float y, float z)
+    {
+        float term = ((1f - (x * x)) - (y * y)) - (z * z);
+        if (term < 0f)
+        {
+            return 0f;
+        }
+        else
+        {
+            return (float)(-Math.Sqrt(term));
+        }
+    }
+
+    [Serializable]
+    internal partial class LineFilter : Microsoft.FSharp.Core.FSharpFunc<string, bool>
+    {
+        
+        internal LineFilter() : 
+                base()
+        {
+        }
+    }
+    
+    [Serializable]
+    [CompilationMapping(Microsoft.FSharp.Core.SourceConstructFlags.ObjectType)]
+    public class Md5Joint
+    {
+        internal string name;
+        
+        internal int index;
+        
+        internal Vector3 position;
+        
+        internal Quaternion quat;
+        
+        internal int parentIndex;
+        
+        public string Name
+        {
+            get
+            {
+                return name;
+            }
+            set
+            {
+                name = value;
+            }
+        }
+        
+        public int Index
+        {
+            get
+            {
+                return index;
+            }
+            set
+            {
+                index = value;
+            }
+        }
+        
+        public Vector3 Position
+        {
+            get
+            {
+                return position;
+            }
+            set
+            {
+                position = value;
+            }
+        }
+        
+        public Quaternion Quat
+        {
+            get
+            {
+                return quat;
+            }
+            set
+            {
+                quat = value;
+            }
+        }
+        
+        public int ParentIndex
+        {
+            get
+            {
+                return parentIndex;
+            }
+            set
+            {
+                parentIndex = value;
+            }
+        }
+        
+        public Md5Joint SetValue(string line, int ind)
+        {
+            Md5Joint joint = this;
+            string[] values = Md5File.getLineData(line);
+            Tuple<Vector3, Quaternion> pose;
+            var parse = new JointFloatParser();
+            Tuple<float, float, float, float, float, float> numbers = Tuple.Create(parse.Invoke(values[2]), parse.Invoke(values[3]), parse.Invoke(values[4]), parse.Invoke(values[5]), parse.Invoke(values[6]), parse.Invoke(values[7]));
+            float z = numbers.Item3;
+            float y = numbers.Item2;
+            float x = numbers.Item1;
+            float wf = numbers.Item6;
+            float wy = numbers.Item5;
+            float wx = numbers.Item4;
+            // The first three values after the parent index are the position and the next three
+            // are the quaternion's x, y, z. Index 0 is the name and 1 is the parent.
+            float wz = Md5File.getw(wx, wy, wf);
+            pose = Tuple.Create(new Vector3(x, y, z), new Quaternion(wx, wy, wf, wz));
+            Quaternion q = pose.Item2;
+            Vector3 vec = pose.Item1;
+            joint.Name = values[0];
+            int parent = 0;
+            // An unparseable parent index becomes 0 rather than failing, because TryParse leaves
+            // its out value at zero.
+            joint.ParentIndex = Tuple.Create(int.TryParse(values[1], out parent), parent).Item2;
+            joint.Position = vec;
+            joint.Quat = q;
+            return this;
+        }
+    }
+
+    [Serializable]
+    internal class JointFloatParser : Microsoft.FSharp.Core.FSharpFunc<string, float>
+    {
+        
+        internal JointFloatParser() : 
+                base()
+        {
+        }
+        
+        public override float Invoke(string str)
+        {
+            float r = 0f;
+            return Tuple.Create(float.TryParse(str, out r), r).Item2;
+        }
+    }
+
+    [Serializable]
+    [CompilationMapping(Microsoft.FSharp.Core.SourceConstructFlags.ObjectType)]
+    public class Md5Vert
+    {
+        internal int index;
+        
+        internal Vector2 texcoord;
+        
+        internal int weightStart;
+        
+        internal int weightCount;
+        
+        internal Vector3 position;
+        
+        internal Vector3 normal;
+        
+        public int Index
+        {
+            get
+            {
+                return index;
+            }
+            set
+            {
+                index = value;
+            }
+        }
+        
+        public Vector2 Texcoord
+        {
+            get
+            {
+                return texcoord;
+            }
+            set
+            {
+                texcoord = value;
+            }
+        }
+        
+        public int WeightStart
+        {
+            get
+            {
+                return weightStart;
+            }
+            set
+            {
+                weightStart = value;
+            }
+        }
+        
+        public int WeightCount
+        {
+            get
+            {
+                return weightCount;
+            }
+            set
+            {
+                weightCount = value;
+            }
+        }
+        
+        public Vector3 Position
+        {
+            get
+            {
+                return position;
+            }
+            set
+            {
+                position = value;
+            }
+        }
+        
+        public Vector3 Normal
+        {
+            get
+            {
+                return normal;
+            }
+            set
+            {
+                normal = value;
+            }
+        }
+        
+        public Md5Vert SetValue(string line)
+        {
+            Md5File.Md5Vert md5Vert = this;
+            string[] strArray = Md5File.getLineData(line);
+            var parse = new VertFloatParser();
+            int vertIndex = 0;
+            // Token 0 is the "vert" keyword, so the fields start at token 1. The same applies to
+            // the tri and weight lines.
+            md5Vert.Index = Tuple.Create(int.TryParse(strArray[1], out vertIndex), vertIndex).Item2;
+            md5Vert.Texcoord = new Vector2(parse.Invoke(strArray[2]), parse.Invoke(strArray[3]));
+            int start = 0;
+            md5Vert.WeightStart = Tuple.Create(int.TryParse(strArray[4], out start), start).Item2;
+            int count = 0;
+            md5Vert.WeightCount = Tuple.Create(int.TryParse(strArray[5], out count), count).Item2;
+            return this;
+        }
+        
+        /// <summary>
+        /// Packs one vertex as texcoord then position, five floats. This matches the T2fV3f
+        /// interleaved layout used in drawing.
+        /// </summary>
+        public float[] DataArray
+        {
+            get
+            {
+                Md5File.Md5Vert md5Vert = this;
+                return new float[] { md5Vert.Texcoord.X, md5Vert.Texcoord.Y, md5Vert.Position.X, md5Vert.Position.Y, md5Vert.Position.Z };
+            }
+        }
+    }
+
+    [Serializable]
+    internal class VertFloatParser : Microsoft.FSharp.Core.FSharpFunc<string, float>
+    {
+        
+        internal VertFloatParser() : 
+                base()
+        {
+        }
+        
+        public override float Invoke(string str)
+        {
+            float r = 0f;
+            return Tuple.Create(float.TryParse(str, out r), r).Item2;
+        }
+    }
+
+    [Serializable]
+    [CompilationMapping(Microsoft.FSharp.Core.SourceConstructFlags.ObjectType)]
+    public class Md5Tri
+    {
+        internal int index;
+        
+        internal int[] vertorIndexs;
+        
+        public int Index
+        {
+            get
+            {
+                return index;
+            }
+            set
+            {
+                index = value;
+            }
+        }
+        
+        public int[] VertorIndexs
+        {
+            get
+            {
+                return vertorIndexs;
+            }
+            set
+            {
+                vertorIndexs = value;
+            }
+        }
+        
+        public Md5Tri SetValue(string line)
+        {
+            Md5File.Md5Tri md5Tri = this;
+            string[] strArray = Md5File.getLineData(line);
+            var parse = new TriIntParser();
+            md5Tri.Index = parse.Invoke(strArray[1]);
+            md5Tri.VertorIndexs = new int[] { parse.Invoke(strArray[2]), parse.Invoke(strArray[3]), parse.Invoke(strArray[4]) };
+            return this;
+        }
+    }
+
+    [Serializable]
+    internal class TriIntParser : Microsoft.FSharp.Core.FSharpFunc<string, int>
+    {
+        
+        internal TriIntParser() : 
+                base()
+        {
+        }
+        
+        public override int Invoke(string str)
+        {
+            int r = 0;
+            return Tuple.Create(int.TryParse(str, out r), r).Item2;
+        }
+    }
+
+    [Serializable]
+    [CompilationMapping(Microsoft.FSharp.Core.SourceConstructFlags.ObjectType)]
+    public class Md5Weight
+    {
+        internal int index;
+        
+        internal int jointIndex;
+        
+        internal float bias;
+        
+        internal Vector3 position;
+        
+        public int Index
+        {
+            get
+            {
+                return index;
+            }
+            set
+            {
+                index = value;
+            }
+        }
+        
+        public int JointIndex
+        {
+            get
+            {
+                return jointIndex;
+            }
+            set
+            {
+                jointIndex = value;
+            }
+        }
+        
+        public float Bias
+        {
+            get
+            {
+                return bias;
+            }
+            set
+            {
+                bias = value;
+            }
+        }
+        
+        public Vector3 Position
+        {
+            get
+            {
+                return position;
+            }
+            set
+            {
+                position = value;
+            }
+        }
+        
+        /// <summary>
+        /// Splits on spaces and tabs directly rather than through getLineData. That keeps the
+        /// opening parenthesis as token 4, which is why the position is read from tokens 5 to 7.
+        /// </summary>
+        public Md5Weight SetValue(string line)
+        {
+            Md5File.Md5Weight md5Weight = this;
+            string[] strArray = Microsoft.FSharp.Collections.ArrayModule.Filter<string>(new NonEmptyFilter(), line.Split(new char[] { ' ', '\t' }));
+            var parse = new WeightFloatParser();
+            int weightIndex = 0;
+            md5Weight.Index = Tuple.Create(int.TryParse(strArray[1], out weightIndex), weightIndex).Item2;
+            int joint = 0;
+            md5Weight.JointIndex = Tuple.Create(int.TryParse(strArray[2], out joint), joint).Item2;
+            md5Weight.Bias = parse.Invoke(strArray[3]);
+            md5Weight.Position = new Vector3(parse.Invoke(strArray[5]), parse.Invoke(strArray[6]), parse.Invoke(strArray[7]));
+            return this;
+        }
+    }
+
+    [Serializable]
+    internal class NonEmptyFilter : Microsoft.FSharp.Core.FSharpFunc<string, bool>
+    {
+        
+        internal NonEmptyFilter() : 
+                base()
+        {
+        }
+        
+        public override bool Invoke(string p)
+        {
+            return !string.IsNullOrEmpty(p);
+        }
+    }
+
+    [Serializable]
+    internal class WeightFloatParser : Microsoft.FSharp.Core.FSharpFunc<string, float>
+    {
+        
+        internal WeightFloatParser() : 
+                base()
+        {
+        }
+        
+        public override float Invoke(string str)
+        {
+            float r = 0f;
+            return Tuple.Create(float.TryParse(str, out r), r).Item2;
+        }
+    }
+
+    [Serializable]
+    [CompilationMapping(Microsoft.FSharp.Core.SourceConstructFlags.ObjectType)]
+    public class Md5Mesh
+    {
+        internal int vbo;
+            
+        internal int ebo;
+        
+        internal int texID;
+        
+        internal string shaderPath;
+        
+        internal List<Md5Vert> verts;
+        
+        internal List<Md5Tri> faces;
+        
+        internal List<Md5Weight> weights;
+        
+        public int TexID
+        {
+            get
+            {
+                return texID;
+            }
+            set
+            {
+                texID = value;
+            }
+        }
+        
+        public string ShaderPath
+        {
+            get
+            {
+                return shaderPath;
+            }
+            set
+            {
+                shaderPath = value;
+            }
+        }
+        
+        public List<Md5Vert> Verts
+        {
+            get
+            {
+                return verts;
+            }
+            set
+            {
+                verts = value;
+            }
+        }
+        
+        public List<Md5Tri> Faces
+        {
+            get
+            {
+                return faces;
+            }
+            set
+            {
+                faces = value;
+            }
+        }
+        
+        public List<Md5Weight> Weights
+        {
+            get
+            {
+                return weights;
+            }
+            set
+            {
+                weights = value;
+            }
+        }
+        
+        
+        /// <summary>
+        /// Vertices are not shared between triangles. Every face corner gets its own entry, so the
+        /// count is always three per face.
+        /// </summary>
+        public int ElementCount
+        {
+            get
+            {
+                Md5File.Md5Mesh mesh = this;
+                return mesh.Faces.Count * 3;
+            }
+        }
+        
+        
+        /// <summary>
+        /// Uploads one vertex per face corner, laid out row by row as [corner, 5 floats]. The index
+        /// buffer is then simply 0 to ElementCount - 1.
+        /// </summary>
+        public void CreateVBO()
+        {
+            Md5File.Md5Mesh md5Mesh = this;
+            var vertexFunc = new VboVertexData(this);
+            float[,] vertexData = Microsoft.FSharp.Collections.Array2DModule.Initialize<float>(md5Mesh.ElementCount, 5, vertexFunc);
+            int vboId = 0;
+            GL.GenBuffers(1, out vboId);
+            md5Mesh.vbo = vboId;
+            GL.BindBuffer(BufferTarget.ArrayBuffer, md5Mesh.vbo);
+            // The byte size is 4 bytes per float times 5 floats per corner. For example, 100 faces
+            // give 300 corners and 6000 bytes.
+            GL.BufferData<float>(BufferTarget.ArrayBuffer, (IntPtr)((((4 * md5Mesh.ElementCount) * 5))), vertexData, BufferUsageHint.StaticDraw);
+            int lastIndex = md5Mesh.ElementCount - 1;
+            // The sequence indexes the unshared corners in order. With no faces lastIndex is -1
+            // and the array is empty.
+            int[] indices = Operators.CreateSequence<int>(Operators.OperatorIntrinsics.RangeInt32(0, 1, lastIndex)).ToArray<int>();
+            int eboId = 0;
+            GL.GenBuffers(1, out eboId);
+            md5Mesh.ebo = eboId;
+            GL.BindBuffer(BufferTarget.ElementArrayBuffer, md5Mesh.ebo);
+            GL.BufferData<int>(BufferTarget.ElementArrayBuffer, (IntPtr)(4 * md5Mesh.ElementCount), indices, BufferUsageHint.StaticDraw);
+            // The texture is loaded only when the shader path names an existing file. Otherwise
+            // TexID stays 0 and the mesh draws untextured.
+            if (File.Exists(md5Mesh.ShaderPath))
+            {
+                md5Mesh.TexID = Common.TexTure.Load(md5Mesh.ShaderPath);
+            }
+        }
+
+        public void DrawVBO()
+        {
+            Md5Mesh md5Mesh = this;
+            // Buffer names from GenBuffers are positive, so zero means CreateVBO has not run and
+            // nothing is drawn.
+            if (md5Mesh.vbo > 0 && md5Mesh.ebo > 0)
+            {
+                GL.BindBuffer(BufferTarget.ArrayBuffer, md5Mesh.vbo);
+                GL.BindBuffer(BufferTarget.ElementArrayBuffer, md5Mesh.ebo);
+                if (md5Mesh.TexID > 0)
+                {
+                    GL.Enable(EnableCap.Texture2D);
+                    GL.BindTexture(TextureTarget.Texture2D, md5Mesh.TexID);
+                }
+                // With a VBO bound, the pointer argument is a byte offset into the buffer and not
+                // a client address.
+                GL.InterleavedArrays(InterleavedArrayFormat.T2fV3f, 0, (IntPtr)(0));
+                GL.DrawElements(BeginMode.Triangles, md5Mesh.ElementCount, DrawElementsType.UnsignedInt, (IntPtr)(0));
+                // Texturing is turned off after every mesh so an untextured mesh drawn next does
+                // not pick up this one's texture state.
+                GL.Disable(EnableCap.Texture2D);
+            }
+        }
+
+        
+        /// <summary>
+        /// Rebuilds the corner array from the current vertex positions on every call. This draws
+        /// from client memory rather than the VBO, which snapshots positions only when CreateVBO
+        /// runs.
+        /// </summary>
+        public void Render()
+        {
+            Md5Mesh md5Mesh = this;
+            var vertexFunc = new RenderVertexData(this);
+            float[,] vertexData = Microsoft.FSharp.Collections.Array2DModule.Initialize<float>(md5Mesh.ElementCount, 5, vertexFunc);
+            GL.InterleavedArrays<float>(InterleavedArrayFormat.T2fV3f, 0, vertexData);
+            if (md5Mesh.TexID > 0)
+            {
+                GL.Enable(EnableCap.Texture2D);
+                GL.BindTexture(TextureTarget.Texture2D, md5Mesh.TexID);
+            }
+            GL.DrawElements<int>(BeginMode.Triangles, md5Mesh.ElementCount, DrawElementsType.UnsignedInt, Operators.CreateSequence<int>(Operators.OperatorIntrinsics.RangeInt32(0, 1, md5Mesh.ElementCount - 1)).ToArray<int>());
+
+        }
+    }
+
+    [Serializable]
+    internal partial class VboVertexData : Microsoft.FSharp.Core.OptimizedClosures.FSharpFunc<int, int, float>
+    {
+        public Md5File.Md5Mesh @this;
+
+        public override float Invoke(int i, int j)
+        {
+            // Corner i belongs to face i / 3 at corner i % 3. For example, i = 7 is face 2, corner
+            // 1.
+            Tuple<int, int> faceCorner = Tuple.Create(i / 3, i % 3);
+            int corner = faceCorner.Item2;
+            int face = faceCorner.Item1;
+            return this.@this.Verts[this.@this.Faces[face].VertorIndexs[corner]].DataArray[j];
+        }
+    }
+
+    [Serializable]
+    internal partial class RenderVertexData : Microsoft.FSharp.Core.OptimizedClosures.FSharpFunc<int, int, float>
+    {
+        public Md5File.Md5Mesh @this;
+
+        public override float Invoke(int i, int j)
+        {
+            Tuple<int, int> faceCorner = Tuple.Create(i / 3, i % 3);
+            int corner = faceCorner.Item2;
+            int face = faceCorner.Item1;
+            return this.@this.Verts[this.@this.Faces[face].VertorIndexs[corner]].DataArray[j];
+        }
+    }
+
+    [Serializable]
+    [CompilationMapping(Microsoft.FSharp.Core.SourceConstructFlags.ObjectType)]
+    public class Md5JointInfo
+    {
+        internal string name;
+        
+        internal int index;
+        
+        internal int parentIndex;
+        
+        internal int flags;
+        
+        internal int startIndex;
+        
+        public string Name
+        {
+            get
+            {
+                return name;
+            }
+            set
+            {
+                name = value;
+            }
+        }
+        
+        public int Index
+        {
+            get
+            {
+                return index;
+            }
+            set
+            {
+                index = value;
+            }
+        }
+        
+        public int ParentIndex
+        {
+            get
+            {
+                return parentIndex;
+            }
+            set
+            {
+                parentIndex = value;
+            }
+        }
+        
+        public int Flags
+        {
+            get
+            {
+                return flags;
+            }
+            set
+            {
+                flags = value;
+            }
+        }
+        
+        public int StartIndex
+        {
+            get
+            {
+                return startIndex;
+            }
+            set
+            {
+                startIndex = value;
+            }
+        }
+        
+        /// <summary>
+        /// The joint's index is its position in the hierarchy, not a value from the line. Tokens 1
+        /// to 3 are the parent, the flags and the start offset into a frame's values.
+        /// </summary>
+        public Md5JointInfo SetValue(string line, int ind)
+        {
+            Md5File.Md5JointInfo md5JointInfo = this;
+            string[] strArray = Md5File.getLineData(line);
+            md5JointInfo.Name = strArray[0];
+            md5JointInfo.ParentIndex = Md5File.getInt(strArray[1]);
+            md5JointInfo.Index = ind;
+            md5JointInfo.Flags = Md5File.getInt(strArray[2]);
+            md5JointInfo.StartIndex = Md5File.getInt(strArray[3]);
+            return this;
+        }
+    }
+
+    [Serializable]
+    [CompilationMapping(Microsoft.FSharp.Core.SourceConstructFlags.ObjectType)]
+    public class Md5BaseFrame
+    {
+        internal int index;
+        
+        internal List<Vector3> positions;
+        
+        internal List<Quaternion> quats;
+        
+        public int Index
+        {
+            get
+            {
+                return index;
+            }
+            set
+            {
+                index = value;
+            }
+        }
+        
+        public List<Vector3> Positions
+        {
+            get
+            {
+                return positions;
+            }
+            set
+            {
+                positions = value;
+            }
+        }
+        
+        public List<Quaternion> Quats
+        {
+            get
+            {
+                return quats;
+            }
+            set
+            {
+                quats = value;
+            }
+        }
+        
+        /// <summary>
+        /// Appends one pose per call, so the joint order follows the line order. The Positions and
+        /// Quats lists must already exist.
+        /// </summary>
+        public void SetValue(string line)
+        {
+            Md5File.Md5BaseFrame md5BaseFrame = this;
+            string[] strArray = Md5File.getLineData(line);
+            Tuple<Vector3, Quaternion> pose;
+            var parse = new BaseFrameFloatParser();
+            Tuple<float, float, float, float, float, float> tuple = Tuple.Create(parse.Invoke(strArray[0]), parse.Invoke(strArray[1]), parse.Invoke(strArray[2]), parse.Invoke(strArray[3]), parse.Invoke(strArray[4]), parse.Invoke(strArray[5]));
+            float z = tuple.Item3;
+            float y = tuple.Item2;
+            float x = tuple.Item1;
+            float qz = tuple.Item6;
+            float qy = tuple.Item5;
+            float qx = tuple.Item4;
+            float qw = Md5File.getw(qx, qy, qz);
+            pose = Tuple.Create(new Vector3(x, y, z), new Quaternion(qx, qy, qz, qw));
+            Quaternion quat = pose.Item2;
+            Vector3 position = pose.Item1;
+            md5BaseFrame.Positions.Add(position);
+            md5BaseFrame.Quats.Add(quat);
+        }
+    }
+
+    [Serializable]
+    internal class BaseFrameFloatParser : Microsoft.FSharp.Core.FSharpFunc<string, float>
+    {
+        
+        internal BaseFrameFloatParser() : 
+                base()
+        {
+        }
+        
+        public override float Invoke(string str)
+        {
+            float r = 0f;
+            return Tuple.Create(float.TryParse(str, out r), r).Item2;
+        }
+    }
+
+    [Serializable]
+    [CompilationMapping(Microsoft.FSharp.Core.SourceConstructFlags.ObjectType)]
+    public class Md5Frame
+    {
+        internal int index;
+        
+        internal List<float> points;
+        
+        public int Index
+        {
+            get
+            {
+                return index;
+            }
+            set
+            {
+                index = value;
+            }
+        }
+        
+        public List<float> Points
+        {
+            get
+            {
+                return points;
+            }
+            set
+            {
+                points = value;
+            }
+        }
+        
+        /// <summary>
+        /// Frame lines are concatenated into one flat list, and StartIndex offsets point into that
+        /// list across all lines of the frame.
+        /// </summary>
+        public void SetValue(string line)
+        {
+            Md5File.Md5Frame md5Frame = this;
+            string[] values = Md5File.getLineData(line);
+            Microsoft.FSharp.Core.FSharpFunc<string, float> parse = new FrameFloatParser();
+            float[] framePoints = Microsoft.FSharp.Collections.ArrayModule.Map<string, float>(parse, values);
+            md5Frame.Points.AddRange((IEnumerable<float>)framePoints);
+        }
+    }
+
+    [Serializable]
+    internal class FrameFloatParser : Microsoft.FSharp.Core.FSharpFunc<string, float>
+    {
+        
+        internal FrameFloatParser() : 
+                base()
+        {
+        }
+        
+        public override float Invoke(string p)
+        {
+            return Md5File.getFloat(p);
+        }
+    }
+
+    [Serializable]
+    [CompilationMapping(Microsoft.FSharp.Core.SourceConstructFlags.ObjectType)]
+    public class Md5SkeletonJoin
+    {
+        internal int parentIndex;
+        
+        internal Vector3 position;
+            
+        internal Quaternion quat;
+            
+        public int ParentIndex
+        {
+            get
+            {
+                return parentIndex;
+            }
+            set
+            {
+                parentIndex = value;
+            }
+        }
+        
+        public Vector3 Position
+        {
+            get
+            {
+                return position;
+            }
+            set
+            {
+                position = value;
+            }
+        }
+        
+        public Quaternion Quat
+        {
+            get
+            {
+                return quat;
+            }
+            set
+            {
+                quat = value;
+            }
+        }
+    }
+
+    [Serializable]
+    [CompilationMapping(Microsoft.FSharp.Core.SourceConstructFlags.ObjectType)]
+    public class Md5Animation
+    {
+        internal float currentTime = 0f;
+        
+        internal float frameRate;
+        
+        internal List<Md5JointInfo> jointInfos;
+        
+        internal List<Tuple<Vector3, Vector3>> bounds;
+        
+        internal List<Md5Frame> frames;
+        
+        internal Md5BaseFrame baseFrame;
+        
+        internal List<List<Md5SkeletonJoin>> frameSkeletonList;
+        
+        public float FrameRate
+        {
+            get
+            {
+                return frameRate;
+            }
+            set
+            {
+                frameRate = value;
+            }
+        }
+        
+        public List<Md5JointInfo> JointInfos
+        {
+            get
+            {
+                return jointInfos;
+            }
+            set
+            {
+                jointInfos = value;
+            }
+        }
+        
+        public List<Tuple<Vector3, Vector3>> Bounds
+        {
+            get
+            {
+                return bounds;
+            }
+            set
+            {
+                bounds = value;
+            }
+        }
+        
+        public List<Md5Frame> Frames
+        {
+            get
+            {
+                return frames;
+            }
+            set
+            {
+                frames = value;
+            }
+        }
+        
+        public Md5BaseFrame BaseFrame
+        {
+            get
+            {
+                return baseFrame;
+            }
+            set
+            {
+                baseFrame = value;
+            }
+        }
+        
+        public List<List<Md5SkeletonJoin>> FrameSkeletonList
+        {
+            get
+            {
+                return frameSkeletonList;
+            }
+            set
+            {
+                frameSkeletonList = value;
+            }
+        }
+        
+        /// <summary>
+        /// Builds each frame's skeleton in model space. For every frame, each joint starts from the
+        /// base-frame pose, takes any animated components from the frame, then is composed with its
+        /// parent. The result is appended to FrameSkeletonList, so calling this twice duplicates
+        /// every frame.
+        /// </summary>
+        public void CreateFrameSkeleton()
+        {
+            Md5File.Md5Animation md5Animation = this;
+            List<Md5File.Md5Frame> md5Frames = md5Animation.Frames;
+            List<Md5File.Md5Frame>.Enumerator frameEnumerator = md5Frames.GetEnumerator();
+            try
+            {
+                while (frameEnumerator.MoveNext())
+                {
+                    Md5File.Md5Frame frame = frameEnumerator.Current;
+                    List<Md5File.Md5SkeletonJoin> md5SkeletonJoins = new List<Md5SkeletonJoin>();
+                    List<Md5File.Md5JointInfo> md5JointInfos = md5Animation.JointInfos;
+                    List<Md5File.Md5JointInfo>.Enumerator jointEnumerator = md5JointInfos.GetEnumerator();
+                    try
+                    {
+                        while (jointEnumerator.MoveNext())
+                        {
+                            Md5File.Md5JointInfo jointInfo = jointEnumerator.Current;
+                            Md5File.Md5SkeletonJoin md5SkeletonJoin = new Md5SkeletonJoin();
+                            md5SkeletonJoins.Add(md5SkeletonJoin);
+                            md5SkeletonJoin.ParentIndex = jointInfo.ParentIndex;
+                            // Base-frame entries are looked up by jointInfo.Index, which is the
+                            // order the hierarchy lines were read in. The base frame must have at
+                            // least as many lines as the hierarchy.
+                            Vector3 position = md5Animation.BaseFrame.Positions[jointInfo.Index];
+                            Quaternion quat = md5Animation.BaseFrame.Quats[jointInfo.Index];
+                            var framePose = new FrameComponent(frame, jointInfo, position, quat);
+                            // Components 0 to 5 are x, y, z and the quaternion's x, y, z. W is not
+                            // stored and is rebuilt below.
+                            var framePose2 = Tuple.Create(framePose.Invoke(0), framePose.Invoke(1), framePose.Invoke(2), framePose.Invoke(3), framePose.Invoke(4), framePose.Invoke(5));
+                            float z = framePose2.Item3;
+                            float y = framePose2.Item2;
+                            float x = framePose2.Item1;
+                            float wf = framePose2.Item6;
+                            float wy = framePose2.Item5;
+                            float wx = framePose2.Item4;
+                            float wz = Md5File.getw(wx, wy, wf);
+                            var framePose3 = Tuple.Create(new Vector3(x, y, z), new Quaternion(wx, wy, wf, wz));
+                            var q = framePose3.Item2;
+                            var vt = framePose3.Item1;
+                            md5SkeletonJoin.Position = vt;
+                            md5SkeletonJoin.Quat = q;
+                            // A parent index below zero marks a root, which keeps its local pose.
+                            // Otherwise the parent must already be in md5SkeletonJoins, so parents
+                            // have to come before children in the hierarchy; a forward reference
+                            // throws out of range.
+                            if (md5SkeletonJoin.ParentIndex >= 0)
+                            {
+                                var parentJoint = md5SkeletonJoins[md5SkeletonJoin.ParentIndex];
+                                // The local offset is rotated by the parent's world rotation
+                                // before it is added to the parent's position. The rotation is
+                                // multiplied parent-first, then renormalised to limit float drift
+                                // across deep chains.
+                                Vector3 rotPos = Vector3.Transform(vt, parentJoint.Quat);
+                                md5SkeletonJoin.Position = parentJoint.Position + rotPos;
+                                md5SkeletonJoin.Quat =Quaternion.Normalize( parentJoint.Quat * md5SkeletonJoin.Quat);
+                            }
+                        }
+                    }
+                    finally
+                    {
+                        jointEnumerator.Dispose();
+                    }
+                    md5Animation.FrameSkeletonList.Add(md5SkeletonJoins);
+                }
+            }
+            finally
+            {
+                frameEnumerator.Dispose();
+            }
+        }
+
+        public float CurrentTime
+        { 
+            get
+            {
+                var md5anim = this;
+                // Wraps to zero once the time reaches the clip length, frames divided by frame
+                // rate. With 60 frames at 24 fps the clip is 2.5 seconds, so a time of 2.5 or more
+                // reads back as 0 and also resets the stored value. Because the getter writes the
+                // field, reading CurrentTime has a side effect. If FrameRate is zero, the float
+                // division gives infinity (or NaN when there are also no frames), so the time
+                // never wraps.
+                if(currentTime >=(float)( md5anim.Frames.Count / md5anim.FrameRate))
+                {
+                    currentTime = 0f;
+                }
+                return currentTime;
+            }
+            set
+            {
+                currentTime = value;
+            }
+        }
+
+        public List<Md5Joint> GetCurrentFrameSkeleton()
+        {
+            var md5Anim = this;
+            
+            // Converts seconds into a fractional frame number. At 24 fps a time of 1.3 s gives
+            // 31.2, which blends frame 31 into frame 32 with a weight of 0.2.
+            float dframe = md5Anim.CurrentTime * md5Anim.FrameRate;
+            Tuple<int, float> framePosition = Tuple.Create(((int)Math.Floor(dframe)), dframe - ((float)Math.Floor(dframe)));
+            float blend = framePosition.Item2;
+            int frame0Index = framePosition.Item1;
+            int frame1Index;
+            // The last frame blends back into frame 0 so the loop closes smoothly. With 60 frames,
+            // frame 59 pairs with frame 0.
+            if (frame0Index < (md5Anim.Frames.Count - 1))
+            {
+                frame1Index = frame0Index + 1;
+            }
+            else
+            {
+                frame1Index = 0;
+            }
+            // This assumes FrameSkeletonList holds one entry per frame, as built by
+            // CreateFrameSkeleton. If it is empty, because no animation was loaded or
+            // CreateFrameSkeleton never ran, the indexing throws.
+            Tuple<List<Md5SkeletonJoin>, List<Md5SkeletonJoin>> framePair = Tuple.Create(md5Anim.FrameSkeletonList[frame0Index], md5Anim.FrameSkeletonList[frame1Index]);
+            List<Md5SkeletonJoin> frame1 = framePair.Item2;
+            List<Md5SkeletonJoin> frame0 = framePair.Item1;
+            List<Md5Joint> result = new List<Md5Joint>();
+            // Builds the index list 0 to JointInfos.Count - 1. With zero joint infos the range is
+            // empty and the result is an empty list.
+            int[] jointinds = Operators.CreateSequence<int>(Operators.OperatorIntrinsics.RangeInt32(0, 1, md5Anim.JointInfos.Count - 1)).ToArray<int>();
+            for (int indexInd = 0; indexInd < jointinds.Length; indexInd++)
+            {
+                int i = jointinds[indexInd];
+                // Position is interpolated linearly, and rotation is slerped on the next line.
+                // Both use the same blend fraction, in the range [0, 1).
+                Vector3 position = Vector3.Lerp(frame0[i].Position, frame1[i].Position, blend);
+                Quaternion quat = Quaternion.Slerp(frame0[i].Quat, frame1[i].Quat, blend);
+                result.Add(new Md5Joint()
+                {
+                    Index = i,
+                    Position = position,
+                    Quat = quat
+                });
+            }
+            return result;
+            
+        }
+    }
+
+    [Serializable]
+    internal class FrameComponent : Microsoft.FSharp.Core.FSharpFunc<int, float>
+    {
+        public Md5File.Md5Frame frame;
+            
+        public Md5File.Md5JointInfo jointInfo;
+            
+        public Vector3 position;
+            
+        public Quaternion quat;
+            
+        internal FrameComponent(Md5File.Md5Frame frame, Md5File.Md5JointInfo jointInfo, Vector3 position, Quaternion quat) : 
+                base()
+        {
+            this.frame = frame;
+            this.jointInfo = jointInfo;
+            this.position = position;
+            this.quat = quat;
+        }
+        
+        /// <summary>
+        /// Returns one pose component for this joint in this frame. Bit n of Flags set means
+        /// component n is animated and is read from Points at StartIndex plus the count of set flag
+        /// bits below n. Each set bit consumes one value, so with Flags = 0b101001 and StartIndex =
+        /// 10, index 3 reads Points[11], not Points[13], and index 5 reads Points[12]. Otherwise
+        /// the base-frame value is used.
+        /// </summary>
+        public override float Invoke(int index)
+        {
+            // Math.Pow(2, index) produces the flag bit for the component; for index 3 this is 8.
+            int flag = (int)Math.Pow((double)2, (double)index);
+            if ((jointInfo.Flags & flag) == flag)
+            {
+                return frame.Points[jointInfo.StartIndex + index];
+            }
+            switch (index)
+            {
+                case 0:
+                    {
+                        return position.X;
+                    }
+                case 1:
+                    {
+                        return position.Y;
+                    }
+                case 2:
+                    {
+                        return position.Z;
+                    }
+                case 3:
+                    {
+                        return quat.X;
+                    }
+                case 4:
+                    {
+                        return quat.Y;
+                    }
+                case 5:
+                    {
+                        return quat.Z;
+                    }
+                // Only indices 0 to 5 are requested by callers. Quaternion W is never returned
+                // from here because it is derived by getw.
+                default:
+                    {
+                        return quat.W;
+                    }
+            }
+        }
+    }
+
+    [Serializable]
+    [CompilationMapping(Microsoft.FSharp.Core.SourceConstructFlags.ObjectType)]
+    public class Md5Model : Common.ModelCommon
+    {
+            
+        internal string fileName;
+            
+        internal FSharpOption<string> animName;
+            
+        internal int vbo;
+            
+        internal int eb0;
+            
+        internal List<Md5Joint> joints;
+            
+        internal List<Md5Mesh> meshs;
+        
+        internal Md5Animation animation;
+        
+        public List<Md5Joint> Joints
+        {
+            get
+            {
+                return joints;
+            }
+            set
+            {
+                joints = value;
+            }
+        }
+        
+        public List<Md5Mesh> Meshs
+        {
+            get
+            {
+                return meshs;
+            }
+            set
+            {
+                meshs = value;
+            }
+        }
+        
+        public Md5Animation Animation
+        {
+            get
+            {
+                return animation;
+            }
+            set
+            {
+                animation = value;
+            }
+        }
+        
+        public float CurrentTime
+        {
+            get
+            {
+                Md5File.Md5Model model = this;
+                return model.Animation.CurrentTime;
+            }
+            set
+            {
+                Md5File.Md5Model model = this;
+                model.Animation.CurrentTime = value;
+            }
+        }
+        
+        
+        /// <summary>
+        /// Reads the mesh file, then the animation file if one is named. The animation file is
+        /// parsed, then frame skeletons are built and textures loaded. Joints, Meshs and the
+        /// animation's lists must already be created because parsing adds to them.
+        /// </summary>
+        public void LoadModel()
+        {
+            Md5File.Md5Model model = this;
+            var md5Filter = new LineStartsWith();
+            System.IO.StreamReader modelReader = new System.IO.StreamReader(fileName);
+            while (!modelReader.EndOfStream)
+            {
+                string line = modelReader.ReadLine();
+                // Matches are prefix tests that ignore case and leading whitespace. That is why
+                // "joints" must be tested before anything it could be confused with.
+                bool isJoints = md5Filter.Invoke("joints").Invoke(line);
+                if (isJoints)
+                {
+                    bool inJoints = true;
+                    while (inJoints)
+                    {
+                        string jointLine = modelReader.ReadLine();
+                        // A block ends at the first line containing "}". A joint line with that
+                        // character anywhere would end the block early. ReadLine returns null at
+                        // end of file, so an unterminated block throws.
+                        inJoints = !jointLine.Contains("}");
+                        if (!inJoints)
+                            continue;
+                        // The ind argument is passed but SetValue never stores it, so a joint's
+                        // Index stays at its default.
+                        model.Joints.Add(new Md5Joint().SetValue(jointLine, model.Joints.Count));
+                    }
+                }
+                else
+                {
+                    bool isMesh = md5Filter.Invoke("mesh").Invoke(line);
+                    if (isMesh)
+                    {
+                        bool inMesh = true;
+                        var mesh = new Md5Mesh();
+                        model.Meshs.Add(mesh);
+                        while (inMesh)
+                        {
+                            string meshLine = modelReader.ReadLine();
+                            // The shader line's token 1 is taken as a file name relative to the
+                            // model's directory.
+                            bool isShader = md5Filter.Invoke("shader").Invoke(meshLine);
+                            if (isShader)
+                            {
+                                string directory = Path.GetDirectoryName(fileName);
+                                string shaderFile = Md5File.getLineData(meshLine)[1];
+                                mesh.ShaderPath = Path.Combine(directory, shaderFile);
+                            }
+                            else
+                            {
+                                bool isVert = md5Filter.Invoke("vert").Invoke(meshLine);
+                                if (isVert)
+                                    mesh.Verts.Add(new Md5Vert().SetValue(meshLine));
+                                else
+                                {
+                                    bool isTri = md5Filter.Invoke("tri").Invoke(meshLine);
+                                    if (isTri)
+                                        mesh.Faces.Add(new Md5Tri().SetValue(meshLine));
+                                    else
+                                    {
+                                        bool isWeight = md5Filter.Invoke("weight").Invoke(meshLine);
+                                        if (isWeight)
+                                            mesh.Weights.Add(new Md5Weight().SetValue(meshLine));
+                                        else
+                                        {
+                                            // Only a line starting with "}" ends a mesh, and blank
+                                            // or unknown lines inside the mesh are printed. If the
+                                            // file ends without one, ReadLine yields null and the
+                                            // prefix test throws.
+                                            bool isEnd = md5Filter.Invoke("}").Invoke(meshLine);
+                                            if (isEnd)
+                                                inMesh = false;
+                                            else
+                                            {
+                                                Microsoft.FSharp.Core.FSharpFunc<string, Microsoft.FSharp.Core.Unit> printLine =
+                                                    Microsoft.FSharp.Core.ExtraTopLevelOperators.PrintFormatLine<Microsoft.FSharp.Core.FSharpFunc<string, Microsoft.FSharp.Core.Unit>>(
+                                                     new Microsoft.FSharp.Core.PrintfFormat<Microsoft.FSharp.Core.FSharpFunc<string, Microsoft.FSharp.Core.Unit>,
+                                                      System.IO.TextWriter,
+                                                      Microsoft.FSharp.Core.Unit,
+                                                      Microsoft.FSharp.Core.Unit, string>("%s"));
+                                                // The printed text is the enclosing mesh header
+                                                // line, not the unrecognised mesh line.
+                                                string message = string.Concat("---------", line);
+                                                printLine.Invoke(message);
+                                            }
+                                        }
+                                    }
+                                }
+                            }
+                        }
+                    }
+                    else
+                    {
+                        Microsoft.FSharp.Core.FSharpFunc<string, Microsoft.FSharp.Core.Unit> printLine =
+                            Microsoft.FSharp.Core.ExtraTopLevelOperators.PrintFormatLine<Microsoft.FSharp.Core.FSharpFunc<string, Microsoft.FSharp.Core.Unit>>(
+                             new Microsoft.FSharp.Core.PrintfFormat<Microsoft.FSharp.Core.FSharpFunc<string, Microsoft.FSharp.Core.Unit>,
+                              System.IO.TextWriter,
+                              Microsoft.FSharp.Core.Unit,
+                              Microsoft.FSharp.Core.Unit, string>("%s"));
+                        string message = line;
+                        printLine.Invoke(message);
+                    }
+                }
+            }
+            modelReader.Close();
+            if (FSharpOption<string>.get_IsSome(animName))
+            {
+                string animPath = Path.Combine(Path.GetDirectoryName(this.fileName), this.animName.Value);
+                var animReader = new StreamReader(animPath);
+                while (!animReader.EndOfStream)
+                {
+                    string animLine = animReader.ReadLine();
+                    // The "frameRate" test comes before "frame" because "frame" is a prefix of it
+                    // and would otherwise claim the line.
+                    bool isFrameRate = md5Filter.Invoke("frameRate").Invoke(animLine);
+                    if (isFrameRate)
+                        model.Animation.FrameRate = Md5File.getFloat(Md5File.getLineData(animLine)[1]);
+                    else
+                    {
+                        bool isHierarchy = md5Filter.Invoke("hierarchy").Invoke(animLine);
+                        if (isHierarchy)
+                        {
+                            bool inHierarchy = true;
+                            while (inHierarchy)
+                            {
+                                string hierarchyLine = animReader.ReadLine();
+                                inHierarchy = !hierarchyLine.Contains("}");
+                                if (!inHierarchy)
+                                    continue;
+                                model.Animation.JointInfos.Add(new Md5JointInfo().SetValue(hierarchyLine, model.Animation.JointInfos.Count));
+                            }
+                        }
+                        else
+                        {
+                            bool isBounds = md5Filter.Invoke("bounds").Invoke(animLine);
+                            if (isBounds)
+                            {
+                                bool inBounds = true;
+                                while (inBounds)
+                                {
+                                    string boundsLine = animReader.ReadLine();
+                                    inBounds = !boundsLine.Contains("}");
+                                    if (!inBounds)
+                                        continue;
+                                    string[] boundsData = Md5File.getLineData(boundsLine);
+                                    Tuple<float, float, float, float, float, float> boundsValues = Tuple.Create(Md5File.getFloat(boundsData[0]), Md5File.getFloat(boundsData[1]), Md5File.getFloat(boundsData[2]), Md5File.getFloat(boundsData[3]), Md5File.getFloat(boundsData[4]), Md5File.getFloat(boundsData[5]));
+                                    float maxZ = boundsValues.Item6;
+                                    float maxY = boundsValues.Item5;
+                                    float maxX = boundsValues.Item4;
+                                    float minZ = boundsValues.Item3;
+                                    float minY = boundsValues.Item2;
+                                    float minX = boundsValues.Item1;
+                                    model.Animation.Bounds.Add(Tuple.Create(new OpenTK.Vector3(minX, minY, minZ), new OpenTK.Vector3(maxX, maxY, maxZ)));
+                                }
+                            }
+                            else
+                            {
+                                // "baseframe" is likewise tested before "frame"; the test ignores
+                                // case, so "baseFrame" also matches here.
+                                bool isBaseFrame = md5Filter.Invoke("baseframe").Invoke(animLine);
+                                if (isBaseFrame)
+                                {
+                                    bool inBaseFrame = true;
+                                    Md5File.Md5BaseFrame baseFrame = model.Animation.BaseFrame;
+                                    while (inBaseFrame)
+                                    {
+                                        string baseFrameLine = animReader.ReadLine();
+                                        inBaseFrame = !baseFrameLine.Contains("}");
+                                        if (!inBaseFrame)
+                                            continue;
+                                        baseFrame.SetValue(baseFrameLine);
+                                    }
+                                }
+                                else
+                                {
+                                    bool isFrame = md5Filter.Invoke("frame").Invoke(animLine);
+                                    if (isFrame)
+                                    {
+                                        bool inFrame = true;
+                                        var frame = new Md5File.Md5Frame();
+                                        // The frame number comes from the header's second token.
+                                        // Frames are still stored in file order, and that order is
+                                        // what playback indexes.
+                                        frame.Index = Md5File.getInt(Md5File.getLineData(animLine)[1]);
+                                        model.Animation.Frames.Add(frame);
+                                        while (inFrame)
+                                        {
+                                            string frameLine = animReader.ReadLine();
+                                            inFrame = !frameLine.Contains("}");
+                                            if (!inFrame)
+                                                continue;
+                                            frame.SetValue(frameLine);
+                                        }
+                                    }
+                                    else
+                                    {
+                                        Microsoft.FSharp.Core.FSharpFunc<string, Microsoft.FSharp.Core.Unit> printLine =
+                                            Microsoft.FSharp.Core.ExtraTopLevelOperators.PrintFormatLine<Microsoft.FSharp.Core.FSharpFunc<string, Microsoft.FSharp.Core.Unit>>(
+                                             new Microsoft.FSharp.Core.PrintfFormat<Microsoft.FSharp.Core.FSharpFunc<string, Microsoft.FSharp.Core.Unit>,
+                                              System.IO.TextWriter,
+                                              Microsoft.FSharp.Core.Unit,
+                                              Microsoft.FSharp.Core.Unit, string>("%s"));
+                                        string message = animLine;
+                                        printLine.Invoke(message);
+                                    }
+                                }
+                            }
+                        }
+                    }
+                }
+                animReader.Close();
+                // Skeletons need the hierarchy, base frame and frames, so this must run after the
+                // whole animation file has been read.
+                model.Animation.CreateFrameSkeleton();
+                // Textures are loaded here only for meshes whose TexID is still 0, so a texture
+                // already loaded in CreateVBO is not loaded twice.
+                model.Meshs.ForEach(new System.Action<Md5Mesh>(new LoadMeshTexture().Invoke));
+
+            }
+            return;
+            
+        }
+
+        public void DrawModel()
+        {
+            Md5File.Md5Model model = this;
+            model.Meshs.ForEach(new System.Action<Md5Mesh>(new DrawMeshVbo().Invoke));
+        }
+
+        /// <summary>
+        /// Skins every mesh with the blended skeleton for the current time, then draws from client
+        /// arrays.
+        /// </summary>
+        public void Render()
+        {
+            Md5File.Md5Model model = this;
+            List<Md5File.Md5Joint> jointList = model.Animation.GetCurrentFrameSkeleton();
+            model.Meshs.ForEach(new System.Action<Md5File.Md5Mesh>(new SkinMesh(jointList).Invoke));
+            model.Meshs.ForEach(new System.Action<Md5File.Md5Mesh>(new RenderMesh().Invoke));
+            return;
+        }
+        
+        /// <summary>
+        /// Vertices are first placed in the bind pose, then uploaded. The VBO holds those fixed
+        /// positions, and DrawModel does not animate.
+        /// </summary>
+        public void CreateVBO()
+        {
+            Md5Model model = this;
+            model.Meshs.ForEach(new System.Action<Md5Mesh>(new BindPoseMesh(model).Invoke));
+            model.Meshs.ForEach(new System.Action<Md5Mesh>(new CreateMeshVbo().Invoke));
+            return;
+        }
+    }
+
+    [Serializable]
+    internal class LineStartsWith : Microsoft.FSharp.Core.OptimizedClosures.FSharpFunc<string, string, bool>
+    {
+        
+        internal LineStartsWith()
+        {
+        }
+        
+        /// <summary>
+        /// The first argument is the prefix being tested, despite the parameter's name.
+        /// </summary>
+        public override bool Invoke(string suffix, string s)
+        {
+            return s.TrimStart(new char[] { ' ', '\t' }).StartsWith(suffix, StringComparison.OrdinalIgnoreCase);
+        }
+    }
+
+    [Serializable]
+    [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
+    [System.Runtime.CompilerServices.SpecialName]
+    [CompilationMapping(Microsoft.FSharp.Core.SourceConstructFlags.Closure)]
+    internal sealed class LoadMeshTexture
+    {
+        
+        public LoadMeshTexture()
+        {
+        }
+        
+        internal void Invoke(Md5File.Md5Mesh obj)
+        {
+            if(obj.TexID == 0 && System.IO.File.Exists( obj.ShaderPath))
+                obj.TexID = Common.TexTure.Load(obj.ShaderPath);
+            return;
+        }
+    }
+    
+    [Serializable]
+    [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
+    [System.Runtime.CompilerServices.SpecialName]
+    [CompilationMapping(Microsoft.FSharp.Core.SourceConstructFlags.Closure)]
+    internal sealed class DrawMeshVbo
+    {
+        
+        public DrawMeshVbo()
+        {
+        }
+        
+        internal void Invoke(Md5File.Md5Mesh obj)
+        {
+            obj.DrawVBO();
+        }
+    }
+
+    [Serializable]
+    [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
+    [System.Runtime.CompilerServices.SpecialName]
+    [CompilationMapping(Microsoft.FSharp.Core.SourceConstructFlags.Closure)]
+    internal sealed partial class SkinVertex
+    {
+        public List<Md5File.Md5Joint> joints;
+
+        public Md5File.Md5Mesh mesh;
+        
+        public SkinVertex(List<Md5File.Md5Joint> joints, Md5File.Md5Mesh mesh)
+        {
+            this.joints = joints;
+            this.mesh = mesh;
+        }
+    }
+
+    [Serializable]
+    [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
+    [System.Runtime.CompilerServices.SpecialName]
+    [CompilationMapping(Microsoft.FSharp.Core.SourceConstructFlags.Closure)]
+    internal sealed class SkinMesh
+    {
+        public List<Md5File.Md5Joint> joints;
+        
+        public SkinMesh(List<Md5File.Md5Joint> joints)
+        {
+            this.joints = joints;
+        }
+        
+        internal void Invoke(Md5File.Md5Mesh obj)
+        {
+            obj.Verts.ForEach(new System.Action<Md5File.Md5Vert>(new SkinVertex(joints, (obj)).Invoke));
+        }
+    }
+
+    [Serializable]
+    [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
+    [System.Runtime.CompilerServices.SpecialName]
+    [CompilationMapping(Microsoft.FSharp.Core.SourceConstructFlags.Closure)]
+    internal sealed class RenderMesh
+    {
+        
+        public RenderMesh()
+        {
+        }
+        
+        internal void Invoke(Md5File.Md5Mesh obj)
+        {
+            obj.Render();
+        }
+    }
+
+    [Serializable]
+    [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
+    [System.Runtime.CompilerServices.SpecialName]
+    [CompilationMapping(Microsoft.FSharp.Core.SourceConstructFlags.Closure)]
+    internal sealed partial class BindPoseMesh
+    {
+        public Md5Model @this;
+
+        internal void Invoke(Md5Mesh obj)
+        {
+            obj.Verts.ForEach(new System.Action<Md5Vert>(new BindPoseVertex(this.@this, (obj)).Invoke));
+        }
+    }
+
+    [Serializable]
+    [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
+    [System.Runtime.CompilerServices.SpecialName]
+    [CompilationMapping(Microsoft.FSharp.Core.SourceConstructFlags.Closure)]
+    internal sealed class CreateMeshVbo
+    {
+        
+        public CreateMeshVbo()
+        {
+        }
+        
+        internal void Invoke(Md5File.Md5Mesh obj)
+        {
+            obj.CreateVBO();
+        }
+    }
+}
