@@ -283,6 +283,29 @@ public static partial class Common
             i12[11] = 5;
             return new Tuple<T2N3V3[], int[]>(v6, i12);
         }
+
+        /// <summary>
+        /// Splits every triangle into four with Subdivide, lev times, so the 8 faces of the
+        /// octahedron become 8 * 4^lev. Each split's six vertices are appended and its indices
+        /// shifted by the count of vertices before it.
+        /// </summary>
+        public Tuple<T2N3V3[], int[]> Sub(T2N3V3[] vertices, int[] indices)
+        {
+            for (int level = 0; level < lev; level++)
+            {
+                List<T2N3V3> newVertices = new List<T2N3V3>();
+                List<int> newIndices = new List<int>();
+                for (int i = 0; i < indices.Length; i += 3)
+                {
+                    Tuple<T2N3V3[], int[]> split = Subdivide(vertices[indices[i]], vertices[indices[i + 1]], vertices[indices[i + 2]]);
+                    foreach (int index in split.Item2) newIndices.Add(newVertices.Count + index);
+                    newVertices.AddRange(split.Item1);
+                }
+                vertices = newVertices.ToArray();
+                indices = newIndices.ToArray();
+            }
+            return new Tuple<T2N3V3[], int[]>(vertices, indices);
+        }
     }
 
     /// <summary>
@@ -742,6 +765,15 @@ public static partial class Common
         internal double offest;
         internal Vector2 oldMouseLocation;
 
+        /// <summary>
+        /// Starts with a step of 0.1, the value the comments below work with.
+        /// </summary>
+        public UICamera()
+        {
+            caram = new Camera();
+            offest = 0.1;
+        }
+
         public double Offest { get { return offest; } set { offest = value; } }
         public Vector3 Eye { get { return caram.Eye; } }
         public Vector3 Target { get { return caram.Target; } }
@@ -921,6 +953,13 @@ public static partial class Common
         internal CgNet.ProfileType vectexProfile = CgNet.ProfileType.Unknown;
         internal CgNet.ProfileType fragmentProfile = CgNet.ProfileType.Unknown;
         internal string errorMessage = "";
+
+        public CgContext()
+        {
+            cgContext = CgNet.Context.Create();
+            vertexParameters = new Dictionary<string, CgNet.Parameter>();
+            fragmentParameters = new Dictionary<string, CgNet.Parameter>();
+        }
 
         public FSharpOption<CgNet.Program> VertexProgram { get { return vertexProgram; } set { vertexProgram = value; } }
         public FSharpOption<CgNet.Program> FragmentProgram { get { return fragmentProgram; } set { fragmentProgram = value; } }

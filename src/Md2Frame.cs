@@ -10,6 +10,30 @@ public static partial class Md2Read{
         internal int vbo;
         internal Vector3[] vectexs;
         internal string name;
+        /// <summary>
+        /// Keeps its model, whose faces it draws, and room for count vertices; the points stay
+        /// empty until DataArray builds them.
+        /// </summary>
+        public Md2Frame(Md2Model md2Model, int count){
+            this.md2Model = md2Model;
+            this.vectexs = new Vector3[count];
+            this.points = new float[0, 0];
+        }
+        public System.Collections.Generic.List<Tuple<int[], int[]>> Faces{
+            get{
+                return this.md2Model.Faces;
+            }
+        }
+        public int ElementCount{
+            get{
+                return this.md2Model.ElementCount;
+            }
+        }
+        public int VBO{
+            get{
+                return this.vbo;
+            }
+        }
         public Vector3[] Vectexs{
             get{
                 return this.vectexs;

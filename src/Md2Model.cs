@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 using OpenTK;
 using OpenTK.Graphics.OpenGL;
 using Microsoft.FSharp.Core;
-using Common;
+using static Common;
 
 public static partial class Md2Read{
     [Serializable]
@@ -20,6 +20,16 @@ public static partial class Md2Read{
         internal List<Md2Frame> frames;
         internal int texId;
         internal float currentFrame;
+        /// <summary>
+        /// texureName, when given, is the skin's file name beside the model file.
+        /// </summary>
+        public Md2Model(string fileName, string texureName = null){
+            this.fileName = fileName;
+            this.texureName = OptionModule.OfObj(texureName);
+            this.faces = new List<Tuple<int[], int[]>>();
+            this.texCoords = new List<Tuple<float, float>>();
+            this.frames = new List<Md2Frame>();
+        }
         public Md2Header Header{
             get{
                 return this.header;

@@ -8,8 +8,7 @@ using CgNet;
 using CgNet.GL;
 using System.Drawing;
 
-[CompilationMapping(SourceConstructFlags.Module)]
-public static class Md2ReadForm
+public static partial class Md2ReadForm
 {
     [CompilationMapping(SourceConstructFlags.ObjectType)]
     [Serializable]
@@ -21,7 +20,7 @@ public static class Md2ReadForm
         internal string modelPath;
         internal Md2Read.Md2Model model;
 
-        public override void OnLoad(EventArgs e)
+        protected override void OnLoad(EventArgs e)
         {
             // Base handler runs first, then GL state is set; LoadModel must precede the Cg
             // programs so the texture and frame data exist before parameters bind to them.
@@ -48,7 +47,7 @@ public static class Md2ReadForm
             this.caram.caram.Transelt(3.0, 5.0, -20.0);
         }
 
-        public override void OnRenderFrame(FrameEventArgs e)
+        protected override void OnRenderFrame(FrameEventArgs e)
         {
             base.OnRenderFrame(e);
             GL.Clear(ClearBufferMask.ColorBufferBit | ClearBufferMask.DepthBufferBit);
@@ -80,9 +79,9 @@ public static class Md2ReadForm
             this.cgContext.VertexParameter("mvp").SetMatrix(Common.MatrixToArray1(matrix5));
             // Eye and light go into model space through the inverse model matrix, so the fragment
             // shader can light in object coordinates.
-            Vector3 eyePosition = Vector3.Transform(this.caram.caram.Eye, this.model.inv);
+            Vector3 eyePosition = Vector3.TransformPosition(this.caram.caram.Eye, this.model.inv);
             CgGLParameter.Set(this.cgContext.FragmentParameter("eyePosition"), eyePosition);
-            Vector3 modelLightPosition = Vector3.Transform(this.lightPosition, this.model.inv);
+            Vector3 modelLightPosition = Vector3.TransformPosition(this.lightPosition, this.model.inv);
             CgGLParameter.Set(this.cgContext.FragmentParameter("lightPosition"), modelLightPosition);
             this.cgContext.FragmentParameter("shininess").Set(20f);
             this.cgContext.FragmentParameter("Ka").Set(new float[]
@@ -160,7 +159,7 @@ public static class Md2ReadForm
             base.SwapBuffers();
         }
 
-        public override void OnResize(EventArgs e)
+        protected override void OnResize(EventArgs e)
         {
             base.OnResize(e);
             GL.Viewport(0, 0, base.Width, base.Height);
@@ -173,7 +172,7 @@ public static class Md2ReadForm
             GL.LoadMatrix(ref matrix);
         }
 
-        public override void OnUpdateFrame(FrameEventArgs e)
+        protected override void OnUpdateFrame(FrameEventArgs e)
         {
             base.OnUpdateFrame(e);
             // Advances 5 animation frames per second of elapsed time, independent of frame rate.
@@ -181,7 +180,7 @@ public static class Md2ReadForm
             this.caram.UIChange(base.Keyboard, base.Mouse);
         }
 
-        public override void OnUnload(EventArgs e)
+        protected override void OnUnload(EventArgs e)
         {
             base.OnUnload(e);
             // Frees the Cg programs after the base unload.

@@ -7,7 +7,7 @@ using OpenTK.Input;
 using CgContext = Common.CgContext;
 
 [CompilationMapping(SourceConstructFlags.Module)]
-public static class Md2ReadForm
+public static partial class Md2ReadForm
 {
     [Serializable]
     [CompilationMapping(SourceConstructFlags.ObjectType)]
@@ -22,6 +22,18 @@ public static class Md2ReadForm
         internal string modelPath;
 
         internal Md2Read.Md2Model model;
+
+        /// <summary>
+        /// The skin, when given, is a file name beside the model file. Shaders are looked up
+        /// beside the executable.
+        /// </summary>
+        public au(string file, string skin = null)
+        {
+            caram = new Common.UICamera();
+            cgContext = new CgContext();
+            modelPath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location);
+            model = new Md2Read.Md2Model(file, skin);
+        }
 
         protected override void OnLoad(EventArgs e)
         {
@@ -75,9 +87,9 @@ public static class Md2ReadForm
             cgContext.VertexParameter("mvp").SetMatrix(Common.MatrixToArray1(mvp));
             // Eye and light are moved into the model's local space with the inverse model matrix,
             // so the fragment program can light in the same space as the untransformed vertices.
-            Vector3 localEyePosition = Vector3.Transform(caram.Eye, model.InvertMatrix);
+            Vector3 localEyePosition = Vector3.TransformPosition(caram.Eye, model.InvertMatrix);
             CgNet.GL.CgGLParameter.Set(cgContext.FragmentParameter("eyePosition"), localEyePosition);
-            Vector3 localLightPosition = Vector3.Transform(lightPosition, model.InvertMatrix);
+            Vector3 localLightPosition = Vector3.TransformPosition(lightPosition, model.InvertMatrix);
             CgNet.GL.CgGLParameter.Set(cgContext.FragmentParameter("lightPosition"), localLightPosition);
             cgContext.FragmentParameter("shininess").Set(20f);
             cgContext.FragmentParameter("Ka").Set(new float[]

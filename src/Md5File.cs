@@ -24,6 +24,15 @@ public static partial class Md5File
         return Tuple.Create(float.TryParse(str, out r), r).Item2;
     }
     
+    /// <summary>
+    /// Splits a line on spaces, tabs and double quotes and keeps the tokens filtLine keeps, so
+    /// "\"origin\" -1 ( 0 0 0 )" gives origin, -1, 0, 0, 0.
+    /// </summary>
+    public static string[] getLineData(string line)
+    {
+        return Microsoft.FSharp.Collections.ArrayModule.Filter<string>(new LineFilter(), line.Split(new char[] { ' ', '\t', '"' }));
+    }
+    
     public static int getInt(string str)
     {
         int index = 0;
@@ -56,6 +65,11 @@ public static partial class Md5File
         internal LineFilter() : 
                 base()
         {
+        }
+
+        public override bool Invoke(string line)
+        {
+            return Md5File.filtLine(line);
         }
     }
     
@@ -493,13 +507,13 @@ public static partial class Md5File
         
         internal int texID;
         
-        internal string shaderPath;
+        internal string shaderPath = "";
         
-        internal List<Md5Vert> verts;
+        internal List<Md5Vert> verts = new List<Md5Vert>();
         
-        internal List<Md5Tri> faces;
+        internal List<Md5Tri> faces = new List<Md5Tri>();
         
-        internal List<Md5Weight> weights;
+        internal List<Md5Weight> weights = new List<Md5Weight>();
         
         public int TexID
         {
@@ -660,6 +674,11 @@ public static partial class Md5File
     {
         public Md5File.Md5Mesh @this;
 
+        internal VboVertexData(Md5File.Md5Mesh @this)
+        {
+            this.@this = @this;
+        }
+
         public override float Invoke(int i, int j)
         {
             // Corner i belongs to face i / 3 at corner i % 3. For example, i = 7 is face 2, corner
@@ -675,6 +694,11 @@ public static partial class Md5File
     internal partial class RenderVertexData : Microsoft.FSharp.Core.OptimizedClosures.FSharpFunc<int, int, float>
     {
         public Md5File.Md5Mesh @this;
+
+        internal RenderVertexData(Md5File.Md5Mesh @this)
+        {
+            this.@this = @this;
+        }
 
         public override float Invoke(int i, int j)
         {
@@ -782,9 +806,9 @@ public static partial class Md5File
     {
         internal int index;
         
-        internal List<Vector3> positions;
+        internal List<Vector3> positions = new List<Vector3>();
         
-        internal List<Quaternion> quats;
+        internal List<Quaternion> quats = new List<Quaternion>();
         
         public int Index
         {
@@ -870,7 +894,7 @@ public static partial class Md5File
     {
         internal int index;
         
-        internal List<float> points;
+        internal List<float> points = new List<float>();
         
         public int Index
         {
@@ -980,15 +1004,15 @@ public static partial class Md5File
         
         internal float frameRate;
         
-        internal List<Md5JointInfo> jointInfos;
+        internal List<Md5JointInfo> jointInfos = new List<Md5JointInfo>();
         
-        internal List<Tuple<Vector3, Vector3>> bounds;
+        internal List<Tuple<Vector3, Vector3>> bounds = new List<Tuple<Vector3, Vector3>>();
         
-        internal List<Md5Frame> frames;
+        internal List<Md5Frame> frames = new List<Md5Frame>();
         
-        internal Md5BaseFrame baseFrame;
+        internal Md5BaseFrame baseFrame = new Md5BaseFrame();
         
-        internal List<List<Md5SkeletonJoin>> frameSkeletonList;
+        internal List<List<Md5SkeletonJoin>> frameSkeletonList = new List<List<Md5SkeletonJoin>>();
         
         public float FrameRate
         {
@@ -1246,7 +1270,7 @@ public static partial class Md5File
             int flag = (int)Math.Pow((double)2, (double)index);
             if ((jointInfo.Flags & flag) == flag)
             {
-                return frame.Points[jointInfo.StartIndex + index];
+                return frame.Points[jointInfo.StartIndex + Enumerable.Range(0, index).Count(bit => (jointInfo.Flags & (1 << bit)) != 0)];
             }
             switch (index)
             {
@@ -1302,6 +1326,18 @@ public static partial class Md5File
         internal List<Md5Mesh> meshs;
         
         internal Md5Animation animation;
+
+        /// <summary>
+        /// animName, when given, is resolved beside the mesh file.
+        /// </summary>
+        public Md5Model(string fileName, string animName = null)
+        {
+            this.fileName = fileName;
+            this.animName = OptionModule.OfObj(animName);
+            joints = new List<Md5Joint>();
+            meshs = new List<Md5Mesh>();
+            animation = new Md5Animation();
+        }
         
         public List<Md5Joint> Joints
         {
@@ -1682,6 +1718,44 @@ public static partial class Md5File
             this.joints = joints;
             this.mesh = mesh;
         }
+
+        /// <summary>
+        /// Places the vertex at the bias-weighted sum, over its weights, of each joint's position
+        /// plus the weight's offset turned by the joint's rotation.
+        /// </summary>
+        internal void Invoke(Md5File.Md5Vert obj)
+        {
+            Vector3 position = Vector3.Zero;
+            for (int i = obj.WeightStart; i < obj.WeightStart + obj.WeightCount; i++)
+            {
+                Md5File.Md5Weight weight = mesh.Weights[i];
+                Md5File.Md5Joint joint = joints[weight.JointIndex];
+                position += (joint.Position + Vector3.Transform(weight.Position, joint.Quat)) * weight.Bias;
+            }
+            obj.Position = position;
+        }
+    }
+
+    /// <summary>
+    /// Skins a vertex with the mesh file's own joints, the bind pose.
+    /// </summary>
+    [Serializable]
+    internal sealed class BindPoseVertex
+    {
+        public Md5Model model;
+
+        public Md5Mesh mesh;
+
+        public BindPoseVertex(Md5Model model, Md5Mesh mesh)
+        {
+            this.model = model;
+            this.mesh = mesh;
+        }
+
+        internal void Invoke(Md5Vert obj)
+        {
+            new SkinVertex(model.Joints, mesh).Invoke(obj);
+        }
     }
 
     [Serializable]
@@ -1727,6 +1801,11 @@ public static partial class Md5File
     internal sealed partial class BindPoseMesh
     {
         public Md5Model @this;
+
+        public BindPoseMesh(Md5Model model)
+        {
+            this.@this = model;
+        }
 
         internal void Invoke(Md5Mesh obj)
         {

@@ -2,13 +2,13 @@ using System;
 using System.Runtime.CompilerServices;
 using Microsoft.FSharp.Core;
 using OpenTK;
-using Md5File;
+using static Md5File;
 using CgNet;
 using OpenTK.Graphics.OpenGL;
 using System.Drawing;
 
 [CompilationMapping(SourceConstructFlags.Module)]
-public static class Md5ReadForm
+public static partial class Md5ReadForm
 {
     [CompilationMapping(SourceConstructFlags.ObjectType)]
     [Serializable]
@@ -18,7 +18,7 @@ public static class Md5ReadForm
         internal Vector3 lightPosition;
         internal Md5Model model;
 
-        public override void OnLoad(EventArgs e)
+        protected override void OnLoad(EventArgs e)
         {
             base.OnLoad(e);
             GL.ClearColor(Color.MidnightBlue);
@@ -32,7 +32,7 @@ public static class Md5ReadForm
             this.caram.caram.Rotate(3.1415926535897931, 0.0);
         }
 
-        public override void OnRenderFrame(FrameEventArgs e)
+        protected override void OnRenderFrame(FrameEventArgs e)
         {
             base.OnRenderFrame(e);
             GL.Clear(ClearBufferMask.ColorBufferBit | ClearBufferMask.DepthBufferBit);
@@ -64,7 +64,7 @@ public static class Md5ReadForm
             base.SwapBuffers();
         }
 
-        public override void OnResize(EventArgs e)
+        protected override void OnResize(EventArgs e)
         {
             base.OnResize(e);
             GL.Viewport(0, 0, base.Width, base.Height);
@@ -75,14 +75,14 @@ public static class Md5ReadForm
             GL.LoadMatrix(ref matrix);
         }
 
-        public override void OnUpdateFrame(FrameEventArgs e)
+        protected override void OnUpdateFrame(FrameEventArgs e)
         {
             base.OnUpdateFrame(e);
             // The animation clock advances by real elapsed seconds.
             this.model.CurrentTime += (float)e.Time;
             this.caram.UIChange(base.Keyboard, base.Mouse);
         }
-        public override void OnUnload(EventArgs e)
+        protected override void OnUnload(EventArgs e)
         {
             base.OnUnload(e);
         }

@@ -3,14 +3,22 @@ using System.Drawing;
 using OpenTK;
 using OpenTK.Graphics.OpenGL;
 
-public static class Md5ReadForm
+public static partial class Md5ReadForm
 {
     [Serializable]
     public class Md5ReadWindow : GameWindow
     {
         internal Vector3 lightPosition = new Vector3();
         internal Common.UICamera caram = new Common.UICamera();
-        internal Md5File.Md5Model model = new Md5File.Md5Model();
+        internal Md5File.Md5Model model;
+
+        /// <summary>
+        /// The animation file is resolved beside the mesh file.
+        /// </summary>
+        public Md5ReadWindow(string meshFile, string animFile)
+        {
+            model = new Md5File.Md5Model(meshFile, animFile);
+        }
 
         /// <summary>
         /// Loads the model and places the camera, turning it half a turn so it faces back toward

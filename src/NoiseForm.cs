@@ -11,13 +11,13 @@ public static class NoiseForm
     [Serializable]
     public class NoiseWindow : GameWindow
     {
-        internal float offest = 0f;
-        internal double offestd = 0.0;
+        internal float offest = 0.01f;
+        internal double offestd = 0.1;
         internal Common.Camera caram = new Common.Camera();
 
         internal Vector2 oldMouseLocation = new Vector2(0f, 0f);
         internal Noise.PerlinNoise pn = new Noise.PerlinNoise();
-        internal Common.Plane plane = new Common.Plane(200, 200, 1.0, 1.0, Vector3.UnitZ);
+        internal Common.Plane plane = new Common.Plane(new Tuple<int, int, float, float>(200, 200, 1.0f, 1.0f));
         internal string modelPath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location);
         internal Common.CgContext cgContext = new Common.CgContext();
         internal int texture = 0;

@@ -186,7 +186,7 @@ public static partial class ObjRead
         public string Mtllib { get; set; } = "";
         public string Usemtl { get; set; } = "";
         public string Name { get; set; } = "";
-        public ObjMaterialItem Material { get; set; } = null;
+        public ObjMaterialItem Material { get; set; } = new ObjMaterialItem();
         //vbo for model
         internal int vbo = 0;
         public int VBO
@@ -336,7 +336,7 @@ public static partial class ObjRead
     }
 
     [Serializable]
-    public partial class ObjModel
+    public partial class ObjModel : Common.ModelCommon
     {
         internal string fileName = "";
         internal string groupName = "Default";
@@ -358,6 +358,32 @@ public static partial class ObjRead
         public List<Vector3> Normals { get; set; } = new List<Vector3>();
         public List<Vector2> Texcoords { get; set; } = new List<Vector2>();
         public List<ObjMaterial> Materials { get; set; } = new List<ObjMaterial>();
+
+        public ObjModel(string fileName)
+        {
+            this.fileName = fileName;
+        }
+
+        //模型文件所在的目录, mtllib 和贴图都从这里找
+        public string Path
+        {
+            get { return System.IO.Path.GetDirectoryName(fileName); }
+        }
+
+        public List<ObjGroup> Groups
+        {
+            get { return groups; }
+        }
+
+        internal void addGroup(ObjGroup objGroup)
+        {
+            groups.Add(objGroup);
+        }
+
+        public string GetLineValue(string line)
+        {
+            return string.Join(" ", getLineValue(line));
+        }
 
         //是否自动计算法线 objmax软件计算出来的法线有问题，显示不正确 
         public bool IsAutoNormal { get; set; } = false;

@@ -26,7 +26,7 @@ public static class ObjReadForm
       GL.EnableClientState(ArrayCap.VertexArray);
       GL.EnableClientState(ArrayCap.TextureCoordArray);
       GL.Enable(EnableCap.Texture2D);
-      this.model.LoadObjModel( null);
+      this.model.LoadObjModel();
       this.model.CreateVbo();
       this.cgContext.CreateVectexProgram((this.modelPath + "\\Data\\Shaders\\v1.cg"),
       "v_main");
@@ -77,13 +77,13 @@ public static class ObjReadForm
       this.cgContext.VertexParameter("mvp").SetMatrix(Common.MatrixToArray1(o));
       // Eye and light are moved into model space by the inverse model matrix, so the fragment
       // shader can light against untransformed vertex positions.
-      OpenTK.Vector3 eye = OpenTK.Vector3.Transform(this.caram.caram.Eye, this.model.inv);
+      OpenTK.Vector3 eye = OpenTK.Vector3.TransformPosition(this.caram.caram.Eye, this.model.inv);
       CgGLParameter.Set(this.cgContext.FragmentParameter("eyePosition"), eye);
-      OpenTK.Vector3 light = OpenTK.Vector3.Transform(this.lightPosition, this.model.inv);
+      OpenTK.Vector3 light = OpenTK.Vector3.TransformPosition(this.lightPosition, this.model.inv);
       CgGLParameter.Set(this.cgContext.FragmentParameter("lightPosition"), light);
       // Each material group is drawn with its own colours and textures, and the light position set
       // above is still in effect for it.
-      ListModule.IterateIndexed<ObjRead.ObjGroup>(new ObjReadForm.GroupDrawer { @this = this }, this.model.groups);
+      ListModule.IterateIndexed<ObjRead.ObjGroup>(new ObjReadForm.GroupDrawer { @this = this }, ListModule.OfSeq(this.model.groups));
       // The first marker sphere is placed at lightPosition with no model transform, so its mvp is
       // projection * view * translation.
       Matrix4 v1 = OpenTK.Matrix4.CreateTranslation(this.lightPosition);
@@ -185,6 +185,19 @@ public static class ObjReadForm
     internal System.String modelPath;
     
     internal ObjRead.ObjModel model;
+    
+    /// <summary>
+    /// Shaders are looked up beside the executable; materials and textures beside the model.
+    /// </summary>
+    public ObjViewerWindow(string file)
+    {
+      this.caram = new Common.UICamera();
+      this.cgContext = new Common.CgContext();
+      this.sphere = new Common.Sphere();
+      this.sphere1 = new Common.Sphere();
+      this.modelPath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location);
+      this.model = new ObjRead.ObjModel(file);
+    }
   }
   
   /// <summary>
@@ -197,14 +210,14 @@ public static class ObjReadForm
     public ObjReadForm.ObjViewerWindow @this;
     public override Unit Invoke(Int32 i, ObjRead.ObjGroup p)
     {
-      this.@this.cgContext.FragmentParameter("Ke").Set(p.he.gd);
-      this.@this.cgContext.FragmentParameter("Ka").Set(p.he.ge);
-      this.@this.cgContext.FragmentParameter("Kd").Set(p.he.gf);
-      this.@this.cgContext.FragmentParameter("Ks").Set(p.he.gg);
-      this.@this.cgContext.FragmentParameter("shininess").Set(p.he.gh);
-      CgGLParameter.SetTexture(this.@this.cgContext.FragmentParameter("dtext"), p.he.gl);
+      this.@this.cgContext.FragmentParameter("Ke").Set(p.Material.Emissive);
+      this.@this.cgContext.FragmentParameter("Ka").Set(p.Material.Ambient);
+      this.@this.cgContext.FragmentParameter("Kd").Set(p.Material.Diffuse);
+      this.@this.cgContext.FragmentParameter("Ks").Set(p.Material.Specular);
+      this.@this.cgContext.FragmentParameter("shininess").Set(p.Material.Shiness);
+      CgGLParameter.SetTexture(this.@this.cgContext.FragmentParameter("dtext"), p.Material.DiffuseID);
       CgGLParameter.EnableTexture(this.@this.cgContext.FragmentParameter("dtext"));
-      CgGLParameter.SetTexture(this.@this.cgContext.FragmentParameter("maptext"), p.he.gn);
+      CgGLParameter.SetTexture(this.@this.cgContext.FragmentParameter("maptext"), p.Material.BumpID);
       CgGLParameter.EnableTexture(this.@this.cgContext.FragmentParameter("maptext"));
       // Parameters must be pushed to the programs before DrawVBO, or the group is drawn with the
       // previous group's material.

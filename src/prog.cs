@@ -1,5 +1,6 @@
 /// <summary>
-/// Entry point; opens the noise viewer and blocks until its window closes.
+/// Entry point; opens the noise viewer, or with "md2 FILE.md2 [SKIN]", "md5 FILE.md5mesh
+/// FILE.md5anim" or "obj FILE.obj" that model's viewer, and blocks until its window closes.
 /// </summary>
 public static class prog
 {
@@ -7,10 +8,16 @@ public static class prog
     {
         public static NoiseForm.NoiseWindow t { get; private set; }
 
-        public static void Main()
+        public static void Main(string[] args)
         {
-            t = new NoiseForm.NoiseWindow();
-            t.Run();
+            if (args.Length == 0)
+            {
+                t = new NoiseForm.NoiseWindow();
+                t.Run();
+            }
+            else if (args[0] == "md2") new Md2ReadForm.au(args[1], args.Length > 2 ? args[2] : null).Run();
+            else if (args[0] == "md5") new Md5ReadForm.Md5ReadWindow(args[1], args[2]).Run();
+            else if (args[0] == "obj") new ObjReadForm.ObjViewerWindow(args[1]).Run();
         }
     }
 }

@@ -1,7 +1,7 @@
 using System;
 using OpenTK;
 using OpenTK.Graphics.OpenGL;
-using ObjRead;
+using static ObjRead;
 using CgNet.GL;
 using CgNet;
 using System.Drawing;
@@ -24,7 +24,7 @@ namespace CgTest {
                 GL.EnableClientState(ArrayCap.VertexArray);
                 GL.EnableClientState(ArrayCap.TextureCoordArray);
                 GL.Enable(EnableCap.Texture2D);
-                model.LoadObjModel(null);
+                model.LoadObjModel();
                 model.CreateVbo();
                 /*Tao vertex*/
                 cgContext.CreateVectexProgram(modelPath + "\\Data\\Shaders\\v1.cg", "v_main");
@@ -62,10 +62,10 @@ namespace CgTest {
                 cgContext.VertexParameter("mvp").SetMatrix(Common.MatrixToArray1(Matrix4_MVP));
                 // Eye and light are moved into model space with the inverse model matrix, so the
                 // fragment shader can light in the mesh's own coordinates.
-                Vector3 light = Vector3.Transform(caram.Eye, model.InvertMatrix);
+                Vector3 light = Vector3.TransformPosition(caram.Eye, model.InvertMatrix);
                 
                 CgGLParameter.Set(cgContext.FragmentParameter("eyePosition"), light);
-                Vector3 lightPosistion = Vector3.Transform(lightPosition, model.InvertMatrix);
+                Vector3 lightPosistion = Vector3.TransformPosition(lightPosition, model.InvertMatrix);
                 CgGLParameter.Set(cgContext.FragmentParameter("lightPosition"), lightPosistion);
 
                 foreach (ObjGroup p in model.Groups) {

@@ -14,6 +14,20 @@ namespace Noise {
     internal int[] p;
     internal Vector3d[] pg;
 
+    /// <summary>
+    /// B lattice points (the texture and Test split row indices by 256), BM the mask, N the
+    /// offset that keeps pos positive. p and pg hold B + B + 2 entries, the upper half mirroring
+    /// the lower, and are filled here because the noise functions read them without calling init.
+    /// </summary>
+    public PerlinNoise() {
+      this.B = 256;
+      this.BM = this.B - 1;
+      this.N = 4096;
+      this.p = new int[this.B + this.B + 2];
+      this.pg = new Vector3d[this.B + this.B + 2];
+      this.init();
+    }
+
     public double Noise1(double x) {
       var pos = this.pos(x);
       var i = pos.Item1;
