@@ -22,11 +22,14 @@ static class Frames
         }
     }
 
-    /// <summary>The last shown frame's pixel at (x, y) from the bottom left, as R, G, B.</summary>
+    /// <summary>
+    /// The last drawn frame's pixel at (x, y) from the bottom left, as R, G, B, read from the back
+    /// buffer before the next frame clears it.
+    /// </summary>
     public static byte[] Pixel(int x, int y)
     {
         byte[] rgba = new byte[4];
-        GL.ReadBuffer(ReadBufferMode.Front);
+        GL.ReadBuffer(ReadBufferMode.Back);
         GL.ReadPixels(x, y, 1, 1, PixelFormat.Rgba, PixelType.UnsignedByte, rgba);
         return new[] { rgba[0], rgba[1], rgba[2] };
     }

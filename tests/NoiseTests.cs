@@ -16,6 +16,7 @@ public class NoiseTests
         Frames.Run(window, n =>
         {
             if (n < 3) return false;
+            Assert.Equal(new[] { Color.MidnightBlue.R, Color.MidnightBlue.G, Color.MidnightBlue.B }, Frames.Pixel(window.Width / 2, window.Height - 1));
             for (int y = 0; y < window.Height / 3; y += 10)
             {
                 byte[] pixel = Frames.Pixel(window.Width / 2, y);
