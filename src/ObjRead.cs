@@ -364,7 +364,9 @@ public static partial class ObjRead
             this.fileName = fileName;
         }
 
-        //模型文件所在的目录, mtllib 和贴图都从这里找
+        /// <summary>
+        /// The folder of the model file, where mtllib and texture paths are resolved.
+        /// </summary>
         public string Path
         {
             get { return System.IO.Path.GetDirectoryName(fileName); }
