@@ -247,7 +247,7 @@ public static partial class Common
             Vector3 v3r = Vector3.Normalize(v3Mid);
             Vector3 v3 = v3r * rad;
             Vector2 v2Mid = Vector2.Lerp(first.TexCoord, second.TexCoord, 0.5f);
-            Vector2 v2 = Vector2.Normalize(v2Mid);
+            Vector2 v2 = v2Mid == Vector2.Zero ? v2Mid : Vector2.Normalize(v2Mid);
             return new T2N3V3(v2, v3r, v3);
         }
 
@@ -463,9 +463,6 @@ public static partial class Common
             }
             GL.TexGen(TextureCoordName.S, TextureGenParameter.ObjectPlane, s);
             GL.TexGen(TextureCoordName.T, TextureGenParameter.ObjectPlane, t);
-
-            GL.Disable(EnableCap.TextureGenS);
-            GL.Disable(EnableCap.TextureGenT);
         }
     }
 
@@ -518,13 +515,14 @@ public static partial class Common
             float halfx = xr * xscale * 0.5f;
             float halfy = yr * yscale * 0.5f;
             Random rand = new Random(222131);
+            double noiseZ = DateTime.Now.Millisecond * 0.1 - 500.0;
 
             // Each vertex is 6 floats laid out as C3fV3f: red, green and blue, then x, height and
             // z.
             float[,] vboArray = new float[vboLen, 6];
             for (int yx = 0; yx < vboLen; yx++)
                 for (int i = 0; i < 6; i++)
-                    vboArray[yx, i] = q.VertexValue(yx, i, halfx, halfy, rand);
+                    vboArray[yx, i] = q.VertexValue(yx, i, halfx, halfy, rand, noiseZ);
 
             int[,] eboArray = new int[eboLen, 6];
             for (int yx = 0; yx < eboLen; yx++)
@@ -545,10 +543,11 @@ public static partial class Common
 
         /// <summary>
         /// Slots 3 and 5 are the grid position. Slot 4 is the height, from 3D noise whose third
-        /// coordinate comes from the clock's milliseconds, so each Init can produce a different
-        /// terrain. Slots 0 to 2 are a colour from Noise2 remapped from -1..1 into 0..1.
+        /// coordinate, noiseZ, Init takes once from the clock's milliseconds, so the whole grid
+        /// samples one slice and each Init can produce a different terrain. Slots 0 to 2 are a
+        /// colour from Noise2 remapped from -1..1 into 0..1.
         /// </summary>
-        private float VertexValue(int yx, int i, float halfx, float halfy, Random rand)
+        private float VertexValue(int yx, int i, float halfx, float halfy, Random rand, double noiseZ)
         {
             int y = yx / xr;
             int x = yx % xr;
@@ -556,7 +555,6 @@ public static partial class Common
             if (i == 5) return yc * y - halfy;
             double noiseX = xc * x - halfx;
             double noiseY = yc * y - halfy;
-            double noiseZ = DateTime.Now.Millisecond * 0.1 - 500.0;
             float noiseF = (float)pNoise.Noise3(noiseX, noiseY, noiseZ);
             float noise1 = (float)pNoise.PerlinNoise2(noiseX, noiseY, 4, 4.0, 0.25);
             float noise2 = (float)rand.NextDouble();
@@ -764,6 +762,7 @@ public static partial class Common
         internal Camera caram;
         internal double offest;
         internal Vector2 oldMouseLocation;
+        internal bool oldKeyV;
 
         /// <summary>
         /// Starts with a step of 0.1, the value the comments below work with.
@@ -780,8 +779,8 @@ public static partial class Common
         public Vector3 People { get { return caram.People; } }
 
         /// <summary>
-        /// Polled once per frame, so a held key repeats every frame. Holding V toggles the view on
-        /// every frame it stays down.
+        /// Polled once per frame, so a held key repeats every frame. V toggles the view once per
+        /// press, however long it stays down.
         /// </summary>
         public void UIChange(KeyboardDevice keyBoard, MouseDevice mouse)
         {
@@ -792,7 +791,8 @@ public static partial class Common
             if (keyBoard[Key.F]) q.caram.Transelt(-1.0 * q.offest, 0.0, 0.0);
             if (keyBoard[Key.Space] && keyBoard[Key.ShiftLeft]) q.caram.Transelt(0.0, -1.0 * q.offest, 0.0);
             else if (keyBoard[Key.Space]) q.caram.Transelt(0.0, 1.0 * q.offest, 0.0);
-            if (keyBoard[Key.V]) q.caram.IsThree = !q.caram.IsThree;
+            if (keyBoard[Key.V] && !q.oldKeyV) q.caram.IsThree = !q.caram.IsThree;
+            q.oldKeyV = keyBoard[Key.V];
             // Adding offest / 0.5 triples the step, so 0.1 becomes 0.3. Down halves it, so 0.1
             // becomes 0.05.
             if (keyBoard[Key.Up]) q.offest = q.offest + q.offest / 0.5;
@@ -849,6 +849,7 @@ public static partial class Common
             System.Drawing.Imaging.BitmapData tData = img.LockBits(new System.Drawing.Rectangle(0, 0, img.Width, img.Height), System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
             GL.TexImage2D(TextureTarget.Texture2D, 0, PixelInternalFormat.Rgba, tData.Width, tData.Height, 0, PixelFormat.Bgra, PixelType.UnsignedByte, tData.Scan0);
             img.UnlockBits(tData);
+            img.Dispose();
             // No mipmaps are uploaded, so the min filter must not be a mipmap mode, or the texture
             // would be incomplete.
             GL.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureMagFilter, (int)TextureMagFilter.Linear);
@@ -873,6 +874,7 @@ public static partial class Common
                 System.Drawing.Imaging.BitmapData tData = img.LockBits(new System.Drawing.Rectangle(0, 0, img.Width, img.Height), System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
                 GL.TexImage2D(TextureTarget.Texture2D, 0, PixelInternalFormat.Rgba, tData.Width, tData.Height, 0, PixelFormat.Bgra, PixelType.UnsignedByte, tData.Scan0);
                 img.UnlockBits(tData);
+                img.Dispose();
                 GL.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureMagFilter, (int)TextureMagFilter.Linear);
                 GL.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureMinFilter, (int)TextureMinFilter.Linear);
             }
@@ -919,6 +921,11 @@ public static partial class Common
             GL.Light(q.Index, LightParameter.Ambient, q.Ambient);
             if (q.Diffuse != null) GL.Light(q.Index, LightParameter.Diffuse, q.Diffuse);
             if (q.Specular != null) GL.Light(q.Index, LightParameter.Specular, q.Specular);
+            if (q.IsSpot)
+            {
+                GL.Light(q.Index, LightParameter.SpotDirection, q.SpotDirection);
+                GL.Light(q.Index, LightParameter.SpotCutoff, q.SpotCutoff);
+            }
         }
 
         /// <summary>

@@ -88,7 +88,7 @@ public static partial class Md2Read{
                 string directory = Path.GetDirectoryName(this.fileName);
                 this.texID = TexTure.Load(Path.Combine(directory, this.texureName.Value));
             }
-            FileStream stream = new FileStream(this.fileName, FileMode.Open, FileAccess.Read);
+            using FileStream stream = new FileStream(this.fileName, FileMode.Open, FileAccess.Read);
             BinaryReader binary = new BinaryReader(stream);
             // Reads exactly the struct size from the start of the file and reinterprets it,
             // relying on the header being the file's first bytes.
@@ -161,7 +161,7 @@ public static partial class Md2Read{
             Vector3 scale = new Vector3(binary.ReadSingle(), binary.ReadSingle(), binary.ReadSingle());
             Vector3 translate = new Vector3(binary.ReadSingle(), binary.ReadSingle(), binary.ReadSingle());
             // Skips the 16-byte frame name; it is not stored.
-            binary.ReadChars(16);
+            binary.ReadBytes(16);
             int count = this.Header.numVertices;
             for(int i = 0; i < count; i++){
                 byte[] position = new byte[]{binary.ReadByte(), binary.ReadByte(), binary.ReadByte()};
@@ -224,13 +224,17 @@ public static partial class Md2Read{
             if(this.ebo == 0){
                 this.CreateEBO();
             }
-            // Wraps before indexing so the next frame, Item1 + 1, always exists. With only one
-            // frame the wrap still leaves index 1, which is out of range.
+            // A model with no frames has nothing to draw.
+            if(this.TotalFrames == 0){
+                return;
+            }
+            // Wraps before the last frame, and the next frame, Item1 + 1, wraps to frame 0, so a
+            // single frame blends with itself.
             if(this.CurrentFrame >= this.TotalFrames - 1f){
                 this.CurrentFrame = 0f;
             }
             Md2Frame v = this.Frames[this.FrameStep.Item1];
-            Md2Frame x = this.Frames[this.FrameStep.Item1 + 1];
+            Md2Frame x = this.Frames[(this.FrameStep.Item1 + 1) % this.TotalFrames];
             v.CreateVBO();
             x.CreateVBO();
             GL.BindBuffer(BufferTarget.ArrayBuffer, v.VBO);

@@ -71,9 +71,9 @@ public static partial class Md2ReadForm
             Matrix4 matrix4 = Matrix4.Mult(viewMatrix, m);
             this.cgContext.EnableProfile();
             Matrix4 identity = Matrix4.Identity;
-            // Reads back the fixed-function matrix and combines it with view * model. Identity is
-            // only the default before GetFloat overwrites it.
-            GL.GetFloat(GetPName.ModelviewMatrix, out identity);
+            // Reads back the projection loaded in OnResize and combines it with view * model.
+            // Identity is only the default before GetFloat overwrites it.
+            GL.GetFloat(GetPName.ProjectionMatrix, out identity);
             identity.Transpose();
             Matrix4 matrix5 = Matrix4.Mult(identity, matrix4);
             this.cgContext.VertexParameter("mvp").SetMatrix(Common.MatrixToArray1(matrix5));
@@ -163,8 +163,8 @@ public static partial class Md2ReadForm
         {
             base.OnResize(e);
             GL.Viewport(0, 0, base.Width, base.Height);
-            // A height of 0, as when minimized, makes this division produce infinity or NaN.
-            float aspectRatio = (float)base.Width / (float)base.Height;
+            // A height of 0, as when minimized, counts as 1, so the ratio stays finite.
+            float aspectRatio = (float)base.Width / (float)Math.Max(base.Height, 1);
             float pi = MathHelper.Pi;
             // 45 degree vertical field of view; near 0.1, far 1000.
             Matrix4 matrix = Matrix4.CreatePerspectiveFieldOfView(pi / 4f, aspectRatio, 0.1f, 1000f);

@@ -170,7 +170,7 @@ public static partial class Md2ReadForm
         {
             base.OnResize(e);
             GL.Viewport(0, 0, base.Width, base.Height);
-            float aspectRatio = (float)base.Width / (float)base.Height;
+            float aspectRatio = (float)base.Width / (float)Math.Max(base.Height, 1);
             // 0.7853982 is 45 degrees in radians; with near 0.1 and far 1000 the axes of length
             // 1000 from the origin can clip at the far plane.
             Matrix4 matrix = Matrix4.CreatePerspectiveFieldOfView(0.7853982f, aspectRatio, 0.1f, 1000f);

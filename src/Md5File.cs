@@ -20,8 +20,9 @@ public static partial class Md5File
     {
         float r = 0f;
         // TryParse sets the out value to 0 on failure, so bad or missing numbers quietly parse as
-        // 0 instead of throwing. The same rule applies to every parser here.
-        return Tuple.Create(float.TryParse(str, out r), r).Item2;
+        // 0 instead of throwing. The invariant culture keeps "." as the decimal point on any
+        // system locale. The same rules apply to every parser here.
+        return Tuple.Create(float.TryParse(str, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out r), r).Item2;
     }
     
     /// <summary>
@@ -189,7 +190,7 @@ public static partial class Md5File
         public override float Invoke(string str)
         {
             float r = 0f;
-            return Tuple.Create(float.TryParse(str, out r), r).Item2;
+            return Tuple.Create(float.TryParse(str, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out r), r).Item2;
         }
     }
 
@@ -324,7 +325,7 @@ public static partial class Md5File
         public override float Invoke(string str)
         {
             float r = 0f;
-            return Tuple.Create(float.TryParse(str, out r), r).Item2;
+            return Tuple.Create(float.TryParse(str, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out r), r).Item2;
         }
     }
 
@@ -493,7 +494,7 @@ public static partial class Md5File
         public override float Invoke(string str)
         {
             float r = 0f;
-            return Tuple.Create(float.TryParse(str, out r), r).Item2;
+            return Tuple.Create(float.TryParse(str, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out r), r).Item2;
         }
     }
 
@@ -651,20 +652,25 @@ public static partial class Md5File
         /// <summary>
         /// Rebuilds the corner array from the current vertex positions on every call. This draws
         /// from client memory rather than the VBO, which snapshots positions only when CreateVBO
-        /// runs.
+        /// runs, so the buffers CreateVBO leaves bound are unbound first, and the array stays
+        /// pinned until the draw call has read it.
         /// </summary>
         public void Render()
         {
             Md5Mesh md5Mesh = this;
             var vertexFunc = new RenderVertexData(this);
             float[,] vertexData = Microsoft.FSharp.Collections.Array2DModule.Initialize<float>(md5Mesh.ElementCount, 5, vertexFunc);
-            GL.InterleavedArrays<float>(InterleavedArrayFormat.T2fV3f, 0, vertexData);
+            GL.BindBuffer(BufferTarget.ArrayBuffer, 0);
+            GL.BindBuffer(BufferTarget.ElementArrayBuffer, 0);
+            System.Runtime.InteropServices.GCHandle pinned = System.Runtime.InteropServices.GCHandle.Alloc(vertexData, System.Runtime.InteropServices.GCHandleType.Pinned);
+            GL.InterleavedArrays(InterleavedArrayFormat.T2fV3f, 0, pinned.AddrOfPinnedObject());
             if (md5Mesh.TexID > 0)
             {
                 GL.Enable(EnableCap.Texture2D);
                 GL.BindTexture(TextureTarget.Texture2D, md5Mesh.TexID);
             }
             GL.DrawElements<int>(BeginMode.Triangles, md5Mesh.ElementCount, DrawElementsType.UnsignedInt, Operators.CreateSequence<int>(Operators.OperatorIntrinsics.RangeInt32(0, 1, md5Mesh.ElementCount - 1)).ToArray<int>());
+            pinned.Free();
 
         }
     }
@@ -884,7 +890,7 @@ public static partial class Md5File
         public override float Invoke(string str)
         {
             float r = 0f;
-            return Tuple.Create(float.TryParse(str, out r), r).Item2;
+            return Tuple.Create(float.TryParse(str, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out r), r).Item2;
         }
     }
 
@@ -1399,7 +1405,7 @@ public static partial class Md5File
         {
             Md5File.Md5Model model = this;
             var md5Filter = new LineStartsWith();
-            System.IO.StreamReader modelReader = new System.IO.StreamReader(fileName);
+            using System.IO.StreamReader modelReader = new System.IO.StreamReader(fileName);
             while (!modelReader.EndOfStream)
             {
                 string line = modelReader.ReadLine();
@@ -1475,9 +1481,8 @@ public static partial class Md5File
                                                       System.IO.TextWriter,
                                                       Microsoft.FSharp.Core.Unit,
                                                       Microsoft.FSharp.Core.Unit, string>("%s"));
-                                                // The printed text is the enclosing mesh header
-                                                // line, not the unrecognised mesh line.
-                                                string message = string.Concat("---------", line);
+                                                // The printed text is the unrecognised mesh line.
+                                                string message = string.Concat("---------", meshLine);
                                                 printLine.Invoke(message);
                                             }
                                         }
@@ -1503,7 +1508,7 @@ public static partial class Md5File
             if (FSharpOption<string>.get_IsSome(animName))
             {
                 string animPath = Path.Combine(Path.GetDirectoryName(this.fileName), this.animName.Value);
-                var animReader = new StreamReader(animPath);
+                using var animReader = new StreamReader(animPath);
                 while (!animReader.EndOfStream)
                 {
                     string animLine = animReader.ReadLine();

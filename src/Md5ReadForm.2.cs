@@ -68,7 +68,7 @@ public static partial class Md5ReadForm
         {
             base.OnResize(e);
             GL.Viewport(0, 0, base.Width, base.Height);
-            float aspectRatio = (float)base.Width / (float)base.Height;
+            float aspectRatio = (float)base.Width / (float)Math.Max(base.Height, 1);
             float pi = MathHelper.Pi;
             Matrix4 matrix = Matrix4.CreatePerspectiveFieldOfView(pi / 4f, aspectRatio, 0.1f, 1000f);
             GL.MatrixMode(MatrixMode.Projection);

@@ -80,7 +80,7 @@ public static partial class Md5ReadForm
             // Most applications will want to keep the aspect ratio constant,
             // because stretching or squishing the image generally looks bad.
             // Notice that the exact representation is determined by the rendering device.
-            float aspect_ratio = (float)Width / (float)Height;
+            float aspect_ratio = (float)Width / (float)Math.Max(Height, 1);
 
             // To position things in a 3D world, we need three components:
             // 1) A model matrix (how each object is positioned in the world)

@@ -20,6 +20,7 @@ public static class NoiseForm
         internal Common.Camera caram;
 
         internal Vector2 oldMouseLocation;
+        internal bool oldKeyV;
 
         internal Noise.PerlinNoise pn;
         internal Common.Plane plane;
@@ -29,7 +30,7 @@ public static class NoiseForm
         internal Common.CgContext cgContext;
         internal int texture;
 
-        public override void OnLoad(EventArgs e)
+        protected override void OnLoad(EventArgs e)
         {
             base.OnLoad(e);
             string text = GL.GetString(StringName.Version);
@@ -70,11 +71,11 @@ public static class NoiseForm
             CgGLParameter.SetTexture(this.cgContext.VertexParameter("permTexture"), this.texture);
         }
 
-        public override void OnResize(EventArgs e)
+        protected override void OnResize(EventArgs e)
         {
             base.OnResize(e);
             GL.Viewport(0, 0, base.Width, base.Height);
-            float aspectRatio = (float)base.Width / (float)base.Height;
+            float aspectRatio = (float)base.Width / (float)Math.Max(base.Height, 1);
             float pi = MathHelper.Pi;
             // Near 0.01 and far 264 keep depth precision tight around the plane.
             Matrix4 projectionMatrix = Matrix4.CreatePerspectiveFieldOfView(pi / 4f, aspectRatio, 0.01f, 264f);
@@ -82,7 +83,7 @@ public static class NoiseForm
             GL.LoadMatrix(ref projectionMatrix);
         }
 
-        public override void OnUpdateFrame(FrameEventArgs e)
+        protected override void OnUpdateFrame(FrameEventArgs e)
         {
             base.OnUpdateFrame(e);
             if (base.Keyboard[Key.Escape])
@@ -118,21 +119,21 @@ public static class NoiseForm
                     this.caram.Transelt(0.0, -1.0 * this.offestd, 0.0);
                 }
             }
-            if (base.Keyboard[Key.V])
+            if (base.Keyboard[Key.V] && !this.oldKeyV)
             {
-                // Holding V toggles the mode on every update frame, so a held key flips it
-                // repeatedly.
+                // V toggles the mode once per press, however many update frames it is held.
                 this.caram.IsThree = !this.caram.bThree;
             }
+            this.oldKeyV = base.Keyboard[Key.V];
             if (base.Keyboard[Key.Up])
             {
                 // Dividing by 0.5 adds twice the value, tripling offest each frame Up is held.
-                // Down subtracts twice it, which negates it. A zero offest stays zero.
+                // Down halves it. A zero offest stays zero.
                 this.offest += this.offest / 0.5f;
             }
             if (base.Keyboard[Key.Down])
             {
-                this.offest -= this.offest / 0.5f;
+                this.offest -= this.offest * 0.5f;
             }
             if (base.Mouse[MouseButton.Right])
             {
@@ -155,7 +156,7 @@ public static class NoiseForm
             this.oldMouseLocation = new Vector2((float)base.Mouse.X, (float)base.Mouse.Y);
         }
 
-        public override void OnRenderFrame(FrameEventArgs e)
+        protected override void OnRenderFrame(FrameEventArgs e)
         {
             base.OnRenderFrame(e);
             GL.Clear(ClearBufferMask.ColorBufferBit | ClearBufferMask.DepthBufferBit);
@@ -167,16 +168,15 @@ public static class NoiseForm
             Matrix4 matrix2 = matrix;
             matrix2.Transpose();
             Matrix4 identity = Matrix4.Identity;
-            GL.GetFloat(GetPName.ModelviewMatrix, out identity);
+            GL.GetFloat(GetPName.ProjectionMatrix, out identity);
             identity.Transpose();
             Matrix4 matrix3 = Matrix4.Mult(identity, matrix2);
             this.cgContext.VertexParameter("mvp").SetMatrix(Common.MatrixToArray1(matrix3));
             CgGLParameter.EnableTexture(this.cgContext.VertexParameter("permTexture"));
 
             DateTime currentTime = DateTime.Now;
-            // Integer division: Millisecond / 200 gives only 0 to 4, stepping every 200 ms and
-            // wrapping each second.
-            double value = currentTime.Millisecond / 200;
+            // Millisecond / 200.0 runs smoothly from 0 to just under 5 and wraps each second.
+            double value = currentTime.Millisecond / 200.0;
             this.cgContext.VertexParameter("time").Set(value);
             this.plane.Draw();
             CgGLParameter.DisableTexture(this.cgContext.VertexParameter("permTexture"));

@@ -16,6 +16,7 @@ public static class NoiseForm
         internal Common.Camera caram = new Common.Camera();
 
         internal Vector2 oldMouseLocation = new Vector2(0f, 0f);
+        internal bool oldKeyV = false;
         internal Noise.PerlinNoise pn = new Noise.PerlinNoise();
         internal Common.Plane plane = new Common.Plane(new Tuple<int, int, float, float>(200, 200, 1.0f, 1.0f));
         internal string modelPath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location);
@@ -66,7 +67,7 @@ public static class NoiseForm
         {
             base.OnResize(e);
             GL.Viewport(0, 0, Width, Height);
-            float aspect_ratio = (float)Width / (float)Height;
+            float aspect_ratio = (float)Width / (float)Math.Max(Height, 1);
             // The far plane at 264 bounds how far away the 200 by 200 grid stays visible.
             Matrix4 perpective = Matrix4.CreatePerspectiveFieldOfView((float)(Math.PI / 4.0), aspect_ratio, 0.01f, 264f);
             GL.MatrixMode(MatrixMode.Projection);
@@ -115,12 +116,12 @@ public static class NoiseForm
                 }
             }
 
-            // This flips on every update while V is held, so a long press can toggle it several
-            // times.
-            if (Keyboard[Key.V])
+            // This flips once per press, however many updates V stays held.
+            if (Keyboard[Key.V] && !oldKeyV)
             {
                 caram.IsThree = !caram.IsThree;
             }
+            oldKeyV = Keyboard[Key.V];
 
             if (Keyboard[Key.Up])
             {
@@ -129,7 +130,7 @@ public static class NoiseForm
 
             if (Keyboard[Key.Down])
             {
-                offest = offest - offest / 0.5f;
+                offest = offest - offest * 0.5f;
             }
 
             if (Mouse[MouseButton.Right])
@@ -184,7 +185,7 @@ public static class NoiseForm
             // The texture is enabled only between the profile being enabled and being disabled,
             // around the draw.
             CgGLParameter.EnableTexture(cgContext.VertexParameter("permTexture"));
-            double time = DateTime.Now.Millisecond / 200;
+            double time = DateTime.Now.Millisecond / 200.0;
 
             cgContext.VertexParameter("time").Set(time);
 

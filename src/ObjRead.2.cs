@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using OpenTK;
@@ -819,7 +820,7 @@ public static partial class ObjRead
     {
       ObjRead.ObjModel objModel = this;
       bool flag = Operators.DefaultArg<bool>(bCreateVBO, false);
-      StreamReader streamReader1 = new StreamReader(this.fileName);
+      using StreamReader streamReader1 = new StreamReader(this.fileName);
       bool flag1 = false;
       while (!streamReader1.EndOfStream)
       {
@@ -831,7 +832,7 @@ public static partial class ObjRead
           this.mtllib = objModel.GetLineValue(str, (FSharpOption<string>) null);
           ObjRead.ObjMaterial objMaterial = new ObjRead.ObjMaterial();
           objMaterial.name = this.mtllib;
-          StreamReader streamReader2 = new StreamReader(Path.Combine(Path.GetDirectoryName(this.fileName), this.mtllib));
+          using StreamReader streamReader2 = new StreamReader(Path.Combine(Path.GetDirectoryName(this.fileName), this.mtllib));
           while (!streamReader2.EndOfStream)
           {
             string str2 = streamReader2.ReadLine();
@@ -957,11 +958,11 @@ public static partial class ObjRead
     internal float strToFloat(string str)
     {
       float value = 0f;
-      Tuple<bool, float> tuple = new Tuple<bool, float>(float.TryParse(str, out value), value);
+      Tuple<bool, float> tuple = new Tuple<bool, float>(float.TryParse(str, NumberStyles.Float, CultureInfo.InvariantCulture, out value), value);
       bool flag = tuple.Item1;
       double num = (double) tuple.Item2;
       // Returns NaN when parsing fails, so the bad value carries into the geometry without an
-      // exception. Parsing follows the current culture's decimal separator.
+      // exception. The invariant culture keeps "." as the decimal point on any system locale.
       return !flag ? float.NaN : (float) num;
     }
   }

@@ -420,7 +420,7 @@ public static partial class ObjRead
 
         public void LoadObjModel(bool bCreateVBO = false)
         {
-            var reader = new StreamReader(fileName);
+            using var reader = new StreamReader(fileName);
             bool isfirstVertex = false;
             Func<string, string, bool> BeginWith = (suffix, s) =>
                 s.TrimStart(new char[] { ' ', '\t' }).StartsWith(suffix, StringComparison.OrdinalIgnoreCase);
@@ -435,7 +435,7 @@ public static partial class ObjRead
                     mtllib = GetLineValue(line);
                     var objmaterial = new ObjMaterial();
                     objmaterial.Name = mtllib;
-                    var materialReader = new StreamReader(System.IO.Path.Combine(Path, mtllib));
+                    using var materialReader = new StreamReader(System.IO.Path.Combine(Path, mtllib));
                     while (!materialReader.EndOfStream)
                     {
                         string materiralLine = materialReader.ReadLine();

@@ -148,8 +148,8 @@ public static class ObjReadForm
     {
       base.OnResize( e);
       GL.Viewport(0, 0, this.Width, this.Height);
-      // A zero height gives an infinite or NaN aspect ratio when the window is minimised.
-      float aspect_ratio = ((float)this.Width) / ((float)this.Height);
+      // A zero height, when the window is minimised, counts as 1, so the ratio stays finite.
+      float aspect_ratio = ((float)this.Width) / ((float)Math.Max(this.Height, 1));
       // A 45-degree vertical field of view with near 0.1 and far 1000 matches the 1000-unit length
       // of the axis lines.
       OpenTK.Matrix4 perspective = OpenTK.Matrix4.CreatePerspectiveFieldOfView(((float)((float)(45f * (Math.PI / 180)))), ((float)aspect_ratio),

@@ -50,6 +50,8 @@ public class Md5Tests
         byte[] centre = null;
         Frames.Run(window, n =>
         {
+            // DrawModel's buffers, left bound by CreateVBO, must not take the client arrays.
+            if (n == 0) window.model.CreateVBO();
             if (n < 3) return false;
             centre = Frames.Pixel(window.Width / 2, window.Height / 2);
             // This frame is drawn halfway between frames 1 and 2, where top's Tz is 115.

@@ -616,7 +616,7 @@ namespace CgTest
                     string directoryName = Path.GetDirectoryName(fileName);
                     texID = Common.TexTure.Load(Path.Combine(directoryName, texureName.Value));
                 }
-                FileStream fileStream = new FileStream(fileName, FileMode.Open, FileAccess.Read);
+                using FileStream fileStream = new FileStream(fileName, FileMode.Open, FileAccess.Read);
                 BinaryReader binaryReader = new BinaryReader(fileStream);
                 // The header is read as raw bytes and marshalled onto Md2Header, so the field
                 // order of that struct must match the file layout exactly; reordering its fields
@@ -627,6 +627,7 @@ namespace CgTest
                 IntPtr intPtr = Marshal.AllocHGlobal(num);
                 Marshal.Copy(array, 0, intPtr, num);
                 Header = (Md2Header)Marshal.PtrToStructure(intPtr, typeof(Md2Header));
+                Marshal.FreeHGlobal(intPtr);
                 long fileLength = fileStream.Length;
                 fileStream.Seek(Header.offsetTexCoords, SeekOrigin.Begin);
                 int count = Header.numTexCoords;
@@ -838,14 +839,19 @@ namespace CgTest
                     CreateEBO();
                 }
 
-                // Wraps before the last frame because the next frame index is read as well; with
-                // fewer than two frames Frames[Item1 + 1] is out of range.
+                // A model with no frames has nothing to draw.
+                if (TotalFrames == 0)
+                {
+                    return;
+                }
+                // Wraps before the last frame because the next frame index is read as well; it
+                // wraps to frame 0, so a single frame blends with itself.
                 if (CurrentFrame >= TotalFrames - 1.0F)
                 {
                     CurrentFrame = 0.0F;
                 }
                 Md2Frame md2Frame = Frames[FrameStep.Item1];
-                Md2Frame md2Frame2 = Frames[FrameStep.Item1 + 1];
+                Md2Frame md2Frame2 = Frames[(FrameStep.Item1 + 1) % TotalFrames];
                 // Frame buffers are created lazily on first use; CreateVBO does nothing once the
                 // buffer exists.
                 md2Frame.CreateVBO();
@@ -917,7 +923,7 @@ namespace CgTest
 
             // The name is read only to advance past it; it must still be consumed to keep the
             // reader aligned with the vertex data.
-            char[] tmp = binary.ReadChars(16);
+            byte[] tmp = binary.ReadBytes(16);
             int count = this1.Header.numVertices;
             if (count < 0)
             {

@@ -241,9 +241,10 @@ namespace CgTest
                         int swap = this.p[index];
                         this.p[index] = this.p[other];
                         this.p[other] = swap;
-                        // The copy is taken after this index's swap, so the upper half holds the
-                        // shuffled value.
+                        // Both swapped entries are copied after the swap, so the upper half keeps
+                        // mirroring the shuffled lower half.
                         this.p[index + this.B] = this.p[index];
+                        this.p[other + this.B] = this.p[other];
                         index++;
                     }
                     while (index != last + 1);

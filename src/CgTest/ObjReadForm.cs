@@ -137,7 +137,7 @@ namespace CgTest {
                 GL.Viewport(0, 0, Width, Height);
                 // The Single cast forces floating-point division; 800 / 600 gives 1.333 rather
                 // than the integer 1.
-                Single aspectRatio = Width / (Single)Height;
+                Single aspectRatio = Width / (Single)Math.Max(Height, 1);
                 Matrix4 projection;
                 // The 0.1 to 1000 depth range matches the 1000-unit axis lines.
                 projection = Matrix4.CreatePerspectiveFieldOfView((float)(Math.PI / 4), aspectRatio, 0.1f, 1000);

@@ -200,7 +200,7 @@ namespace Noise {
       foreach (int i in (from x in Enumerable.Range(0, 256) select x)) {
         foreach (int i2 in (from x in Enumerable.Range(0, 256) select x)) {
           var value = e.Noise2(i, i2);
-          var n = (byte)((byte)(value * 128.0) + 128);
+          var n = (byte)Math.Max(0.0, Math.Min(255.0, value * 128.0 + 128.0));
 
           list.AddRange(new byte[] { n, n, n, n });
         }
@@ -259,6 +259,7 @@ namespace Noise {
         this.p[j] = this.p[n];
         this.p[n] = o;
         this.p[j + this.B] = this.p[j];
+        this.p[n + this.B] = this.p[n];
       }
     }
   }
