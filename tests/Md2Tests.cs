@@ -11,21 +11,21 @@ public class Md2Tests
     const int TrianglesAt = 68 + 4 * 4;
 
     /// <summary>
-    /// Four vertices, two triangles sharing the edge 1-2, three key frames (frame k moves x by k),
-    /// a 4 x 4 skin, frame scale (1, 2, 3) and translate (10, 20, 30).
+    /// Four vertices, two triangles sharing the edge 1-2, three key frames unless told (frame k
+    /// moves x by k), a 4 x 4 skin, frame scale (1, 2, 3) and translate (10, 20, 30).
     /// </summary>
-    static byte[] Model()
+    static byte[] Model(int frameCount = 3)
     {
         var stream = new MemoryStream();
         var writer = new BinaryWriter(stream);
-        int frames = TrianglesAt + 2 * 12, end = frames + 3 * (40 + 4 * 4);
-        foreach (int value in new[] { 844121161, 8, 4, 4, 40 + 4 * 4, 0, 4, 4, 2, 0, 3, 68, 68, TrianglesAt, frames, end, end })
+        int frames = TrianglesAt + 2 * 12, end = frames + frameCount * (40 + 4 * 4);
+        foreach (int value in new[] { 844121161, 8, 4, 4, 40 + 4 * 4, 0, 4, 4, 2, 0, frameCount, 68, 68, TrianglesAt, frames, end, end })
             writer.Write(value);
         foreach (short value in new short[] { 0, 0, 2, 0, 0, 2, 2, 2 })
             writer.Write(value);
         foreach (short value in new short[] { 0, 1, 2, 0, 1, 2, 1, 3, 2, 1, 3, 2 })
             writer.Write(value);
-        for (int k = 0; k < 3; k++)
+        for (int k = 0; k < frameCount; k++)
         {
             foreach (float value in new float[] { 1, 2, 3, 10, 20, 30 })
                 writer.Write(value);
@@ -58,8 +58,12 @@ public class Md2Tests
         var window = new Md2ReadForm.au(Path.Combine(folder, "model.md2"), "skin.bmp");
         float shown = -1;
         bool wrapped = false;
+        Md2Read.Md2Model still = Load(Model(1)), empty = Load(Model(0));
         Frames.Run(window, n =>
         {
+            // A one-frame model draws that frame, blended with itself; one with none draws nothing.
+            if (n == 0) still.Render();
+            if (n == 0) empty.Render();
             if (n > 0)
             {
                 Assert.Equal(shown - (float)Math.Floor(shown), (float)window.cgContext.VertexParameter("framstep").Value);
@@ -71,6 +75,7 @@ public class Md2Tests
         });
 
         Assert.True(wrapped, "CurrentFrame never wrapped");
+        Assert.NotEqual(0, still.Frames[0].VBO);
         Assert.Equal(3, window.model.Frames.Count);
         Assert.Equal(2, window.model.Faces.Count);
         Assert.Equal(16, ((float[])window.cgContext.VertexParameter("mvp").Value).Length);

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -74,6 +75,19 @@ public class Md5Tests
         Assert.Equal(new[] { "origin", "-1", "0", "1.5", "2" }, Md5File.getLineData("\t\"origin\"\t-1 ( 0 1.5 2 )"));
         Assert.Equal(-0.8f, Md5File.getw(0.6f, 0f, 0f), 5);
         Assert.Equal(0f, Md5File.getw(0.8f, 0.8f, 0f));
+
+        // "." stays the decimal point where the system's culture writes a comma.
+        CultureInfo culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            Assert.Equal(1.5f, Md5File.getFloat("1.5"));
+            Assert.Equal(0.25f, new Md5File.Md5Weight().SetValue("\tweight 0 0 0.25 ( 1 2 3 )").Bias);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 
     [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Linq;
 using OpenTK;
 using OpenTK.Graphics.OpenGL;
 using Xunit;
@@ -11,11 +12,14 @@ public class NoiseTests
     {
         // Created as prog.main.Main creates it with no argument.
         var window = new NoiseForm.NoiseWindow();
-        bool terrain = false;
+        bool terrain = false, smoothTime = false;
         int vertexBytes = 0, indexBytes = 0;
+        float[] vertices = new float[200 * 200 * 6];
         Frames.Run(window, n =>
         {
-            if (n < 3) return false;
+            // The time the last frame handed over runs in fractions, not in whole 200 ms steps.
+            if (n > 0) smoothTime |= (double)window.cgContext.VertexParameter("time").Value % 1 != 0;
+            if (n < 3 || !smoothTime && n < 500) return false;
             Assert.Equal(new[] { Color.MidnightBlue.R, Color.MidnightBlue.G, Color.MidnightBlue.B }, Frames.Pixel(window.Width / 2, window.Height - 1));
             for (int y = 0; y < window.Height / 3; y += 10)
             {
@@ -24,12 +28,14 @@ public class NoiseTests
             }
             GL.BindBuffer(BufferTarget.ArrayBuffer, window.plane.vboID);
             GL.GetBufferParameter(BufferTarget.ArrayBuffer, BufferParameterName.BufferSize, out vertexBytes);
+            GL.GetBufferSubData(BufferTarget.ArrayBuffer, IntPtr.Zero, new IntPtr(vertices.Length * 4), vertices);
             GL.BindBuffer(BufferTarget.ElementArrayBuffer, window.plane.eboID);
             GL.GetBufferParameter(BufferTarget.ElementArrayBuffer, BufferParameterName.BufferSize, out indexBytes);
             return true;
         });
 
         Assert.True(terrain, "the lower part of the frame is all clear colour");
+        Assert.True(smoothTime, "time only took whole values");
         Assert.Equal(16, ((float[])window.cgContext.VertexParameter("mvp").Value).Length);
         Assert.IsType<double>(window.cgContext.VertexParameter("time").Value);
         Assert.NotEqual(0, window.texture);
@@ -37,6 +43,12 @@ public class NoiseTests
         // The plane's grid: 200 x 200 vertices of 6 floats, 199 x 199 quads of 6 indices.
         Assert.Equal(200 * 200 * 6 * 4, vertexBytes);
         Assert.Equal(199 * 199 * 6 * 4, indexBytes);
+        // Every height (slot 4) samples one slice of 3D noise, z = ms * 0.1 - 500 for a single
+        // clock millisecond ms, across the whole grid.
+        var noise = new Noise.PerlinNoise();
+        int[] sampled = Enumerable.Range(0, 40).Select(k => k * 997).ToArray();
+        Assert.Contains(Enumerable.Range(0, 1000), ms => sampled.All(v =>
+            vertices[v * 6 + 4] == (float)noise.Noise3(vertices[v * 6 + 3], vertices[v * 6 + 5], ms * 0.1 - 500.0)));
     }
 
     [Fact]
@@ -53,6 +65,11 @@ public class NoiseTests
                 Assert.Equal(first.Noise3(x, y, x - y), second.Noise3(x, y, x - y));
             }
         Assert.Equal(0.0, first.PerlinNoise2(3.3, 4.4, 0, 4.0, 0.25));
+
+        // Test's grey levels map Noise2 of -1..1 onto 0..256, negative samples included.
+        byte[] grey = first.Test();
+        for (int k = 0; k < 256 * 256; k += 97)
+            Assert.Equal((byte)(first.Noise2(k / 256, k % 256) * 128.0 + 128.0), grey[k * 4]);
     }
 
     [Fact]
