@@ -189,8 +189,7 @@ public static partial class Md5File
         
         public override float Invoke(string str)
         {
-            float r = 0f;
-            return Tuple.Create(float.TryParse(str, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out r), r).Item2;
+            return Md5File.getFloat(str);
         }
     }
 
@@ -324,8 +323,7 @@ public static partial class Md5File
         
         public override float Invoke(string str)
         {
-            float r = 0f;
-            return Tuple.Create(float.TryParse(str, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out r), r).Item2;
+            return Md5File.getFloat(str);
         }
     }
 
@@ -493,8 +491,7 @@ public static partial class Md5File
         
         public override float Invoke(string str)
         {
-            float r = 0f;
-            return Tuple.Create(float.TryParse(str, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out r), r).Item2;
+            return Md5File.getFloat(str);
         }
     }
 
@@ -889,8 +886,7 @@ public static partial class Md5File
         
         public override float Invoke(string str)
         {
-            float r = 0f;
-            return Tuple.Create(float.TryParse(str, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out r), r).Item2;
+            return Md5File.getFloat(str);
         }
     }
 
