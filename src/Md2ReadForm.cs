@@ -11,7 +11,7 @@ public static partial class Md2ReadForm
 {
     [Serializable]
     [CompilationMapping(SourceConstructFlags.ObjectType)]
-    public class au : GameWindow
+    public class Md2ReadWindow : GameWindow
     {
         internal Common.UICamera caram;
 
@@ -27,7 +27,7 @@ public static partial class Md2ReadForm
         /// The skin, when given, is a file name beside the model file. Shaders are looked up
         /// beside the executable.
         /// </summary>
-        public au(string file, string skin = null)
+        public Md2ReadWindow(string file, string skin = null)
         {
             caram = new Common.UICamera();
             cgContext = new CgContext();

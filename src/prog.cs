@@ -15,7 +15,7 @@ public static class prog
                 t = new NoiseForm.NoiseWindow();
                 t.Run();
             }
-            else if (args[0] == "md2") new Md2ReadForm.au(args[1], args.Length > 2 ? args[2] : null).Run();
+            else if (args[0] == "md2") new Md2ReadForm.Md2ReadWindow(args[1], args.Length > 2 ? args[2] : null).Run();
             else if (args[0] == "md5") new Md5ReadForm.Md5ReadWindow(args[1], args[2]).Run();
             else if (args[0] == "obj") new ObjReadForm.ObjViewerWindow(args[1]).Run();
         }

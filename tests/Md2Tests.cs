@@ -55,7 +55,7 @@ public class Md2Tests
             skin.Save(Path.Combine(folder, "skin.bmp"), ImageFormat.Bmp);
         }
         // Created as prog.main.Main creates it for "md2 FILE.md2 SKIN".
-        var window = new Md2ReadForm.au(Path.Combine(folder, "model.md2"), "skin.bmp");
+        var window = new Md2ReadForm.Md2ReadWindow(Path.Combine(folder, "model.md2"), "skin.bmp");
         float shown = -1;
         bool wrapped = false;
         Md2Read.Md2Model still = Load(Model(1)), empty = Load(Model(0));
