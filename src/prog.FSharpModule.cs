@@ -7,7 +7,7 @@ public static class prog
     public static class main
     {
         [CompilationMapping(SourceConstructFlags.Value)]
-        public static NoiseForm.NoiseWindow t
+        public static NoiseForm.NoiseWindow window
         {
             get
             {

@@ -6,14 +6,14 @@ public static class prog
 {
     public static class main
     {
-        public static NoiseForm.NoiseWindow t { get; private set; }
+        public static NoiseForm.NoiseWindow window { get; private set; }
 
         public static void Main(string[] args)
         {
             if (args.Length == 0)
             {
-                t = new NoiseForm.NoiseWindow();
-                t.Run();
+                window = new NoiseForm.NoiseWindow();
+                window.Run();
             }
             else if (args[0] == "md2") new Md2ReadForm.Md2ReadWindow(args[1], args.Length > 2 ? args[2] : null).Run();
             else if (args[0] == "md5") new Md5ReadForm.Md5ReadWindow(args[1], args[2]).Run();
