@@ -56,27 +56,26 @@ public static partial class Md2ReadForm
             // Each transform field is set, then the lazy matrix is fetched again; only the last
             // fetch counts, after translation, rotation axis and angle are all set.
             this.model.translation = new Vector3(0f, 0f, 50f);
-            Tuple<Matrix4, Matrix4> lazyModelMatrix = this.model.getLazyModelMatrix();
+            this.model.getLazyModelMatrix();
             this.model.rotate = new Vector3(0f, 1f, 0f);
-            lazyModelMatrix = this.model.getLazyModelMatrix();
+            this.model.getLazyModelMatrix();
             // 0.75 * pi radians is 135 degrees about the Y axis.
-            float rotateAngle = (float)(3.1415926535897931 * 0.75);
-            this.model.rotateAngle = rotateAngle;
-            lazyModelMatrix = this.model.getLazyModelMatrix();
-            Matrix4 m = this.model.m;
+            this.model.rotateAngle = (float)(Math.PI * 0.75);
+            this.model.getLazyModelMatrix();
+            Matrix4 modelMatrix = this.model.m;
             // OpenTK matrices are row-vector based; transposing both lets Mult(view, model) give
             // the column-vector order the Cg shader expects for mvp.
-            m.Transpose();
+            modelMatrix.Transpose();
             viewMatrix.Transpose();
-            Matrix4 matrix4 = Matrix4.Mult(viewMatrix, m);
+            Matrix4 viewModelMatrix = Matrix4.Mult(viewMatrix, modelMatrix);
             this.cgContext.EnableProfile();
-            Matrix4 identity = Matrix4.Identity;
+            Matrix4 projMatrix = Matrix4.Identity;
             // Reads back the projection loaded in OnResize and combines it with view * model.
             // Identity is only the default before GetFloat overwrites it.
-            GL.GetFloat(GetPName.ProjectionMatrix, out identity);
-            identity.Transpose();
-            Matrix4 matrix5 = Matrix4.Mult(identity, matrix4);
-            this.cgContext.VertexParameter("mvp").SetMatrix(Common.MatrixToArray1(matrix5));
+            GL.GetFloat(GetPName.ProjectionMatrix, out projMatrix);
+            projMatrix.Transpose();
+            Matrix4 mvp = Matrix4.Mult(projMatrix, viewModelMatrix);
+            this.cgContext.VertexParameter("mvp").SetMatrix(Common.MatrixToArray1(mvp));
             // Eye and light go into model space through the inverse model matrix, so the fragment
             // shader can light in object coordinates.
             Vector3 eyePosition = Vector3.TransformPosition(this.caram.caram.Eye, this.model.inv);
@@ -107,11 +106,11 @@ public static partial class Md2ReadForm
             CgGLParameter.DisableTexture(this.cgContext.FragmentParameter("dtext"));
             // Second pass: the mvp is rebuilt for a translation to the light position, reusing the
             // transposed view matrix.
-            Matrix4 matrix6 = Matrix4.CreateTranslation(this.lightPosition);
-            matrix6.Transpose();
-            Matrix4 matrix7 = Matrix4.Mult(viewMatrix, matrix6);
-            Matrix4 matrix8 = Matrix4.Mult(identity, matrix7);
-            this.cgContext.VertexParameter("mvp").SetMatrix(Common.MatrixToArray1(matrix8));
+            Matrix4 lightMatrix = Matrix4.CreateTranslation(this.lightPosition);
+            lightMatrix.Transpose();
+            Matrix4 lightModelMatrix = Matrix4.Mult(viewMatrix, lightMatrix);
+            Matrix4 lightMvpMatrix = Matrix4.Mult(projMatrix, lightModelMatrix);
+            this.cgContext.VertexParameter("mvp").SetMatrix(Common.MatrixToArray1(lightMvpMatrix));
             // Integer vectors overwrite lightPosition for the passes after the model draw; the
             // model pass already consumed the transformed value.
             this.cgContext.FragmentParameter("lightPosition").Set(new int[]
@@ -134,8 +133,8 @@ public static partial class Md2ReadForm
 			});
             this.cgContext.UpdateParameter();
             // Axis pass: no model matrix, so the lines are drawn in world space.
-            Matrix4 matrix9 = Matrix4.Mult(identity, viewMatrix);
-            this.cgContext.VertexParameter("mvp").SetMatrix(Common.MatrixToArray1(matrix9));
+            Matrix4 projViewMatrix = Matrix4.Mult(projMatrix, viewMatrix);
+            this.cgContext.VertexParameter("mvp").SetMatrix(Common.MatrixToArray1(projViewMatrix));
             this.cgContext.FragmentParameter("lightPosition").Set(new int[]
 			{
 				3,
@@ -165,9 +164,8 @@ public static partial class Md2ReadForm
             GL.Viewport(0, 0, base.Width, base.Height);
             // A height of 0, as when minimized, counts as 1, so the ratio stays finite.
             float aspectRatio = (float)base.Width / (float)Math.Max(base.Height, 1);
-            float pi = MathHelper.Pi;
             // 45 degree vertical field of view; near 0.1, far 1000.
-            Matrix4 matrix = Matrix4.CreatePerspectiveFieldOfView(pi / 4f, aspectRatio, 0.1f, 1000f);
+            Matrix4 matrix = Matrix4.CreatePerspectiveFieldOfView(MathHelper.PiOver4, aspectRatio, 0.1f, 1000f);
             GL.MatrixMode(MatrixMode.Projection);
             GL.LoadMatrix(ref matrix);
         }

@@ -69,7 +69,7 @@ public static partial class Md2ReadForm
             model.Translation = new Vector3(0f, 0f, 50f);
             model.Rotate = new Vector3(0f, 1f, 0f);
             // 0.75 * pi is 135 degrees about the Y axis.
-            model.RotateAngle = (float)(3.1415926535897931 * 0.75);
+            model.RotateAngle = (float)(Math.PI * 0.75);
             Matrix4 modelMatrix = model.ModelMatrix;
             modelMatrix.Transpose();
             viewMatrix.Transpose();
@@ -171,9 +171,9 @@ public static partial class Md2ReadForm
             base.OnResize(e);
             GL.Viewport(0, 0, base.Width, base.Height);
             float aspectRatio = (float)base.Width / (float)Math.Max(base.Height, 1);
-            // 0.7853982 is 45 degrees in radians; with near 0.1 and far 1000 the axes of length
+            // A 45 degree field of view; with near 0.1 and far 1000 the axes of length
             // 1000 from the origin can clip at the far plane.
-            Matrix4 matrix = Matrix4.CreatePerspectiveFieldOfView(0.7853982f, aspectRatio, 0.1f, 1000f);
+            Matrix4 matrix = Matrix4.CreatePerspectiveFieldOfView(MathHelper.PiOver4, aspectRatio, 0.1f, 1000f);
             GL.MatrixMode(MatrixMode.Projection);
             GL.LoadMatrix(ref matrix);
         }

@@ -29,7 +29,7 @@ public static partial class Md5ReadForm
             this.caram.caram.Transelt(3.0, 50.0, 70.0);
             // Turns the camera by pi, half a turn, so it faces back toward the origin from its
             // start at (3, 50, 70).
-            this.caram.caram.Rotate(3.1415926535897931, 0.0);
+            this.caram.caram.Rotate(Math.PI, 0.0);
         }
 
         protected override void OnRenderFrame(FrameEventArgs e)
@@ -46,11 +46,7 @@ public static partial class Md5ReadForm
             // The -90 degree turn about X maps the model's Z-up axis onto Y-up. Push and pop keep
             // this transform off the axis lines.
             GL.Rotate(-90.0, Vector3d.UnitX);
-            Vector3 vector;
-            vector.X = 5f;
-            vector.Y = 0f;
-            vector.Z = 0f;
-            GL.Translate(vector);
+            GL.Translate(new Vector3(5f, 0f, 0f));
             this.model.Render();
             GL.PopMatrix();
             GL.Begin(BeginMode.Lines);
@@ -69,8 +65,7 @@ public static partial class Md5ReadForm
             base.OnResize(e);
             GL.Viewport(0, 0, base.Width, base.Height);
             float aspectRatio = (float)base.Width / (float)Math.Max(base.Height, 1);
-            float pi = MathHelper.Pi;
-            Matrix4 matrix = Matrix4.CreatePerspectiveFieldOfView(pi / 4f, aspectRatio, 0.1f, 1000f);
+            Matrix4 matrix = Matrix4.CreatePerspectiveFieldOfView(MathHelper.PiOver4, aspectRatio, 0.1f, 1000f);
             GL.MatrixMode(MatrixMode.Projection);
             GL.LoadMatrix(ref matrix);
         }

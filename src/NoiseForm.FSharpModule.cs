@@ -36,8 +36,8 @@ public static class NoiseForm
             string text = GL.GetString(StringName.Version);
             // Reads the major and minor version from the first and third characters of the version
             // string, such as "1.5...". This assumes single-digit numbers.
-            int major = (int)text[0] - '0';
-            int minor = (int)text[2] - '0';
+            int major = text[0] - '0';
+            int minor = text[2] - '0';
             // Exits on versions below 1.5.
             if (major <= 1 && minor < 5)
             {
@@ -76,9 +76,8 @@ public static class NoiseForm
             base.OnResize(e);
             GL.Viewport(0, 0, base.Width, base.Height);
             float aspectRatio = (float)base.Width / (float)Math.Max(base.Height, 1);
-            float pi = MathHelper.Pi;
             // Near 0.01 and far 264 keep depth precision tight around the plane.
-            Matrix4 projectionMatrix = Matrix4.CreatePerspectiveFieldOfView(pi / 4f, aspectRatio, 0.01f, 264f);
+            Matrix4 projectionMatrix = Matrix4.CreatePerspectiveFieldOfView(MathHelper.PiOver4, aspectRatio, 0.01f, 264f);
             GL.MatrixMode(MatrixMode.Projection);
             GL.LoadMatrix(ref projectionMatrix);
         }
@@ -148,7 +147,7 @@ public static class NoiseForm
                     float x = (base.Mouse.X - this.oldMouseLocation.X) * this.offest;
                     float y = (base.Mouse.Y - this.oldMouseLocation.Y) * this.offest;
                     // Y is negated so that dragging upward pitches the camera up.
-                    this.caram.Rotate((double)x, (double)(-(double)y));
+                    this.caram.Rotate(x, -y);
                 }
             }
             // Stored every frame, even when not dragging, so the delta always comes from the last
@@ -160,18 +159,18 @@ public static class NoiseForm
         {
             base.OnRenderFrame(e);
             GL.Clear(ClearBufferMask.ColorBufferBit | ClearBufferMask.DepthBufferBit);
-            Matrix4 matrix = Matrix4.LookAt(this.caram.Eye, this.caram.Target,
+            Matrix4 viewMatrix = Matrix4.LookAt(this.caram.Eye, this.caram.Target,
                 Vector3.UnitY);
             GL.MatrixMode(MatrixMode.Modelview);
-            GL.LoadMatrix(ref matrix);
+            GL.LoadMatrix(ref viewMatrix);
             this.cgContext.EnableProfile();
-            Matrix4 matrix2 = matrix;
-            matrix2.Transpose();
-            Matrix4 identity = Matrix4.Identity;
-            GL.GetFloat(GetPName.ProjectionMatrix, out identity);
-            identity.Transpose();
-            Matrix4 matrix3 = Matrix4.Mult(identity, matrix2);
-            this.cgContext.VertexParameter("mvp").SetMatrix(Common.MatrixToArray1(matrix3));
+            Matrix4 viewTransposed = viewMatrix;
+            viewTransposed.Transpose();
+            Matrix4 projMatrix = Matrix4.Identity;
+            GL.GetFloat(GetPName.ProjectionMatrix, out projMatrix);
+            projMatrix.Transpose();
+            Matrix4 mvp = Matrix4.Mult(projMatrix, viewTransposed);
+            this.cgContext.VertexParameter("mvp").SetMatrix(Common.MatrixToArray1(mvp));
             CgGLParameter.EnableTexture(this.cgContext.VertexParameter("permTexture"));
 
             DateTime currentTime = DateTime.Now;

@@ -32,11 +32,11 @@ public static class NoiseForm
             base.OnLoad(e);
             // The version string starts "major.minor", so index 0 is the major digit and index 2
             // the minor digit.
-            string areq = GL.GetString(StringName.Version);
+            string version = GL.GetString(StringName.Version);
 
             // Closes the window when the reported version is below 1.5, e.g. "1.4" exits and "2.1"
             // continues.
-            if (areq[0] - '0' <= 1 && areq[2] - '0' < 5)
+            if (version[0] - '0' <= 1 && version[2] - '0' < 5)
             {
                 Exit();
             }

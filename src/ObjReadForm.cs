@@ -44,37 +44,37 @@ public static class ObjReadForm
         0.95F,
         0.95F
       });
-      this.caram.caram.Transelt(((double)3), ((double)5), ((double)-20));
+      this.caram.caram.Transelt(3.0, 5.0, -20.0);
     }
     
     protected override void OnRenderFrame( OpenTK.FrameEventArgs e)
     {
       base.OnRenderFrame( e);
-      GL.Clear(((ClearBufferMask)((ClearBufferMask.ColorBufferBit | ClearBufferMask.DepthBufferBit))));
+      GL.Clear(ClearBufferMask.ColorBufferBit | ClearBufferMask.DepthBufferBit);
       // setup cg shader
-      OpenTK.Matrix4 v = OpenTK.Matrix4.LookAt(this.caram.caram.Eye, this.caram.caram.Target, OpenTK.Vector3.UnitY);
-      this.model.translation = new OpenTK.Vector3(((float)5), ((float)0), ((float)0));
+      OpenTK.Matrix4 viewMatrix = OpenTK.Matrix4.LookAt(this.caram.caram.Eye, this.caram.caram.Target, OpenTK.Vector3.UnitY);
+      this.model.translation = new OpenTK.Vector3(5f, 0f, 0f);
       // The model matrix is rebuilt after each change to translation, rotate and rotateAngle; only
       // the final call's result in m and inv is used below.
-      Tuple<Matrix4, Matrix4> G = this.model.getLazyModelMatrix();
-      this.model.rotate = new OpenTK.Vector3(((float)1), ((float)0), ((float)0));
-      G = this.model.getLazyModelMatrix();
-      this.model.rotateAngle = ((float)(-Math.PI / ((double)2)));
-      G = this.model.getLazyModelMatrix();
-      OpenTK.Matrix4 t = this.model.m;
+      this.model.getLazyModelMatrix();
+      this.model.rotate = new OpenTK.Vector3(1f, 0f, 0f);
+      this.model.getLazyModelMatrix();
+      this.model.rotateAngle = (float)(-Math.PI / 2);
+      this.model.getLazyModelMatrix();
+      OpenTK.Matrix4 modelMatrix = this.model.m;
       // Matrices are transposed to column-major order before multiplying, so the product reads
       // projection * view * model, as the Cg "mvp" parameter expects.
-      t.Transpose();
-      v.Transpose();
-      OpenTK.Matrix4 z = OpenTK.Matrix4.Mult(v, t);
+      modelMatrix.Transpose();
+      viewMatrix.Transpose();
+      OpenTK.Matrix4 viewModelMatrix = OpenTK.Matrix4.Mult(viewMatrix, modelMatrix);
       this.cgContext.EnableProfile();
-      OpenTK.Matrix4 px = Matrix4.Identity;
+      OpenTK.Matrix4 projMatrix = Matrix4.Identity;
       // The projection is read back from fixed-function state, so it depends on OnResize having
       // loaded it; before the first resize this holds whatever matrix GL starts with.
-      OpenTK.Graphics.OpenGL.GL.GetFloat(GetPName.ProjectionMatrix, out px);
-      px.Transpose();
-      OpenTK.Matrix4 o = OpenTK.Matrix4.Mult(px, z);
-      this.cgContext.VertexParameter("mvp").SetMatrix(Common.MatrixToArray1(o));
+      OpenTK.Graphics.OpenGL.GL.GetFloat(GetPName.ProjectionMatrix, out projMatrix);
+      projMatrix.Transpose();
+      OpenTK.Matrix4 mvp = OpenTK.Matrix4.Mult(projMatrix, viewModelMatrix);
+      this.cgContext.VertexParameter("mvp").SetMatrix(Common.MatrixToArray1(mvp));
       // Eye and light are moved into model space by the inverse model matrix, so the fragment
       // shader can light against untransformed vertex positions.
       OpenTK.Vector3 eye = OpenTK.Vector3.TransformPosition(this.caram.caram.Eye, this.model.inv);
@@ -86,11 +86,11 @@ public static class ObjReadForm
       ListModule.IterateIndexed<ObjRead.ObjGroup>(new ObjReadForm.GroupDrawer { @this = this }, ListModule.OfSeq(this.model.groups));
       // The first marker sphere is placed at lightPosition with no model transform, so its mvp is
       // projection * view * translation.
-      Matrix4 v1 = OpenTK.Matrix4.CreateTranslation(this.lightPosition);
-      v1.Transpose();
-      OpenTK.Matrix4 xx = OpenTK.Matrix4.Mult(v, v1);
-      OpenTK.Matrix4 o1 = OpenTK.Matrix4.Mult(px, xx);
-      this.cgContext.VertexParameter("mvp").SetMatrix(Common.MatrixToArray1(o1));
+      Matrix4 lightMatrix = OpenTK.Matrix4.CreateTranslation(this.lightPosition);
+      lightMatrix.Transpose();
+      OpenTK.Matrix4 lightModelMatrix = OpenTK.Matrix4.Mult(viewMatrix, lightMatrix);
+      OpenTK.Matrix4 lightMvpMatrix = OpenTK.Matrix4.Mult(projMatrix, lightModelMatrix);
+      this.cgContext.VertexParameter("mvp").SetMatrix(Common.MatrixToArray1(lightMvpMatrix));
       this.cgContext.FragmentParameter("lightPosition").Set(new int[]
       {
         0,
@@ -117,8 +117,8 @@ public static class ObjReadForm
       this.sphere.Draw();
       // The second sphere and the axis lines use projection * view only, so they sit in world
       // coordinates.
-      OpenTK.Matrix4 z1 = OpenTK.Matrix4.Mult(px, v);
-      this.cgContext.VertexParameter("mvp").SetMatrix(Common.MatrixToArray1(z1));
+      OpenTK.Matrix4 projViewMatrix = OpenTK.Matrix4.Mult(projMatrix, viewMatrix);
+      this.cgContext.VertexParameter("mvp").SetMatrix(Common.MatrixToArray1(projViewMatrix));
       this.cgContext.FragmentParameter("lightPosition").Set(new int[]
       {
         3,
@@ -132,13 +132,13 @@ public static class ObjReadForm
       OpenTK.Graphics.OpenGL.GL.Begin(BeginMode.Lines);
       OpenTK.Graphics.OpenGL.GL.Color3(Color.Black);
       OpenTK.Graphics.OpenGL.GL.Vertex3(OpenTK.Vector3.Zero);
-      OpenTK.Graphics.OpenGL.GL.Vertex3((OpenTK.Vector3.UnitX * ((float)1000)));
+      OpenTK.Graphics.OpenGL.GL.Vertex3((OpenTK.Vector3.UnitX * 1000f));
       OpenTK.Graphics.OpenGL.GL.Color3(Color.White);
       OpenTK.Graphics.OpenGL.GL.Vertex3(OpenTK.Vector3.Zero);
-      OpenTK.Graphics.OpenGL.GL.Vertex3((OpenTK.Vector3.UnitY * ((float)1000)));
+      OpenTK.Graphics.OpenGL.GL.Vertex3((OpenTK.Vector3.UnitY * 1000f));
       OpenTK.Graphics.OpenGL.GL.Color3(Color.Red);
       OpenTK.Graphics.OpenGL.GL.Vertex3(OpenTK.Vector3.Zero);
-      OpenTK.Graphics.OpenGL.GL.Vertex3((OpenTK.Vector3.UnitZ * ((float)1000)));
+      OpenTK.Graphics.OpenGL.GL.Vertex3((OpenTK.Vector3.UnitZ * 1000f));
       OpenTK.Graphics.OpenGL.GL.End();
       this.cgContext.DisableProfile();
       SwapBuffers();
@@ -152,8 +152,8 @@ public static class ObjReadForm
       float aspect_ratio = ((float)this.Width) / ((float)Math.Max(this.Height, 1));
       // A 45-degree vertical field of view with near 0.1 and far 1000 matches the 1000-unit length
       // of the axis lines.
-      OpenTK.Matrix4 perspective = OpenTK.Matrix4.CreatePerspectiveFieldOfView(((float)((float)(45f * (Math.PI / 180)))), ((float)aspect_ratio),
-      ((float)0.1f), ((float)1000f));
+      OpenTK.Matrix4 perspective = OpenTK.Matrix4.CreatePerspectiveFieldOfView((float)(45f * (Math.PI / 180)), aspect_ratio,
+      0.1f, 1000f);
       // The projection is kept in fixed-function state because OnRenderFrame reads it back with
       // GetFloat.
       GL.MatrixMode(MatrixMode.Projection);

@@ -62,9 +62,9 @@ namespace CgTest {
                 cgContext.VertexParameter("mvp").SetMatrix(Common.MatrixToArray1(Matrix4_MVP));
                 // Eye and light are moved into model space with the inverse model matrix, so the
                 // fragment shader can light in the mesh's own coordinates.
-                Vector3 light = Vector3.TransformPosition(caram.Eye, model.InvertMatrix);
+                Vector3 eye = Vector3.TransformPosition(caram.Eye, model.InvertMatrix);
                 
-                CgGLParameter.Set(cgContext.FragmentParameter("eyePosition"), light);
+                CgGLParameter.Set(cgContext.FragmentParameter("eyePosition"), eye);
                 Vector3 lightPosistion = Vector3.TransformPosition(lightPosition, model.InvertMatrix);
                 CgGLParameter.Set(cgContext.FragmentParameter("lightPosition"), lightPosistion);
 
@@ -93,8 +93,8 @@ namespace CgTest {
                 Matrix4 lightTanslate = Matrix4.CreateTranslation(lightPosition);
                 lightTanslate.Transpose();
                 Matrix4 MatrixLight_MV = Matrix4.Mult(viewMatrix, lightTanslate);
-                Matrix4 MatrixLight_View = Matrix4.Mult(projectionMatrix, MatrixLight_MV);
-                cgContext.VertexParameter("mvp").SetMatrix(Common.MatrixToArray1(MatrixLight_View));
+                Matrix4 MatrixLight_MVP = Matrix4.Mult(projectionMatrix, MatrixLight_MV);
+                cgContext.VertexParameter("mvp").SetMatrix(Common.MatrixToArray1(MatrixLight_MVP));
                 // The light and origin spheres get a fixed shader light and zero textures, so they
                 // ignore the model's lighting and materials.
                 cgContext.FragmentParameter("lightPosition").Set(0, 0, -3);
@@ -107,8 +107,8 @@ namespace CgTest {
 
                 // The origin sphere has no model transform; projection * view puts it at the world
                 // origin.
-                Matrix4 MatrixNogiday_MV = Matrix4.Mult(projectionMatrix, viewMatrix);
-                cgContext.VertexParameter("mvp").SetMatrix(Common.MatrixToArray1(MatrixNogiday_MV));
+                Matrix4 MatrixOrigin_MVP = Matrix4.Mult(projectionMatrix, viewMatrix);
+                cgContext.VertexParameter("mvp").SetMatrix(Common.MatrixToArray1(MatrixOrigin_MVP));
                 cgContext.FragmentParameter("lightPosition").Set(3, 3, 3);
                 cgContext.UpdateParameter();
                 sphere1.Draw();
