@@ -158,13 +158,13 @@ public static partial class Md5File
             float z = numbers.Item3;
             float y = numbers.Item2;
             float x = numbers.Item1;
-            float wf = numbers.Item6;
-            float wy = numbers.Item5;
-            float wx = numbers.Item4;
+            float qz = numbers.Item6;
+            float qy = numbers.Item5;
+            float qx = numbers.Item4;
             // The first three values after the parent index are the position and the next three
             // are the quaternion's x, y, z. Index 0 is the name and 1 is the parent.
-            float wz = Md5File.getw(wx, wy, wf);
-            pose = Tuple.Create(new Vector3(x, y, z), new Quaternion(wx, wy, wf, wz));
+            float qw = Md5File.getw(qx, qy, qz);
+            pose = Tuple.Create(new Vector3(x, y, z), new Quaternion(qx, qy, qz, qw));
             Quaternion q = pose.Item2;
             Vector3 vec = pose.Item1;
             joint.Name = values[0];
@@ -1120,20 +1120,20 @@ public static partial class Md5File
                             // least as many lines as the hierarchy.
                             Vector3 position = md5Animation.BaseFrame.Positions[jointInfo.Index];
                             Quaternion quat = md5Animation.BaseFrame.Quats[jointInfo.Index];
-                            var framePose = new FrameComponent(frame, jointInfo, position, quat);
+                            var frameComponent = new FrameComponent(frame, jointInfo, position, quat);
                             // Components 0 to 5 are x, y, z and the quaternion's x, y, z. W is not
                             // stored and is rebuilt below.
-                            var framePose2 = Tuple.Create(framePose.Invoke(0), framePose.Invoke(1), framePose.Invoke(2), framePose.Invoke(3), framePose.Invoke(4), framePose.Invoke(5));
-                            float z = framePose2.Item3;
-                            float y = framePose2.Item2;
-                            float x = framePose2.Item1;
-                            float wf = framePose2.Item6;
-                            float wy = framePose2.Item5;
-                            float wx = framePose2.Item4;
-                            float wz = Md5File.getw(wx, wy, wf);
-                            var framePose3 = Tuple.Create(new Vector3(x, y, z), new Quaternion(wx, wy, wf, wz));
-                            var q = framePose3.Item2;
-                            var vt = framePose3.Item1;
+                            var numbers = Tuple.Create(frameComponent.Invoke(0), frameComponent.Invoke(1), frameComponent.Invoke(2), frameComponent.Invoke(3), frameComponent.Invoke(4), frameComponent.Invoke(5));
+                            float z = numbers.Item3;
+                            float y = numbers.Item2;
+                            float x = numbers.Item1;
+                            float qz = numbers.Item6;
+                            float qy = numbers.Item5;
+                            float qx = numbers.Item4;
+                            float qw = Md5File.getw(qx, qy, qz);
+                            var pose = Tuple.Create(new Vector3(x, y, z), new Quaternion(qx, qy, qz, qw));
+                            var q = pose.Item2;
+                            var vt = pose.Item1;
                             md5SkeletonJoin.Position = vt;
                             md5SkeletonJoin.Quat = q;
                             // A parent index below zero marks a root, which keeps its local pose.
@@ -1321,7 +1321,7 @@ public static partial class Md5File
             
         internal int vbo;
             
-        internal int eb0;
+        internal int ebo;
             
         internal List<Md5Joint> joints;
             
