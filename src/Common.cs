@@ -200,7 +200,6 @@ public static partial class Common
         /// </summary>
         public override void Init()
         {
-            Sphere q = this;
             int scale = 6;
             T2N3V3[] v8 = new T2N3V3[scale];
             v8[0] = new T2N3V3(new Vector2(0.0f, 0.0f), Vector3.UnitX, Vector3.UnitX * rad);
@@ -217,7 +216,7 @@ public static partial class Common
                                         4, 2, 3,
                                         4, 3, 5,
                                         1, 5, 3 };
-            Tuple<T2N3V3[], int[]> subdivided = q.Sub(v8, inArray);
+            Tuple<T2N3V3[], int[]> subdivided = Sub(v8, inArray);
             v8 = subdivided.Item1;
             int[] indexs = subdivided.Item2;
             int qvboIDs = 0, qeboIDs = 0;
@@ -229,11 +228,11 @@ public static partial class Common
             GL.GenBuffers(1, out qeboIDs);
             GL.BindBuffer(BufferTarget.ElementArrayBuffer, qeboIDs);
             GL.BufferData(BufferTarget.ElementArrayBuffer, new IntPtr(sizeof(int) * indexs.Length), indexs, BufferUsageHint.StaticDraw);
-            q.vboID = qvboIDs;
-            q.eboID = qeboIDs;
+            vboID = qvboIDs;
+            eboID = qeboIDs;
             // Stores the index count, which is what DrawElements takes as its count.
-            q.TriangelCount = indexs.Length;
-            q.IsCreate = true;
+            TriangelCount = indexs.Length;
+            IsCreate = true;
         }
 
         /// <summary>
@@ -259,14 +258,13 @@ public static partial class Common
         /// </summary>
         public Tuple<T2N3V3[], int[]> Subdivide(T2N3V3 v1, T2N3V3 v2, T2N3V3 v3)
         {
-            Sphere q = this;
             int scale = 6;
             T2N3V3[] v6 = new T2N3V3[scale];
             v6[0] = v1;
-            v6[1] = q.GetMidValue(v1, v2);
-            v6[2] = q.GetMidValue(v3, v1);
+            v6[1] = GetMidValue(v1, v2);
+            v6[2] = GetMidValue(v3, v1);
             v6[3] = v2;
-            v6[4] = q.GetMidValue(v2, v3);
+            v6[4] = GetMidValue(v2, v3);
             v6[5] = v3;
             int[] i12 = new int[12];
             i12[0] = 0;
@@ -321,24 +319,23 @@ public static partial class Common
 
         public override void Init()
         {
-            Cube q = this;
             int qvboIDs = 0;
             GL.GenBuffers(1, out qvboIDs);
             GL.BindBuffer(BufferTarget.ArrayBuffer, qvboIDs);
-            GL.BufferData(BufferTarget.ArrayBuffer, new IntPtr(Vector3.SizeInBytes * q.v8.Length), q.v8, BufferUsageHint.StaticDraw);
+            GL.BufferData(BufferTarget.ArrayBuffer, new IntPtr(Vector3.SizeInBytes * v8.Length), v8, BufferUsageHint.StaticDraw);
             Console.WriteLine("vID:{0}", qvboIDs);
 
             int qeboIDs = 0;
             GL.GenBuffers(1, out qeboIDs);
             GL.BindBuffer(BufferTarget.ElementArrayBuffer, qeboIDs);
-            GL.BufferData(BufferTarget.ElementArrayBuffer, new IntPtr(sizeof(int) * q.eArray.Length), q.eArray, BufferUsageHint.StaticDraw);
-            q.vboID = qvboIDs;
-            q.eboID = qeboIDs;
-            q.IsCreate = true;
+            GL.BufferData(BufferTarget.ElementArrayBuffer, new IntPtr(sizeof(int) * eArray.Length), eArray, BufferUsageHint.StaticDraw);
+            vboID = qvboIDs;
+            eboID = qeboIDs;
+            IsCreate = true;
             // The seed comes from GetHashCode, so each instance usually gets a different colour.
             // The upper bound of Next is exclusive, so each channel falls in 0..254.
             Random rand = new Random(this.GetHashCode());
-            q.Color = System.Drawing.Color.FromArgb(rand.Next(0, 255), rand.Next(0, 255), rand.Next(0, 255));
+            Color = System.Drawing.Color.FromArgb(rand.Next(0, 255), rand.Next(0, 255), rand.Next(0, 255));
         }
 
         public int Index { get { return id; } set { id = value; } }
@@ -354,10 +351,8 @@ public static partial class Common
 
         public void DrawTexTure(int index, int texId, bool bAll = false)
         {
-            Cube q = this;
-            bool ball = bAll;
-            Tuple<int, int, bool>[] testModes = new Tuple<int, int, bool>[] { new Tuple<int, int, bool>(index, texId, ball) };
-            q.DrawTexTure(testModes);
+            Tuple<int, int, bool>[] testModes = new Tuple<int, int, bool>[] { new Tuple<int, int, bool>(index, texId, bAll) };
+            DrawTexTure(testModes);
         }
 
         /// <summary>
@@ -366,32 +361,30 @@ public static partial class Common
         /// </summary>
         public void DrawTexTure(Tuple<int, int, bool>[] its)
         {
-            Cube q = this;
-            if (!q.IsCreate) q.Init();
-            GL.BindBuffer(BufferTarget.ArrayBuffer, q.vboID);
-            GL.BindBuffer(BufferTarget.ElementArrayBuffer, q.eboID);
+            if (!IsCreate) Init();
+            GL.BindBuffer(BufferTarget.ArrayBuffer, vboID);
+            GL.BindBuffer(BufferTarget.ElementArrayBuffer, eboID);
             GL.InterleavedArrays(InterleavedArrayFormat.V3f, 0, IntPtr.Zero);
             GL.PushMatrix();
             // Only an Index of 0..7 shifts the drawing to that corner of v8. Any other value draws
             // in place.
             if (id >= 0 && id < 8)
-                GL.Translate(q.v8[id]);
+                GL.Translate(v8[id]);
             Func<int, Tuple<int, int, bool>> metal = index =>
                 Array.Find(its, p => p.Item1 == index) ?? new Tuple<int, int, bool>(index, 0, false);
             // The order of these calls, faces 0..5, must match the order in which eArray stores
             // each face's 6 indices.
-            q.DrawTexTure(metal(0), Vector3.UnitZ, new int[] { 0, 1, 2, 0, 2, 3 });
-            q.DrawTexTure(metal(1), Vector3.UnitY, new int[] { 4, 5, 1, 4, 1, 0 });
-            q.DrawTexTure(metal(2), Vector3.UnitX, new int[] { 4, 0, 3, 4, 3, 7 });
-            q.DrawTexTure(metal(3), -Vector3.UnitY, new int[] { 3, 2, 6, 3, 6, 7 });
-            q.DrawTexTure(metal(4), -Vector3.UnitX, new int[] { 1, 5, 6, 1, 6, 2 });
-            q.DrawTexTure(metal(5), -Vector3.UnitZ, new int[] { 5, 4, 7, 5, 7, 6 });
+            DrawTexTure(metal(0), Vector3.UnitZ, new int[] { 0, 1, 2, 0, 2, 3 });
+            DrawTexTure(metal(1), Vector3.UnitY, new int[] { 4, 5, 1, 4, 1, 0 });
+            DrawTexTure(metal(2), Vector3.UnitX, new int[] { 4, 0, 3, 4, 3, 7 });
+            DrawTexTure(metal(3), -Vector3.UnitY, new int[] { 3, 2, 6, 3, 6, 7 });
+            DrawTexTure(metal(4), -Vector3.UnitX, new int[] { 1, 5, 6, 1, 6, 2 });
+            DrawTexTure(metal(5), -Vector3.UnitZ, new int[] { 5, 4, 7, 5, 7, 6 });
             GL.PopMatrix();
         }
 
         public void DrawTexTure(Tuple<int, int, bool> ts, Vector3 vector, int[] indexs)
         {
-            Cube q = this;
             // Item1 is the face number. It selects the index range at byte offset face * 6 * 4;
             // for face 2 that is 48 bytes.
             int offest = ts.Item1;
@@ -400,7 +393,7 @@ public static partial class Common
             if (texId != 0)
             {
                 GL.BindTexture(TextureTarget.Texture2D, texId);
-                q.GenTexture(vector, ball);
+                GenTexture(vector, ball);
             }
             GL.Normal3(vector);
             GL.DrawElements(BeginMode.Triangles, 6, DrawElementsType.UnsignedInt, new IntPtr(offest * 4 * 6));
@@ -509,7 +502,6 @@ public static partial class Common
 
         public override void Init()
         {
-            Plane q = this;
             // Centres the grid. With the defaults, halfx = 100 * 0.5 * 0.5 = 25, so x runs from
             // -25 to 24.5.
             float halfx = xr * xscale * 0.5f;
@@ -522,12 +514,12 @@ public static partial class Common
             float[,] vboArray = new float[vboLen, 6];
             for (int yx = 0; yx < vboLen; yx++)
                 for (int i = 0; i < 6; i++)
-                    vboArray[yx, i] = q.VertexValue(yx, i, halfx, halfy, rand, noiseZ);
+                    vboArray[yx, i] = VertexValue(yx, i, halfx, halfy, rand, noiseZ);
 
             int[,] eboArray = new int[eboLen, 6];
             for (int yx = 0; yx < eboLen; yx++)
                 for (int i = 0; i < 6; i++)
-                    eboArray[yx, i] = q.IndexValue(yx, i);
+                    eboArray[yx, i] = IndexValue(yx, i);
 
             int qvboIDs = 0, qeboIDs = 0;
             GL.GenBuffers(1, out qvboIDs);
@@ -536,9 +528,9 @@ public static partial class Common
             GL.GenBuffers(1, out qeboIDs);
             GL.BindBuffer(BufferTarget.ElementArrayBuffer, qeboIDs);
             GL.BufferData(BufferTarget.ElementArrayBuffer, new IntPtr(sizeof(int) * eboLen * 6), eboArray, BufferUsageHint.StaticDraw);
-            q.vboID = qvboIDs;
-            q.eboID = qeboIDs;
-            q.IsCreate = true;
+            vboID = qvboIDs;
+            eboID = qeboIDs;
+            IsCreate = true;
         }
 
         /// <summary>
@@ -723,9 +715,8 @@ public static partial class Common
         /// </summary>
         public void Transelt(double x, double y, double z)
         {
-            Camera q = this;
-            double sinZ = Math.Sin(q.ZAngle);
-            double cosZ = Math.Cos(q.ZAngle);
+            double sinZ = Math.Sin(ZAngle);
+            double cosZ = Math.Cos(ZAngle);
             double dx = x * cosZ + z * sinZ;
             double dz = z * cosZ - x * sinZ;
             if (bThree)
@@ -736,8 +727,8 @@ public static partial class Common
             double vx = origin.X + dx;
             double vy = origin.Y + y;
             double vz = origin.Z + dz;
-            Console.WriteLine("Origin x:{0:F6}, y:{1:F6}, z:{2:F6}", q.Origin.X, q.Origin.Y, q.Origin.Z);
-            Console.WriteLine("Direction x:{0:F6}, y:{1:F6}, z:{2:F6}", q.Direction.X, q.Direction.Y, q.Direction.Z);
+            Console.WriteLine("Origin x:{0:F6}, y:{1:F6}, z:{2:F6}", Origin.X, Origin.Y, Origin.Z);
+            Console.WriteLine("Direction x:{0:F6}, y:{1:F6}, z:{2:F6}", Direction.X, Direction.Y, Direction.Z);
             origin = new Vector3((float)vx, (float)vy, (float)vz);
         }
 
@@ -747,11 +738,10 @@ public static partial class Common
         /// </summary>
         public void Rotate(double x, double y)
         {
-            Camera q = this;
-            double zangle = q.ZAngle - x;
-            double yy = q.bThree ? -y : y;
-            double yangle = q.YAngle + yy;
-            Console.WriteLine("xangle:{0:F6}, yangle:{1:F6}", q.ZAngle * 180.0 / Math.PI, q.YAngle * 180.0 / Math.PI);
+            double zangle = ZAngle - x;
+            double yy = bThree ? -y : y;
+            double yangle = YAngle + yy;
+            Console.WriteLine("xangle:{0:F6}, yangle:{1:F6}", ZAngle * 180.0 / Math.PI, YAngle * 180.0 / Math.PI);
             this.yangle = yangle;
             this.zangle = zangle;
         }
@@ -784,40 +774,39 @@ public static partial class Common
         /// </summary>
         public void UIChange(KeyboardDevice keyBoard, MouseDevice mouse)
         {
-            UICamera q = this;
-            if (keyBoard[Key.E]) q.caram.Transelt(0.0, 0.0, 1.0 * q.offest);
-            if (keyBoard[Key.D]) q.caram.Transelt(0.0, 0.0, -1.0 * q.offest);
-            if (keyBoard[Key.S]) q.caram.Transelt(1.0 * q.offest, 0.0, 0.0);
-            if (keyBoard[Key.F]) q.caram.Transelt(-1.0 * q.offest, 0.0, 0.0);
-            if (keyBoard[Key.Space] && keyBoard[Key.ShiftLeft]) q.caram.Transelt(0.0, -1.0 * q.offest, 0.0);
-            else if (keyBoard[Key.Space]) q.caram.Transelt(0.0, 1.0 * q.offest, 0.0);
-            if (keyBoard[Key.V] && !q.oldKeyV) q.caram.IsThree = !q.caram.IsThree;
-            q.oldKeyV = keyBoard[Key.V];
+            if (keyBoard[Key.E]) caram.Transelt(0.0, 0.0, 1.0 * offest);
+            if (keyBoard[Key.D]) caram.Transelt(0.0, 0.0, -1.0 * offest);
+            if (keyBoard[Key.S]) caram.Transelt(1.0 * offest, 0.0, 0.0);
+            if (keyBoard[Key.F]) caram.Transelt(-1.0 * offest, 0.0, 0.0);
+            if (keyBoard[Key.Space] && keyBoard[Key.ShiftLeft]) caram.Transelt(0.0, -1.0 * offest, 0.0);
+            else if (keyBoard[Key.Space]) caram.Transelt(0.0, 1.0 * offest, 0.0);
+            if (keyBoard[Key.V] && !oldKeyV) caram.IsThree = !caram.IsThree;
+            oldKeyV = keyBoard[Key.V];
             // Adding offest / 0.5 triples the step, so 0.1 becomes 0.3. Down halves it, so 0.1
             // becomes 0.05.
-            if (keyBoard[Key.Up]) q.offest = q.offest + q.offest / 0.5;
-            if (keyBoard[Key.Down]) q.offest = q.offest - q.offest * 0.5;
+            if (keyBoard[Key.Up]) offest = offest + offest / 0.5;
+            if (keyBoard[Key.Down]) offest = offest - offest * 0.5;
             if (mouse[MouseButton.Right])
             {
                 // A stored location of (0, 0) counts as having no previous sample, so a real
                 // cursor at (0, 0) starts a new drag.
-                if (q.oldMouseLocation == Vector2.Zero)
+                if (oldMouseLocation == Vector2.Zero)
                 {
-                    q.oldMouseLocation = new Vector2((float)mouse.X, (float)mouse.Y);
+                    oldMouseLocation = new Vector2((float)mouse.X, (float)mouse.Y);
                 }
                 else
                 {
-                    double x0 = (double)mouse.X - (double)q.oldMouseLocation.X;
-                    double y0 = (double)mouse.Y - (double)q.oldMouseLocation.Y;
+                    double x0 = (double)mouse.X - (double)oldMouseLocation.X;
+                    double y0 = (double)mouse.Y - (double)oldMouseLocation.Y;
                     // The pixel delta is scaled by the movement step. A 10-pixel drag at offest
                     // 0.1 turns the yaw by 0.1 radians. The vertical sign is inverted.
-                    double x1 = x0 * q.offest * 0.1;
-                    double y1 = y0 * q.offest * -0.1;
-                    q.caram.Rotate(x1, y1);
+                    double x1 = x0 * offest * 0.1;
+                    double y1 = y0 * offest * -0.1;
+                    caram.Rotate(x1, y1);
                 }
             }
             // Updated on every call, so a drag always measures from the previous frame.
-            q.oldMouseLocation = new Vector2((float)mouse.X, (float)mouse.Y);
+            oldMouseLocation = new Vector2((float)mouse.X, (float)mouse.Y);
         }
 
         public void Transelt(double x, double y, double z)
@@ -911,20 +900,19 @@ public static partial class Common
 
         public void Light()
         {
-            HLight q = this;
             // LightName values match the enable caps for the same light, so the cast enables that
             // light.
-            EnableCap index = (EnableCap)q.Index;
+            EnableCap index = (EnableCap)Index;
             GL.Enable(index);
-            if (q.Location != null) GL.Light(q.Index, LightParameter.Position, q.Location);
+            if (Location != null) GL.Light(Index, LightParameter.Position, Location);
             // Ambient is passed without a null check and must be set before Light is called.
-            GL.Light(q.Index, LightParameter.Ambient, q.Ambient);
-            if (q.Diffuse != null) GL.Light(q.Index, LightParameter.Diffuse, q.Diffuse);
-            if (q.Specular != null) GL.Light(q.Index, LightParameter.Specular, q.Specular);
-            if (q.IsSpot)
+            GL.Light(Index, LightParameter.Ambient, Ambient);
+            if (Diffuse != null) GL.Light(Index, LightParameter.Diffuse, Diffuse);
+            if (Specular != null) GL.Light(Index, LightParameter.Specular, Specular);
+            if (IsSpot)
             {
-                GL.Light(q.Index, LightParameter.SpotDirection, q.SpotDirection);
-                GL.Light(q.Index, LightParameter.SpotCutoff, q.SpotCutoff);
+                GL.Light(Index, LightParameter.SpotDirection, SpotDirection);
+                GL.Light(Index, LightParameter.SpotCutoff, SpotCutoff);
             }
         }
 
@@ -934,15 +922,14 @@ public static partial class Common
         /// </summary>
         public HLight Copy(LightName index)
         {
-            HLight q = this;
             HLight light = new HLight(index);
-            light.Location = q.Location;
-            light.Ambient = q.Ambient;
-            light.Diffuse = q.Diffuse;
-            light.Specular = q.Specular;
-            light.IsSpot = q.IsSpot;
-            light.SpotDirection = q.SpotDirection;
-            light.SpotCutoff = q.SpotCutoff;
+            light.Location = Location;
+            light.Ambient = Ambient;
+            light.Diffuse = Diffuse;
+            light.Specular = Specular;
+            light.IsSpot = IsSpot;
+            light.SpotDirection = SpotDirection;
+            light.SpotCutoff = SpotCutoff;
             return light;
         }
     }
@@ -980,24 +967,22 @@ public static partial class Common
         /// </summary>
         public void CreateVectexProgram(string fileName, string programName)
         {
-            CgContext q = this;
-            q.VectexProfile = CgNet.GL.CgGL.GetLatestProfile(CgNet.GL.ProfileClass.Vertex);
-            CgNet.GL.CgGL.SetOptimalOptions(q.VectexProfile);
-            CgNet.Program v = q.cgContext.CreateProgramFromFile(CgNet.ProgramType.Source, fileName, q.VectexProfile, programName, null);
-            q.ErrorMessage = q.cgContext.LastListing;
+            VectexProfile = CgNet.GL.CgGL.GetLatestProfile(CgNet.GL.ProfileClass.Vertex);
+            CgNet.GL.CgGL.SetOptimalOptions(VectexProfile);
+            CgNet.Program v = cgContext.CreateProgramFromFile(CgNet.ProgramType.Source, fileName, VectexProfile, programName, null);
+            ErrorMessage = cgContext.LastListing;
             CgNet.GL.CgGLProgram.Load(v);
-            q.VertexProgram = FSharpOption<CgNet.Program>.Some(v);
+            VertexProgram = FSharpOption<CgNet.Program>.Some(v);
         }
 
         public void CreateFragmentProgram(string fileName, string programName)
         {
-            CgContext q = this;
-            q.FragmentProfile = CgNet.GL.CgGL.GetLatestProfile(CgNet.GL.ProfileClass.Fragment);
-            CgNet.GL.CgGL.SetOptimalOptions(q.FragmentProfile);
-            CgNet.Program v = q.cgContext.CreateProgramFromFile(CgNet.ProgramType.Source, fileName, q.FragmentProfile, programName, null);
-            q.ErrorMessage = q.cgContext.LastListing;
+            FragmentProfile = CgNet.GL.CgGL.GetLatestProfile(CgNet.GL.ProfileClass.Fragment);
+            CgNet.GL.CgGL.SetOptimalOptions(FragmentProfile);
+            CgNet.Program v = cgContext.CreateProgramFromFile(CgNet.ProgramType.Source, fileName, FragmentProfile, programName, null);
+            ErrorMessage = cgContext.LastListing;
             CgNet.GL.CgGLProgram.Load(v);
-            q.FragmentProgram = FSharpOption<CgNet.Program>.Some(v);
+            FragmentProgram = FSharpOption<CgNet.Program>.Some(v);
         }
 
         /// <summary>
@@ -1006,18 +991,16 @@ public static partial class Common
         /// </summary>
         public CgNet.Parameter VertexParameter(string name)
         {
-            CgContext q = this;
-            if (!q.vertexParameters.ContainsKey(name))
-                q.vertexParameters[name] = q.VertexProgram.Value.GetNamedParameter(name);
-            return q.vertexParameters[name];
+            if (!vertexParameters.ContainsKey(name))
+                vertexParameters[name] = VertexProgram.Value.GetNamedParameter(name);
+            return vertexParameters[name];
         }
 
         public CgNet.Parameter FragmentParameter(string name)
         {
-            CgContext q = this;
-            if (!q.fragmentParameters.ContainsKey(name))
-                q.fragmentParameters[name] = q.FragmentProgram.Value.GetNamedParameter(name);
-            return q.fragmentParameters[name];
+            if (!fragmentParameters.ContainsKey(name))
+                fragmentParameters[name] = FragmentProgram.Value.GetNamedParameter(name);
+            return fragmentParameters[name];
         }
 
         /// <summary>
@@ -1026,31 +1009,28 @@ public static partial class Common
         /// </summary>
         public void EnableProfile()
         {
-            CgContext q = this;
-            if (OptionModule.IsSome(q.VertexProgram))
+            if (OptionModule.IsSome(VertexProgram))
             {
-                CgNet.GL.CgGLProgram.Bind(q.VertexProgram.Value);
-                CgNet.GL.CgGL.EnableProfile(q.VectexProfile);
+                CgNet.GL.CgGLProgram.Bind(VertexProgram.Value);
+                CgNet.GL.CgGL.EnableProfile(VectexProfile);
             }
-            if (OptionModule.IsSome(q.FragmentProgram))
+            if (OptionModule.IsSome(FragmentProgram))
             {
-                CgNet.GL.CgGLProgram.Bind(q.FragmentProgram.Value);
-                CgNet.GL.CgGL.EnableProfile(q.FragmentProfile);
+                CgNet.GL.CgGLProgram.Bind(FragmentProgram.Value);
+                CgNet.GL.CgGL.EnableProfile(FragmentProfile);
             }
         }
 
         public void UpdateParameter()
         {
-            CgContext q = this;
-            if (OptionModule.IsSome(q.VertexProgram)) q.VertexProgram.Value.UpdateParameters();
-            if (OptionModule.IsSome(q.FragmentProgram)) q.FragmentProgram.Value.UpdateParameters();
+            if (OptionModule.IsSome(VertexProgram)) VertexProgram.Value.UpdateParameters();
+            if (OptionModule.IsSome(FragmentProgram)) FragmentProgram.Value.UpdateParameters();
         }
 
         public void DisableProfile()
         {
-            CgContext q = this;
-            if (OptionModule.IsSome(q.VertexProgram)) CgNet.GL.CgGLProgram.DisableProgramProfiles(q.VertexProgram.Value);
-            if (OptionModule.IsSome(q.FragmentProgram)) CgNet.GL.CgGLProgram.DisableProgramProfiles(q.FragmentProgram.Value);
+            if (OptionModule.IsSome(VertexProgram)) CgNet.GL.CgGLProgram.DisableProgramProfiles(VertexProgram.Value);
+            if (OptionModule.IsSome(FragmentProgram)) CgNet.GL.CgGLProgram.DisableProgramProfiles(FragmentProgram.Value);
         }
 
         /// <summary>
@@ -1058,10 +1038,9 @@ public static partial class Common
         /// </summary>
         public void Unload()
         {
-            CgContext q = this;
-            if (OptionModule.IsSome(q.VertexProgram)) ((CgNet.WrapperObject)q.VertexProgram.Value).Dispose();
-            if (OptionModule.IsSome(q.FragmentProgram)) ((CgNet.WrapperObject)q.FragmentProgram.Value).Dispose();
-            ((CgNet.WrapperObject)q.cgContext).Dispose();
+            if (OptionModule.IsSome(VertexProgram)) VertexProgram.Value.Dispose();
+            if (OptionModule.IsSome(FragmentProgram)) FragmentProgram.Value.Dispose();
+            cgContext.Dispose();
         }
     }
 

@@ -150,7 +150,6 @@ public static partial class Md5File
         
         public Md5Joint SetValue(string line, int ind)
         {
-            Md5Joint joint = this;
             string[] values = Md5File.getLineData(line);
             Tuple<Vector3, Quaternion> pose;
             var parse = new JointFloatParser();
@@ -167,13 +166,13 @@ public static partial class Md5File
             pose = Tuple.Create(new Vector3(x, y, z), new Quaternion(qx, qy, qz, qw));
             Quaternion q = pose.Item2;
             Vector3 vec = pose.Item1;
-            joint.Name = values[0];
+            Name = values[0];
             int parent = 0;
             // An unparseable parent index becomes 0 rather than failing, because TryParse leaves
             // its out value at zero.
-            joint.ParentIndex = Tuple.Create(int.TryParse(values[1], out parent), parent).Item2;
-            joint.Position = vec;
-            joint.Quat = q;
+            ParentIndex = Tuple.Create(int.TryParse(values[1], out parent), parent).Item2;
+            Position = vec;
+            Quat = q;
             return this;
         }
     }
@@ -283,18 +282,17 @@ public static partial class Md5File
         
         public Md5Vert SetValue(string line)
         {
-            Md5File.Md5Vert md5Vert = this;
             string[] strArray = Md5File.getLineData(line);
             var parse = new VertFloatParser();
             int vertIndex = 0;
             // Token 0 is the "vert" keyword, so the fields start at token 1. The same applies to
             // the tri and weight lines.
-            md5Vert.Index = Tuple.Create(int.TryParse(strArray[1], out vertIndex), vertIndex).Item2;
-            md5Vert.Texcoord = new Vector2(parse.Invoke(strArray[2]), parse.Invoke(strArray[3]));
+            Index = Tuple.Create(int.TryParse(strArray[1], out vertIndex), vertIndex).Item2;
+            Texcoord = new Vector2(parse.Invoke(strArray[2]), parse.Invoke(strArray[3]));
             int start = 0;
-            md5Vert.WeightStart = Tuple.Create(int.TryParse(strArray[4], out start), start).Item2;
+            WeightStart = Tuple.Create(int.TryParse(strArray[4], out start), start).Item2;
             int count = 0;
-            md5Vert.WeightCount = Tuple.Create(int.TryParse(strArray[5], out count), count).Item2;
+            WeightCount = Tuple.Create(int.TryParse(strArray[5], out count), count).Item2;
             return this;
         }
         
@@ -306,8 +304,7 @@ public static partial class Md5File
         {
             get
             {
-                Md5File.Md5Vert md5Vert = this;
-                return new float[] { md5Vert.Texcoord.X, md5Vert.Texcoord.Y, md5Vert.Position.X, md5Vert.Position.Y, md5Vert.Position.Z };
+                return new float[] { Texcoord.X, Texcoord.Y, Position.X, Position.Y, Position.Z };
             }
         }
     }
@@ -361,11 +358,10 @@ public static partial class Md5File
         
         public Md5Tri SetValue(string line)
         {
-            Md5File.Md5Tri md5Tri = this;
             string[] strArray = Md5File.getLineData(line);
             var parse = new TriIntParser();
-            md5Tri.Index = parse.Invoke(strArray[1]);
-            md5Tri.VertorIndexs = new int[] { parse.Invoke(strArray[2]), parse.Invoke(strArray[3]), parse.Invoke(strArray[4]) };
+            Index = parse.Invoke(strArray[1]);
+            VertorIndexs = new int[] { parse.Invoke(strArray[2]), parse.Invoke(strArray[3]), parse.Invoke(strArray[4]) };
             return this;
         }
     }
@@ -452,15 +448,14 @@ public static partial class Md5File
         /// </summary>
         public Md5Weight SetValue(string line)
         {
-            Md5File.Md5Weight md5Weight = this;
             string[] strArray = Microsoft.FSharp.Collections.ArrayModule.Filter<string>(new NonEmptyFilter(), line.Split(new char[] { ' ', '\t' }));
             var parse = new WeightFloatParser();
             int weightIndex = 0;
-            md5Weight.Index = Tuple.Create(int.TryParse(strArray[1], out weightIndex), weightIndex).Item2;
+            Index = Tuple.Create(int.TryParse(strArray[1], out weightIndex), weightIndex).Item2;
             int joint = 0;
-            md5Weight.JointIndex = Tuple.Create(int.TryParse(strArray[2], out joint), joint).Item2;
-            md5Weight.Bias = parse.Invoke(strArray[3]);
-            md5Weight.Position = new Vector3(parse.Invoke(strArray[5]), parse.Invoke(strArray[6]), parse.Invoke(strArray[7]));
+            JointIndex = Tuple.Create(int.TryParse(strArray[2], out joint), joint).Item2;
+            Bias = parse.Invoke(strArray[3]);
+            Position = new Vector3(parse.Invoke(strArray[5]), parse.Invoke(strArray[6]), parse.Invoke(strArray[7]));
             return this;
         }
     }
@@ -582,8 +577,7 @@ public static partial class Md5File
         {
             get
             {
-                Md5File.Md5Mesh mesh = this;
-                return mesh.Faces.Count * 3;
+                return Faces.Count * 3;
             }
         }
         
@@ -594,51 +588,49 @@ public static partial class Md5File
         /// </summary>
         public void CreateVBO()
         {
-            Md5File.Md5Mesh md5Mesh = this;
             var vertexFunc = new VboVertexData(this);
-            float[,] vertexData = Microsoft.FSharp.Collections.Array2DModule.Initialize<float>(md5Mesh.ElementCount, 5, vertexFunc);
+            float[,] vertexData = Microsoft.FSharp.Collections.Array2DModule.Initialize<float>(ElementCount, 5, vertexFunc);
             int vboId = 0;
             GL.GenBuffers(1, out vboId);
-            md5Mesh.vbo = vboId;
-            GL.BindBuffer(BufferTarget.ArrayBuffer, md5Mesh.vbo);
+            vbo = vboId;
+            GL.BindBuffer(BufferTarget.ArrayBuffer, vbo);
             // The byte size is 4 bytes per float times 5 floats per corner. For example, 100 faces
             // give 300 corners and 6000 bytes.
-            GL.BufferData<float>(BufferTarget.ArrayBuffer, (IntPtr)((((4 * md5Mesh.ElementCount) * 5))), vertexData, BufferUsageHint.StaticDraw);
-            int lastIndex = md5Mesh.ElementCount - 1;
+            GL.BufferData<float>(BufferTarget.ArrayBuffer, (IntPtr)(sizeof(float) * ElementCount * 5), vertexData, BufferUsageHint.StaticDraw);
+            int lastIndex = ElementCount - 1;
             // The sequence indexes the unshared corners in order. With no faces lastIndex is -1
             // and the array is empty.
             int[] indices = Operators.CreateSequence<int>(Operators.OperatorIntrinsics.RangeInt32(0, 1, lastIndex)).ToArray<int>();
             int eboId = 0;
             GL.GenBuffers(1, out eboId);
-            md5Mesh.ebo = eboId;
-            GL.BindBuffer(BufferTarget.ElementArrayBuffer, md5Mesh.ebo);
-            GL.BufferData<int>(BufferTarget.ElementArrayBuffer, (IntPtr)(4 * md5Mesh.ElementCount), indices, BufferUsageHint.StaticDraw);
+            ebo = eboId;
+            GL.BindBuffer(BufferTarget.ElementArrayBuffer, ebo);
+            GL.BufferData<int>(BufferTarget.ElementArrayBuffer, (IntPtr)(sizeof(int) * ElementCount), indices, BufferUsageHint.StaticDraw);
             // The texture is loaded only when the shader path names an existing file. Otherwise
             // TexID stays 0 and the mesh draws untextured.
-            if (File.Exists(md5Mesh.ShaderPath))
+            if (File.Exists(ShaderPath))
             {
-                md5Mesh.TexID = Common.TexTure.Load(md5Mesh.ShaderPath);
+                TexID = Common.TexTure.Load(ShaderPath);
             }
         }
 
         public void DrawVBO()
         {
-            Md5Mesh md5Mesh = this;
             // Buffer names from GenBuffers are positive, so zero means CreateVBO has not run and
             // nothing is drawn.
-            if (md5Mesh.vbo > 0 && md5Mesh.ebo > 0)
+            if (vbo > 0 && ebo > 0)
             {
-                GL.BindBuffer(BufferTarget.ArrayBuffer, md5Mesh.vbo);
-                GL.BindBuffer(BufferTarget.ElementArrayBuffer, md5Mesh.ebo);
-                if (md5Mesh.TexID > 0)
+                GL.BindBuffer(BufferTarget.ArrayBuffer, vbo);
+                GL.BindBuffer(BufferTarget.ElementArrayBuffer, ebo);
+                if (TexID > 0)
                 {
                     GL.Enable(EnableCap.Texture2D);
-                    GL.BindTexture(TextureTarget.Texture2D, md5Mesh.TexID);
+                    GL.BindTexture(TextureTarget.Texture2D, TexID);
                 }
                 // With a VBO bound, the pointer argument is a byte offset into the buffer and not
                 // a client address.
-                GL.InterleavedArrays(InterleavedArrayFormat.T2fV3f, 0, (IntPtr)(0));
-                GL.DrawElements(BeginMode.Triangles, md5Mesh.ElementCount, DrawElementsType.UnsignedInt, (IntPtr)(0));
+                GL.InterleavedArrays(InterleavedArrayFormat.T2fV3f, 0, IntPtr.Zero);
+                GL.DrawElements(BeginMode.Triangles, ElementCount, DrawElementsType.UnsignedInt, IntPtr.Zero);
                 // Texturing is turned off after every mesh so an untextured mesh drawn next does
                 // not pick up this one's texture state.
                 GL.Disable(EnableCap.Texture2D);
@@ -654,19 +646,18 @@ public static partial class Md5File
         /// </summary>
         public void Render()
         {
-            Md5Mesh md5Mesh = this;
             var vertexFunc = new RenderVertexData(this);
-            float[,] vertexData = Microsoft.FSharp.Collections.Array2DModule.Initialize<float>(md5Mesh.ElementCount, 5, vertexFunc);
+            float[,] vertexData = Microsoft.FSharp.Collections.Array2DModule.Initialize<float>(ElementCount, 5, vertexFunc);
             GL.BindBuffer(BufferTarget.ArrayBuffer, 0);
             GL.BindBuffer(BufferTarget.ElementArrayBuffer, 0);
             System.Runtime.InteropServices.GCHandle pinned = System.Runtime.InteropServices.GCHandle.Alloc(vertexData, System.Runtime.InteropServices.GCHandleType.Pinned);
             GL.InterleavedArrays(InterleavedArrayFormat.T2fV3f, 0, pinned.AddrOfPinnedObject());
-            if (md5Mesh.TexID > 0)
+            if (TexID > 0)
             {
                 GL.Enable(EnableCap.Texture2D);
-                GL.BindTexture(TextureTarget.Texture2D, md5Mesh.TexID);
+                GL.BindTexture(TextureTarget.Texture2D, TexID);
             }
-            GL.DrawElements<int>(BeginMode.Triangles, md5Mesh.ElementCount, DrawElementsType.UnsignedInt, Operators.CreateSequence<int>(Operators.OperatorIntrinsics.RangeInt32(0, 1, md5Mesh.ElementCount - 1)).ToArray<int>());
+            GL.DrawElements<int>(BeginMode.Triangles, ElementCount, DrawElementsType.UnsignedInt, Operators.CreateSequence<int>(Operators.OperatorIntrinsics.RangeInt32(0, 1, ElementCount - 1)).ToArray<int>());
             pinned.Free();
 
         }
@@ -792,13 +783,12 @@ public static partial class Md5File
         /// </summary>
         public Md5JointInfo SetValue(string line, int ind)
         {
-            Md5File.Md5JointInfo md5JointInfo = this;
             string[] strArray = Md5File.getLineData(line);
-            md5JointInfo.Name = strArray[0];
-            md5JointInfo.ParentIndex = Md5File.getInt(strArray[1]);
-            md5JointInfo.Index = ind;
-            md5JointInfo.Flags = Md5File.getInt(strArray[2]);
-            md5JointInfo.StartIndex = Md5File.getInt(strArray[3]);
+            Name = strArray[0];
+            ParentIndex = Md5File.getInt(strArray[1]);
+            Index = ind;
+            Flags = Md5File.getInt(strArray[2]);
+            StartIndex = Md5File.getInt(strArray[3]);
             return this;
         }
     }
@@ -855,7 +845,6 @@ public static partial class Md5File
         /// </summary>
         public void SetValue(string line)
         {
-            Md5File.Md5BaseFrame md5BaseFrame = this;
             string[] strArray = Md5File.getLineData(line);
             Tuple<Vector3, Quaternion> pose;
             var parse = new BaseFrameFloatParser();
@@ -870,8 +859,8 @@ public static partial class Md5File
             pose = Tuple.Create(new Vector3(x, y, z), new Quaternion(qx, qy, qz, qw));
             Quaternion quat = pose.Item2;
             Vector3 position = pose.Item1;
-            md5BaseFrame.Positions.Add(position);
-            md5BaseFrame.Quats.Add(quat);
+            Positions.Add(position);
+            Quats.Add(quat);
         }
     }
 
@@ -928,11 +917,10 @@ public static partial class Md5File
         /// </summary>
         public void SetValue(string line)
         {
-            Md5File.Md5Frame md5Frame = this;
             string[] values = Md5File.getLineData(line);
             Microsoft.FSharp.Core.FSharpFunc<string, float> parse = new FrameFloatParser();
             float[] framePoints = Microsoft.FSharp.Collections.ArrayModule.Map<string, float>(parse, values);
-            md5Frame.Points.AddRange((IEnumerable<float>)framePoints);
+            Points.AddRange(framePoints);
         }
     }
 
@@ -1096,8 +1084,7 @@ public static partial class Md5File
         /// </summary>
         public void CreateFrameSkeleton()
         {
-            Md5File.Md5Animation md5Animation = this;
-            List<Md5File.Md5Frame> md5Frames = md5Animation.Frames;
+            List<Md5File.Md5Frame> md5Frames = Frames;
             List<Md5File.Md5Frame>.Enumerator frameEnumerator = md5Frames.GetEnumerator();
             try
             {
@@ -1105,7 +1092,7 @@ public static partial class Md5File
                 {
                     Md5File.Md5Frame frame = frameEnumerator.Current;
                     List<Md5File.Md5SkeletonJoin> md5SkeletonJoins = new List<Md5SkeletonJoin>();
-                    List<Md5File.Md5JointInfo> md5JointInfos = md5Animation.JointInfos;
+                    List<Md5File.Md5JointInfo> md5JointInfos = JointInfos;
                     List<Md5File.Md5JointInfo>.Enumerator jointEnumerator = md5JointInfos.GetEnumerator();
                     try
                     {
@@ -1118,8 +1105,8 @@ public static partial class Md5File
                             // Base-frame entries are looked up by jointInfo.Index, which is the
                             // order the hierarchy lines were read in. The base frame must have at
                             // least as many lines as the hierarchy.
-                            Vector3 position = md5Animation.BaseFrame.Positions[jointInfo.Index];
-                            Quaternion quat = md5Animation.BaseFrame.Quats[jointInfo.Index];
+                            Vector3 position = BaseFrame.Positions[jointInfo.Index];
+                            Quaternion quat = BaseFrame.Quats[jointInfo.Index];
                             var frameComponent = new FrameComponent(frame, jointInfo, position, quat);
                             // Components 0 to 5 are x, y, z and the quaternion's x, y, z. W is not
                             // stored and is rebuilt below.
@@ -1157,7 +1144,7 @@ public static partial class Md5File
                     {
                         jointEnumerator.Dispose();
                     }
-                    md5Animation.FrameSkeletonList.Add(md5SkeletonJoins);
+                    FrameSkeletonList.Add(md5SkeletonJoins);
                 }
             }
             finally
@@ -1170,14 +1157,13 @@ public static partial class Md5File
         { 
             get
             {
-                var md5anim = this;
                 // Wraps to zero once the time reaches the clip length, frames divided by frame
                 // rate. With 60 frames at 24 fps the clip is 2.5 seconds, so a time of 2.5 or more
                 // reads back as 0 and also resets the stored value. Because the getter writes the
                 // field, reading CurrentTime has a side effect. If FrameRate is zero, the float
                 // division gives infinity (or NaN when there are also no frames), so the time
                 // never wraps.
-                if(currentTime >=(float)( md5anim.Frames.Count / md5anim.FrameRate))
+                if(currentTime >= Frames.Count / FrameRate)
                 {
                     currentTime = 0f;
                 }
@@ -1191,18 +1177,17 @@ public static partial class Md5File
 
         public List<Md5Joint> GetCurrentFrameSkeleton()
         {
-            var md5Anim = this;
             
             // Converts seconds into a fractional frame number. At 24 fps a time of 1.3 s gives
             // 31.2, which blends frame 31 into frame 32 with a weight of 0.2.
-            float dframe = md5Anim.CurrentTime * md5Anim.FrameRate;
+            float dframe = CurrentTime * FrameRate;
             Tuple<int, float> framePosition = Tuple.Create(((int)Math.Floor(dframe)), dframe - ((float)Math.Floor(dframe)));
             float blend = framePosition.Item2;
             int frame0Index = framePosition.Item1;
             int frame1Index;
             // The last frame blends back into frame 0 so the loop closes smoothly. With 60 frames,
             // frame 59 pairs with frame 0.
-            if (frame0Index < (md5Anim.Frames.Count - 1))
+            if (frame0Index < (Frames.Count - 1))
             {
                 frame1Index = frame0Index + 1;
             }
@@ -1213,13 +1198,13 @@ public static partial class Md5File
             // This assumes FrameSkeletonList holds one entry per frame, as built by
             // CreateFrameSkeleton. If it is empty, because no animation was loaded or
             // CreateFrameSkeleton never ran, the indexing throws.
-            Tuple<List<Md5SkeletonJoin>, List<Md5SkeletonJoin>> framePair = Tuple.Create(md5Anim.FrameSkeletonList[frame0Index], md5Anim.FrameSkeletonList[frame1Index]);
+            Tuple<List<Md5SkeletonJoin>, List<Md5SkeletonJoin>> framePair = Tuple.Create(FrameSkeletonList[frame0Index], FrameSkeletonList[frame1Index]);
             List<Md5SkeletonJoin> frame1 = framePair.Item2;
             List<Md5SkeletonJoin> frame0 = framePair.Item1;
             List<Md5Joint> result = new List<Md5Joint>();
             // Builds the index list 0 to JointInfos.Count - 1. With zero joint infos the range is
             // empty and the result is an empty list.
-            int[] jointinds = Operators.CreateSequence<int>(Operators.OperatorIntrinsics.RangeInt32(0, 1, md5Anim.JointInfos.Count - 1)).ToArray<int>();
+            int[] jointinds = Operators.CreateSequence<int>(Operators.OperatorIntrinsics.RangeInt32(0, 1, JointInfos.Count - 1)).ToArray<int>();
             for (int indexInd = 0; indexInd < jointinds.Length; indexInd++)
             {
                 int i = jointinds[indexInd];
@@ -1381,13 +1366,11 @@ public static partial class Md5File
         {
             get
             {
-                Md5File.Md5Model model = this;
-                return model.Animation.CurrentTime;
+                return Animation.CurrentTime;
             }
             set
             {
-                Md5File.Md5Model model = this;
-                model.Animation.CurrentTime = value;
+                Animation.CurrentTime = value;
             }
         }
         
@@ -1399,7 +1382,6 @@ public static partial class Md5File
         /// </summary>
         public void LoadModel()
         {
-            Md5File.Md5Model model = this;
             var md5Filter = new LineStartsWith();
             using System.IO.StreamReader modelReader = new System.IO.StreamReader(fileName);
             while (!modelReader.EndOfStream)
@@ -1422,7 +1404,7 @@ public static partial class Md5File
                             continue;
                         // The ind argument is passed but SetValue never stores it, so a joint's
                         // Index stays at its default.
-                        model.Joints.Add(new Md5Joint().SetValue(jointLine, model.Joints.Count));
+                        Joints.Add(new Md5Joint().SetValue(jointLine, Joints.Count));
                     }
                 }
                 else
@@ -1432,7 +1414,7 @@ public static partial class Md5File
                     {
                         bool inMesh = true;
                         var mesh = new Md5Mesh();
-                        model.Meshs.Add(mesh);
+                        Meshs.Add(mesh);
                         while (inMesh)
                         {
                             string meshLine = modelReader.ReadLine();
@@ -1512,7 +1494,7 @@ public static partial class Md5File
                     // and would otherwise claim the line.
                     bool isFrameRate = md5Filter.Invoke("frameRate").Invoke(animLine);
                     if (isFrameRate)
-                        model.Animation.FrameRate = Md5File.getFloat(Md5File.getLineData(animLine)[1]);
+                        Animation.FrameRate = Md5File.getFloat(Md5File.getLineData(animLine)[1]);
                     else
                     {
                         bool isHierarchy = md5Filter.Invoke("hierarchy").Invoke(animLine);
@@ -1525,7 +1507,7 @@ public static partial class Md5File
                                 inHierarchy = !hierarchyLine.Contains("}");
                                 if (!inHierarchy)
                                     continue;
-                                model.Animation.JointInfos.Add(new Md5JointInfo().SetValue(hierarchyLine, model.Animation.JointInfos.Count));
+                                Animation.JointInfos.Add(new Md5JointInfo().SetValue(hierarchyLine, Animation.JointInfos.Count));
                             }
                         }
                         else
@@ -1548,7 +1530,7 @@ public static partial class Md5File
                                     float minZ = boundsValues.Item3;
                                     float minY = boundsValues.Item2;
                                     float minX = boundsValues.Item1;
-                                    model.Animation.Bounds.Add(Tuple.Create(new OpenTK.Vector3(minX, minY, minZ), new OpenTK.Vector3(maxX, maxY, maxZ)));
+                                    Animation.Bounds.Add(Tuple.Create(new OpenTK.Vector3(minX, minY, minZ), new OpenTK.Vector3(maxX, maxY, maxZ)));
                                 }
                             }
                             else
@@ -1559,7 +1541,7 @@ public static partial class Md5File
                                 if (isBaseFrame)
                                 {
                                     bool inBaseFrame = true;
-                                    Md5File.Md5BaseFrame baseFrame = model.Animation.BaseFrame;
+                                    Md5File.Md5BaseFrame baseFrame = Animation.BaseFrame;
                                     while (inBaseFrame)
                                     {
                                         string baseFrameLine = animReader.ReadLine();
@@ -1580,7 +1562,7 @@ public static partial class Md5File
                                         // Frames are still stored in file order, and that order is
                                         // what playback indexes.
                                         frame.Index = Md5File.getInt(Md5File.getLineData(animLine)[1]);
-                                        model.Animation.Frames.Add(frame);
+                                        Animation.Frames.Add(frame);
                                         while (inFrame)
                                         {
                                             string frameLine = animReader.ReadLine();
@@ -1609,10 +1591,10 @@ public static partial class Md5File
                 animReader.Close();
                 // Skeletons need the hierarchy, base frame and frames, so this must run after the
                 // whole animation file has been read.
-                model.Animation.CreateFrameSkeleton();
+                Animation.CreateFrameSkeleton();
                 // Textures are loaded here only for meshes whose TexID is still 0, so a texture
                 // already loaded in CreateVBO is not loaded twice.
-                model.Meshs.ForEach(new System.Action<Md5Mesh>(new LoadMeshTexture().Invoke));
+                Meshs.ForEach(new System.Action<Md5Mesh>(new LoadMeshTexture().Invoke));
 
             }
             return;
@@ -1621,8 +1603,7 @@ public static partial class Md5File
 
         public void DrawModel()
         {
-            Md5File.Md5Model model = this;
-            model.Meshs.ForEach(new System.Action<Md5Mesh>(new DrawMeshVbo().Invoke));
+            Meshs.ForEach(new System.Action<Md5Mesh>(new DrawMeshVbo().Invoke));
         }
 
         /// <summary>
@@ -1631,10 +1612,9 @@ public static partial class Md5File
         /// </summary>
         public void Render()
         {
-            Md5File.Md5Model model = this;
-            List<Md5File.Md5Joint> jointList = model.Animation.GetCurrentFrameSkeleton();
-            model.Meshs.ForEach(new System.Action<Md5File.Md5Mesh>(new SkinMesh(jointList).Invoke));
-            model.Meshs.ForEach(new System.Action<Md5File.Md5Mesh>(new RenderMesh().Invoke));
+            List<Md5File.Md5Joint> jointList = Animation.GetCurrentFrameSkeleton();
+            Meshs.ForEach(new System.Action<Md5File.Md5Mesh>(new SkinMesh(jointList).Invoke));
+            Meshs.ForEach(new System.Action<Md5File.Md5Mesh>(new RenderMesh().Invoke));
             return;
         }
         
@@ -1644,9 +1624,8 @@ public static partial class Md5File
         /// </summary>
         public void CreateVBO()
         {
-            Md5Model model = this;
-            model.Meshs.ForEach(new System.Action<Md5Mesh>(new BindPoseMesh(model).Invoke));
-            model.Meshs.ForEach(new System.Action<Md5Mesh>(new CreateMeshVbo().Invoke));
+            Meshs.ForEach(new System.Action<Md5Mesh>(new BindPoseMesh(this).Invoke));
+            Meshs.ForEach(new System.Action<Md5Mesh>(new CreateMeshVbo().Invoke));
             return;
         }
     }

@@ -139,23 +139,21 @@ namespace Noise {
     /// Noise2. An octave of zero or less returns 0.
     /// </summary>
     public double PerlinNoise2(double x, double y, int octave, double amplitude, double frequency) {
-      var n = this;
       double noise = 0.0;
-      foreach (int i in (from o in Enumerable.Range(0, Math.Max(octave, 0)) select o)) {
-        double num = Math.Pow(frequency, (double)i);
-        double num2 = Math.Pow(amplitude, (double)i);
-        noise += n.Noise2(x * num, y * num) * num2;
+      foreach (int i in Enumerable.Range(0, Math.Max(octave, 0))) {
+        double num = Math.Pow(frequency, i);
+        double num2 = Math.Pow(amplitude, i);
+        noise += Noise2(x * num, y * num) * num2;
       }
       return noise;
     }
 
     public double PerlinNoise3(double x, double y, double z, int octave, double amplitude, double frequency) {
-      var n = this;
       double noise = 0.0;
-      foreach (int i in (from o in Enumerable.Range(0, Math.Max(octave, 0)) select o)) {
-        double num = Math.Pow(frequency, (double)i);
-        double num2 = Math.Pow(amplitude, (double)i);
-        noise += n.Noise3(x * num, y * num, z * num) * num2;
+      foreach (int i in Enumerable.Range(0, Math.Max(octave, 0))) {
+        double num = Math.Pow(frequency, i);
+        double num2 = Math.Pow(amplitude, i);
+        noise += Noise3(x * num, y * num, z * num) * num2;
       }
       return noise;
     }
@@ -164,17 +162,16 @@ namespace Noise {
     /// Builds B*B rows with four byte columns each. Every row index is split into x and y by 256.
     /// </summary>
     public byte[,] CreateTexture() {
-      var e = this;
-      e.init();
+      init();
 
       int length = B * B;
 
       Func<int, int, byte> textureFunc = (yx, i) => {
         var y = (yx / 256);
         var x = yx % 256;
-        var p_ = e.p[e.p[x]+y];
+        var p_ = p[p[x]+y];
         // Gradient components in [-1, 1] become 0 to 128 here. Column 3 repeats X.
-        var vec = (e.pg[p_] * 64) + new Vector3d(64, 64, 64);
+        var vec = (pg[p_] * 64) + new Vector3d(64, 64, 64);
         switch (i) {
           case 0: return (byte)vec.X;
           case 1: return (byte)vec.Y;
@@ -192,14 +189,13 @@ namespace Noise {
     /// coordinate.
     /// </summary>
     public byte[] Test() {
-      var e = this;
-      e.init();
+      init();
 
       var list = new List<byte>();
 
-      foreach (int i in (from x in Enumerable.Range(0, 256) select x)) {
-        foreach (int i2 in (from x in Enumerable.Range(0, 256) select x)) {
-          var value = e.Noise2(i, i2);
+      foreach (int i in Enumerable.Range(0, 256)) {
+        foreach (int i2 in Enumerable.Range(0, 256)) {
+          var value = Noise2(i, i2);
           var n = (byte)Math.Max(0.0, Math.Min(255.0, value * 128.0 + 128.0));
 
           list.AddRange(new byte[] { n, n, n, n });
@@ -226,15 +222,14 @@ namespace Noise {
     /// curve(0.7) ≈ 0.837.
     /// </summary>
     internal Tuple<int, int, double, double, double> pos(double vec) {
-      var n = this;
-      var num = vec + n.N + 0.5;
+      var num = vec + N + 0.5;
 
-      var idx = (int)(Math.Floor(num)) & n.BM;
-      var idx2 = (idx + 1) & n.BM;
+      var idx = (int)(Math.Floor(num)) & BM;
+      var idx2 = (idx + 1) & BM;
       var t = num - (Math.Floor(num));
 
       var t2 = t - 1.0;
-      var t3 = n.curve(t);
+      var t3 = curve(t);
 
       return new Tuple<int, int, double, double, double>(idx, idx2, t, t2, t3);
     }
