@@ -29,109 +29,109 @@ namespace Noise {
     }
 
     public double Noise1(double x) {
-      var pos = this.pos(x);
-      var i = pos.Item1;
-      var j = pos.Item2;
-      var t = pos.Item3;
-      var t0 = pos.Item4;
-      var t1 = pos.Item5;
+      var posX = this.pos(x);
+      var bx0 = posX.Item1;
+      var bx1 = posX.Item2;
+      var rx0 = posX.Item3;
+      var rx1 = posX.Item4;
+      var sx = posX.Item5;
 
-      var u = t * this.pg[this.p[i]].X;
-      var v = t0 * this.pg[this.p[j]].X;
+      var u = rx0 * this.pg[this.p[bx0]].X;
+      var v = rx1 * this.pg[this.p[bx1]].X;
 
-      return this.lerp(t1, u, v);
+      return this.lerp(sx, u, v);
     }
 
     public double Noise2(double x, double y) {
-      var pos = this.pos(x);
-      var i = pos.Item1;
-      var j = pos.Item2;
-      var t = pos.Item3;
-      var t0 = pos.Item4;
-      var t1 = pos.Item5;
+      var posX = this.pos(x);
+      var bx0 = posX.Item1;
+      var bx1 = posX.Item2;
+      var rx0 = posX.Item3;
+      var rx1 = posX.Item4;
+      var sx = posX.Item5;
 
-      var pos_ = this.pos(y);
-      var i_ = pos_.Item1;
-      var j_ = pos_.Item2;
-      var t_ = pos_.Item3;
-      var t0_ = pos_.Item4;
-      var t1_ = pos_.Item5;
+      var posY = this.pos(y);
+      var by0 = posY.Item1;
+      var by1 = posY.Item2;
+      var ry0 = posY.Item3;
+      var ry1 = posY.Item4;
+      var sy = posY.Item5;
 
-      // p[i] + i_ can be as large as 2*BM, which is why p and pg are sized past B.
-      var q = this.pg[p[p[i] + i_]];
-      var u = t * q.X + t_ * q.Y;
+      // p[bx0] + by0 can be as large as 2*BM, which is why p and pg are sized past B.
+      var g00 = this.pg[p[p[bx0] + by0]];
+      var u00 = rx0 * g00.X + ry0 * g00.Y;
 
-      var q_ = this.pg[p[p[j] + i_]];
-      var v = t0 * q_.X + t_ * q_.Y;
+      var g10 = this.pg[p[p[bx1] + by0]];
+      var u10 = rx1 * g10.X + ry0 * g10.Y;
 
-      var a = this.lerp(t1, u, v);
+      var bottom = this.lerp(sx, u00, u10);
 
-      var q__ = this.pg[p[p[i] + j_]];
-      var u_ = t * q__.X + t0_ * q__.Y;
+      var g01 = this.pg[p[p[bx0] + by1]];
+      var u01 = rx0 * g01.X + ry1 * g01.Y;
 
-      var q__2 = this.pg[p[p[j] + j_]];
-      var v_ = t0 * q__2.X + t0_ * q__2.Y;
+      var g11 = this.pg[p[p[bx1] + by1]];
+      var u11 = rx1 * g11.X + ry1 * g11.Y;
 
-      var b = this.lerp(t1, u_, v_);
+      var top = this.lerp(sx, u01, u11);
 
-      return this.lerp(t1_, a, b);
+      return this.lerp(sy, bottom, top);
     }
 
     public double Noise3(double x, double y, double z) {
-      var pos = this.pos(x);
-      var i = pos.Item1;
-      var j = pos.Item2;
-      var t = pos.Item3;
-      var t0 = pos.Item4;
-      var t1 = pos.Item5;
+      var posX = this.pos(x);
+      var bx0 = posX.Item1;
+      var bx1 = posX.Item2;
+      var rx0 = posX.Item3;
+      var rx1 = posX.Item4;
+      var sx = posX.Item5;
 
-      var pos_ = this.pos(y);
-      var i_ = pos_.Item1;
-      var j_ = pos_.Item2;
-      var t_ = pos_.Item3;
-      var t0_ = pos_.Item4;
-      var t1_ = pos_.Item5;
+      var posY = this.pos(y);
+      var by0 = posY.Item1;
+      var by1 = posY.Item2;
+      var ry0 = posY.Item3;
+      var ry1 = posY.Item4;
+      var sy = posY.Item5;
 
-      var pos__ = this.pos(z);
-      var i__ = pos__.Item1;
-      var j__ = pos__.Item2;
-      var t__ = pos__.Item3;
-      var t0__ = pos__.Item4;
-      var t1__ = pos__.Item5;
+      var posZ = this.pos(z);
+      var bz0 = posZ.Item1;
+      var bz1 = posZ.Item2;
+      var rz0 = posZ.Item3;
+      var rz1 = posZ.Item4;
+      var sz = posZ.Item5;
 
 
-      // The four corners share the z index i__. The matching j__ corners follow below.
-      var q_a = this.pg[p[p[i] + i_] + i__];
-      var q_b = this.pg[p[p[j] + i_] + i__];
-      var q_c = this.pg[p[p[i] + j_] + i__];
-      var q_d = this.pg[p[p[j] + j_] + i__];
+      // The four corners share the z index bz0. The matching bz1 corners follow below.
+      var g000 = this.pg[p[p[bx0] + by0] + bz0];
+      var g100 = this.pg[p[p[bx1] + by0] + bz0];
+      var g010 = this.pg[p[p[bx0] + by1] + bz0];
+      var g110 = this.pg[p[p[bx1] + by1] + bz0];
 
-      var u = t * q_a.X + t_ * q_a.Y + t__ * q_a.Z;
-      var v = t0 * q_b.X + t_ * q_b.Y + t__ * q_b.Z;
-      var a = this.lerp(t1, u, v);
+      var u000 = rx0 * g000.X + ry0 * g000.Y + rz0 * g000.Z;
+      var u100 = rx1 * g100.X + ry0 * g100.Y + rz0 * g100.Z;
+      var front0 = this.lerp(sx, u000, u100);
 
-      var u_ = t * q_c.X + t0_ * q_c.Y + t__ * q_c.Z;
-      var v_ = t0 * q_d.X + t0_ * q_d.Y + t__ * q_d.Z;
-      var b = this.lerp(t1, u_, v_);
+      var u010 = rx0 * g010.X + ry1 * g010.Y + rz0 * g010.Z;
+      var u110 = rx1 * g110.X + ry1 * g110.Y + rz0 * g110.Z;
+      var front1 = this.lerp(sx, u010, u110);
 
-      var c = this.lerp(t1_, a, b);
+      var front = this.lerp(sy, front0, front1);
 
-      var q_a__ = this.pg[p[p[i] + i_] + j__];
-      var q_b__ = this.pg[p[p[j] + i_] + j__];
-      var q_c__ = this.pg[p[p[i] + j_] + j__];
-      var q_d__ = this.pg[p[p[j] + j_] + j__];
+      var g001 = this.pg[p[p[bx0] + by0] + bz1];
+      var g101 = this.pg[p[p[bx1] + by0] + bz1];
+      var g011 = this.pg[p[p[bx0] + by1] + bz1];
+      var g111 = this.pg[p[p[bx1] + by1] + bz1];
 
-      var u__ = t * q_a__.X + t_ * q_a__.Y + t0__ * q_a__.Z;
-      var v__ = t0 * q_b__.X + t_ * q_b__.Y + t0__ * q_b__.Z;
-      var a_ = this.lerp(t1, u__, v__);
+      var u001 = rx0 * g001.X + ry0 * g001.Y + rz1 * g001.Z;
+      var u101 = rx1 * g101.X + ry0 * g101.Y + rz1 * g101.Z;
+      var back0 = this.lerp(sx, u001, u101);
 
-      var u__2 = t * q_c__.X + t0_ * q_c__.Y + t0__ * q_c__.Z;
-      var v__2 = t0 * q_d__.X + t0_ * q_d__.Y + t0__ * q_d__.Z;
-      var b_ = this.lerp(t1, u__2, v__2);
+      var u011 = rx0 * g011.X + ry1 * g011.Y + rz1 * g011.Z;
+      var u111 = rx1 * g111.X + ry1 * g111.Y + rz1 * g111.Z;
+      var back1 = this.lerp(sx, u011, u111);
 
-      var c_ = this.lerp(t1_, a_, b_);
+      var back = this.lerp(sy, back0, back1);
 
-      return this.lerp(t1__, c, c_);
+      return this.lerp(sz, front, back);
     }
 
     /// <summary>
