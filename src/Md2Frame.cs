@@ -110,7 +110,7 @@ public static partial class Md2Read{
                 GL.BindBuffer(BufferTarget.ArrayBuffer, this.vbo);
                 // Size is 4 bytes per float times 6 floats per corner, matching the 24-byte stride
                 // used in Render.
-                GL.BufferData<float>(BufferTarget.ArrayBuffer, new IntPtr(4 * this.ElementCount * 6), this.DataArray, BufferUsageHint.StaticDraw);
+                GL.BufferData<float>(BufferTarget.ArrayBuffer, new IntPtr(sizeof(float) * this.ElementCount * 6), this.DataArray, BufferUsageHint.StaticDraw);
             }
         }
     }

@@ -92,7 +92,7 @@ public static partial class Md2Read{
             BinaryReader binary = new BinaryReader(stream);
             // Reads exactly the struct size from the start of the file and reinterprets it,
             // relying on the header being the file's first bytes.
-            int size = Marshal.SizeOf((object)this.Header);
+            int size = Marshal.SizeOf(this.Header);
             byte[] bytes = new byte[size];
             stream.Read(bytes, 0, bytes.Length);
             IntPtr pointer = Marshal.AllocHGlobal(size);
@@ -111,7 +111,7 @@ public static partial class Md2Read{
             CheckSection(this.Header.offsetTriangles, this.Header.numTriangles, 12L, length);
             CheckSection(this.Header.offsetFrames, this.Header.numFrames, 40L + 4L * this.Header.numVertices, length);
 
-            stream.Seek((long)this.Header.offsetTexCoords, SeekOrigin.Begin);
+            stream.Seek(this.Header.offsetTexCoords, SeekOrigin.Begin);
             Tuple<float, float>[] texCoordArray = new Tuple<float, float>[this.Header.numTexCoords];
             for(int i = 0; i < texCoordArray.Length; i++){
                 float s = binary.ReadInt16();
@@ -123,7 +123,7 @@ public static partial class Md2Read{
             }
             this.TexCoords.AddRange(texCoordArray);
 
-            stream.Seek((long)this.Header.offsetTriangles, SeekOrigin.Begin);
+            stream.Seek(this.Header.offsetTriangles, SeekOrigin.Begin);
             Tuple<int[], int[]>[] faceArray = new Tuple<int[], int[]>[this.Header.numTriangles];
             for(int i = 0; i < faceArray.Length; i++){
                 int[] vertexIndices = new int[]{binary.ReadInt16(), binary.ReadInt16(), binary.ReadInt16()};
@@ -139,7 +139,7 @@ public static partial class Md2Read{
             }
             this.Faces.AddRange(faceArray);
 
-            stream.Seek((long)this.Header.offsetFrames, SeekOrigin.Begin);
+            stream.Seek(this.Header.offsetFrames, SeekOrigin.Begin);
             Md2Frame[] frameArray = new Md2Frame[this.Header.numFrames];
             for(int i = 0; i < frameArray.Length; i++){
                 frameArray[i] = this.ReadFrame(binary);
@@ -181,9 +181,9 @@ public static partial class Md2Read{
         /// </summary>
         public Tuple<int, float> FrameStep{
             get{
-                int c = (int)Math.Floor((double)this.CurrentFrame);
-                float e = this.CurrentFrame - c;
-                return new Tuple<int, float>(c, e);
+                int frame = (int)Math.Floor(this.CurrentFrame);
+                float blend = this.CurrentFrame - frame;
+                return new Tuple<int, float>(frame, blend);
             }
         }
         /// <summary>
@@ -199,7 +199,7 @@ public static partial class Md2Read{
             GL.GenBuffers(1, out buffer);
             this.ebo = buffer;
             GL.BindBuffer(BufferTarget.ElementArrayBuffer, this.ebo);
-            GL.BufferData<int>(BufferTarget.ElementArrayBuffer, new IntPtr(4 * this.ElementCount), indices, BufferUsageHint.StaticDraw);
+            GL.BufferData<int>(BufferTarget.ElementArrayBuffer, new IntPtr(sizeof(int) * this.ElementCount), indices, BufferUsageHint.StaticDraw);
         }
         public void CreateVBO(){
             int count = this.ElementCount;
@@ -233,11 +233,11 @@ public static partial class Md2Read{
             if(this.CurrentFrame >= this.TotalFrames - 1f){
                 this.CurrentFrame = 0f;
             }
-            Md2Frame v = this.Frames[this.FrameStep.Item1];
-            Md2Frame x = this.Frames[(this.FrameStep.Item1 + 1) % this.TotalFrames];
-            v.CreateVBO();
-            x.CreateVBO();
-            GL.BindBuffer(BufferTarget.ArrayBuffer, v.VBO);
+            Md2Frame current = this.Frames[this.FrameStep.Item1];
+            Md2Frame next = this.Frames[(this.FrameStep.Item1 + 1) % this.TotalFrames];
+            current.CreateVBO();
+            next.CreateVBO();
+            GL.BindBuffer(BufferTarget.ArrayBuffer, current.VBO);
             // Attributes 1 and 2 hold the current frame's position and normal, and 9 and 10 those
             // of the next, so a shader can blend them by the fraction from FrameStep.
             GL.VertexAttribPointer(1, 3, VertexAttribPointerType.Float, false, 24, new IntPtr(12));
@@ -250,7 +250,7 @@ public static partial class Md2Read{
                 GL.VertexAttribPointer(8, 2, VertexAttribPointerType.Float, false, 0, IntPtr.Zero);
                 GL.EnableVertexAttribArray(8);
             }
-            GL.BindBuffer(BufferTarget.ArrayBuffer, x.VBO);
+            GL.BindBuffer(BufferTarget.ArrayBuffer, next.VBO);
             GL.VertexAttribPointer(9, 3, VertexAttribPointerType.Float, false, 24, new IntPtr(12));
             GL.EnableVertexAttribArray(9);
             GL.VertexAttribPointer(10, 3, VertexAttribPointerType.Float, false, 24, IntPtr.Zero);
