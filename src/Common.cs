@@ -219,17 +219,17 @@ public static partial class Common
             Tuple<T2N3V3[], int[]> subdivided = Sub(v8, inArray);
             v8 = subdivided.Item1;
             int[] indexs = subdivided.Item2;
-            int qvboIDs = 0, qeboIDs = 0;
-            GL.GenBuffers(1, out qvboIDs);
-            GL.BindBuffer(BufferTarget.ArrayBuffer, qvboIDs);
+            int vboId = 0, eboId = 0;
+            GL.GenBuffers(1, out vboId);
+            GL.BindBuffer(BufferTarget.ArrayBuffer, vboId);
             // The size is 32 bytes per vertex, matching the T2N3V3 layout.
             GL.BufferData(BufferTarget.ArrayBuffer, new IntPtr(sizeof(float) * 8 * v8.Length), v8, BufferUsageHint.StaticDraw);
 
-            GL.GenBuffers(1, out qeboIDs);
-            GL.BindBuffer(BufferTarget.ElementArrayBuffer, qeboIDs);
+            GL.GenBuffers(1, out eboId);
+            GL.BindBuffer(BufferTarget.ElementArrayBuffer, eboId);
             GL.BufferData(BufferTarget.ElementArrayBuffer, new IntPtr(sizeof(int) * indexs.Length), indexs, BufferUsageHint.StaticDraw);
-            vboID = qvboIDs;
-            eboID = qeboIDs;
+            vboID = vboId;
+            eboID = eboId;
             // Stores the index count, which is what DrawElements takes as its count.
             TriangelCount = indexs.Length;
             IsCreate = true;
@@ -319,18 +319,18 @@ public static partial class Common
 
         public override void Init()
         {
-            int qvboIDs = 0;
-            GL.GenBuffers(1, out qvboIDs);
-            GL.BindBuffer(BufferTarget.ArrayBuffer, qvboIDs);
+            int vboId = 0;
+            GL.GenBuffers(1, out vboId);
+            GL.BindBuffer(BufferTarget.ArrayBuffer, vboId);
             GL.BufferData(BufferTarget.ArrayBuffer, new IntPtr(Vector3.SizeInBytes * v8.Length), v8, BufferUsageHint.StaticDraw);
-            Console.WriteLine("vID:{0}", qvboIDs);
+            Console.WriteLine("vID:{0}", vboId);
 
-            int qeboIDs = 0;
-            GL.GenBuffers(1, out qeboIDs);
-            GL.BindBuffer(BufferTarget.ElementArrayBuffer, qeboIDs);
+            int eboId = 0;
+            GL.GenBuffers(1, out eboId);
+            GL.BindBuffer(BufferTarget.ElementArrayBuffer, eboId);
             GL.BufferData(BufferTarget.ElementArrayBuffer, new IntPtr(sizeof(int) * eArray.Length), eArray, BufferUsageHint.StaticDraw);
-            vboID = qvboIDs;
-            eboID = qeboIDs;
+            vboID = vboId;
+            eboID = eboId;
             IsCreate = true;
             // The seed comes from GetHashCode, so each instance usually gets a different colour.
             // The upper bound of Next is exclusive, so each channel falls in 0..254.
@@ -370,16 +370,16 @@ public static partial class Common
             // in place.
             if (id >= 0 && id < 8)
                 GL.Translate(v8[id]);
-            Func<int, Tuple<int, int, bool>> metal = index =>
+            Func<int, Tuple<int, int, bool>> faceEntry = index =>
                 Array.Find(its, p => p.Item1 == index) ?? new Tuple<int, int, bool>(index, 0, false);
             // The order of these calls, faces 0..5, must match the order in which eArray stores
             // each face's 6 indices.
-            DrawTexTure(metal(0), Vector3.UnitZ, new int[] { 0, 1, 2, 0, 2, 3 });
-            DrawTexTure(metal(1), Vector3.UnitY, new int[] { 4, 5, 1, 4, 1, 0 });
-            DrawTexTure(metal(2), Vector3.UnitX, new int[] { 4, 0, 3, 4, 3, 7 });
-            DrawTexTure(metal(3), -Vector3.UnitY, new int[] { 3, 2, 6, 3, 6, 7 });
-            DrawTexTure(metal(4), -Vector3.UnitX, new int[] { 1, 5, 6, 1, 6, 2 });
-            DrawTexTure(metal(5), -Vector3.UnitZ, new int[] { 5, 4, 7, 5, 7, 6 });
+            DrawTexTure(faceEntry(0), Vector3.UnitZ, new int[] { 0, 1, 2, 0, 2, 3 });
+            DrawTexTure(faceEntry(1), Vector3.UnitY, new int[] { 4, 5, 1, 4, 1, 0 });
+            DrawTexTure(faceEntry(2), Vector3.UnitX, new int[] { 4, 0, 3, 4, 3, 7 });
+            DrawTexTure(faceEntry(3), -Vector3.UnitY, new int[] { 3, 2, 6, 3, 6, 7 });
+            DrawTexTure(faceEntry(4), -Vector3.UnitX, new int[] { 1, 5, 6, 1, 6, 2 });
+            DrawTexTure(faceEntry(5), -Vector3.UnitZ, new int[] { 5, 4, 7, 5, 7, 6 });
             GL.PopMatrix();
         }
 
@@ -387,7 +387,7 @@ public static partial class Common
         {
             // Item1 is the face number. It selects the index range at byte offset face * 6 * 4;
             // for face 2 that is 48 bytes.
-            int offest = ts.Item1;
+            int face = ts.Item1;
             int texId = ts.Item2;
             bool ball = ts.Item3;
             if (texId != 0)
@@ -396,7 +396,7 @@ public static partial class Common
                 GenTexture(vector, ball);
             }
             GL.Normal3(vector);
-            GL.DrawElements(BeginMode.Triangles, 6, DrawElementsType.UnsignedInt, new IntPtr(offest * 4 * 6));
+            GL.DrawElements(BeginMode.Triangles, 6, DrawElementsType.UnsignedInt, new IntPtr(face * sizeof(int) * 6));
             // Texture generation is switched off after each face, so an untextured face drawn next
             // does not inherit the planes.
             GL.Disable(EnableCap.TextureGenS);
@@ -521,15 +521,15 @@ public static partial class Common
                 for (int i = 0; i < 6; i++)
                     eboArray[yx, i] = IndexValue(yx, i);
 
-            int qvboIDs = 0, qeboIDs = 0;
-            GL.GenBuffers(1, out qvboIDs);
-            GL.BindBuffer(BufferTarget.ArrayBuffer, qvboIDs);
+            int vboId = 0, eboId = 0;
+            GL.GenBuffers(1, out vboId);
+            GL.BindBuffer(BufferTarget.ArrayBuffer, vboId);
             GL.BufferData(BufferTarget.ArrayBuffer, new IntPtr(sizeof(float) * vboLen * 6), vboArray, BufferUsageHint.StaticDraw);
-            GL.GenBuffers(1, out qeboIDs);
-            GL.BindBuffer(BufferTarget.ElementArrayBuffer, qeboIDs);
+            GL.GenBuffers(1, out eboId);
+            GL.BindBuffer(BufferTarget.ElementArrayBuffer, eboId);
             GL.BufferData(BufferTarget.ElementArrayBuffer, new IntPtr(sizeof(int) * eboLen * 6), eboArray, BufferUsageHint.StaticDraw);
-            vboID = qvboIDs;
-            eboID = qeboIDs;
+            vboID = vboId;
+            eboID = eboId;
             IsCreate = true;
         }
 
@@ -685,9 +685,7 @@ public static partial class Common
         {
             get
             {
-                double len = Math.PI / 2.0;
-                double a = this.ZAngle + len;
-                return a;
+                return this.ZAngle + Math.PI / 2.0;
             }
         }
 

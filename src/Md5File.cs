@@ -1254,7 +1254,7 @@ public static partial class Md5File
         public override float Invoke(int index)
         {
             // Math.Pow(2, index) produces the flag bit for the component; for index 3 this is 8.
-            int flag = (int)Math.Pow((double)2, (double)index);
+            int flag = (int)Math.Pow(2, index);
             if ((jointInfo.Flags & flag) == flag)
             {
                 return frame.Points[jointInfo.StartIndex + Enumerable.Range(0, index).Count(bit => (jointInfo.Flags & (1 << bit)) != 0)];

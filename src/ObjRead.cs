@@ -676,8 +676,8 @@ public static partial class ObjRead
             {
                 var values = new string[leng];
                 Array.Copy(spl, 1, values, 0, leng);
-                Predicate<string> FF = f1 => (!string.Equals(f1, null)) && (!string.Equals(f1, " ")) && (!string.Equals(f1, ""));
-                return Array.FindAll(values, FF);
+                Predicate<string> nonEmpty = token => (!string.Equals(token, null)) && (!string.Equals(token, " ")) && (!string.Equals(token, ""));
+                return Array.FindAll(values, nonEmpty);
             }
             return new string[] { line };
         }
