@@ -902,21 +902,21 @@ namespace CgTest
         /// Texture coordinates are stored as texel positions and divided by the skin size to give
         /// the 0..1 range; a zero skin size yields infinity or NaN.
         /// </summary>
-        internal static Tuple<float, float> ReadTexCoord(Md2Model this1, BinaryReader binary, int p)
+        internal static Tuple<float, float> ReadTexCoord(Md2Model model, BinaryReader binary, int p)
         {
             float num = (float)binary.ReadInt16();
-            float item = num / (float)this1.Header.skinWidth;
+            float item = num / (float)model.Header.skinWidth;
             float num2 = (float)binary.ReadInt16();
-            return new Tuple<float, float>(item, num2 / (float)this1.Header.skinHeight);
+            return new Tuple<float, float>(item, num2 / (float)model.Header.skinHeight);
         }
 
         /// <summary>
         /// Decodes one keyframe: scale, translate, a 16-character name, then one compressed vertex
         /// per model vertex, each expanded as byte * scale + translate.
         /// </summary>
-        internal static Md2Frame ReadFrame(Md2Model this1, global::System.IO.BinaryReader binary, int p)
+        internal static Md2Frame ReadFrame(Md2Model model, global::System.IO.BinaryReader binary, int p)
         {
-            Md2Frame md2Frame = new Md2Frame(this1, this1.Header.numVertices);
+            Md2Frame md2Frame = new Md2Frame(model, model.Header.numVertices);
 
             global::OpenTK.Vector3 scale = new global::OpenTK.Vector3(binary.ReadSingle(), binary.ReadSingle(), binary.ReadSingle());
             global::OpenTK.Vector3 translate = new global::OpenTK.Vector3(binary.ReadSingle(), binary.ReadSingle(), binary.ReadSingle());
@@ -924,7 +924,7 @@ namespace CgTest
             // The name is read only to advance past it; it must still be consumed to keep the
             // reader aligned with the vertex data.
             byte[] tmp = binary.ReadBytes(16);
-            int count = this1.Header.numVertices;
+            int count = model.Header.numVertices;
             if (count < 0)
             {
 
